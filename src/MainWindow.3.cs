@@ -1,0 +1,956 @@
+namespace TalriRel.Windows;
+
+public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+{
+	private void Buttons()
+	{
+		if (!base.IsInitialized)
+		{
+			return;
+		}
+		DisplayRow[] array = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(rows, (DisplayRow r) => selectedIds.Contains(r.Peer.Node)));
+		// For live casts a capture counts as ready once its preparation finished successfully or a
+		// shared capture exists; for other kinds a chosen file is needed.
+		bool num = kind == "live" ? ((preparedCapture?.IsCompletedSuccessfully ?? false) || node?.SharedCapture != null) : (@file != null);
+		bool flag;
+		MediaDetails mediaDetails;
+		bool flag2;
+		// Sending needs every selected row able to receive and at least one selected. Non-live
+		// media also needs known positive width and height, so a file whose details are still
+		// loading keeps the wall play button off.
+		if ((ready && !sending && !stopping && !OutgoingBlockedByTile) && num && array.Length != 0 && System.Linq.Enumerable.All(array, (DisplayRow r) => r.CanReceive))
+		{
+			if (!(kind == "live"))
+			{
+				mediaDetails = details;
+				flag2 = ((mediaDetails != null) && mediaDetails.Width > 0 && mediaDetails.Height > 0);
+			}
+			else
+			{
+				flag2 = true;
+			}
+		}
+		else
+		{
+			flag2 = false;
+		}
+		flag = flag2;
+		System.Windows.Controls.Button screenButton = ScreenButton;
+		bool flag5;
+		((System.Windows.UIElement)MultipleButton).IsEnabled = (flag5 = ((System.Windows.UIElement)MediaButton).IsEnabled = (ready && !stopping && !OutgoingBlockedByTile));
+		((System.Windows.UIElement)screenButton).IsEnabled = flag5;
+		((System.Windows.UIElement)PullButton).IsEnabled = (ready && !stopping);
+		((System.Windows.UIElement)QuickDevices).IsEnabled = (ready && !stopping);
+		((System.Windows.UIElement)DockPlay).IsEnabled = (!stopping && (sending || ready));
+		UpdateDockFace();
+		PlaceDockPreview();
+		((System.Windows.UIElement)WallPlayButton).IsEnabled = (flag && wall != null);
+	}
+
+	private void ShowAddress(object sender, System.Windows.RoutedEventArgs e)
+	{
+		System.Windows.Controls.ContextMenu contextMenu = ChoiceMenu(null, addForward: false);
+		System.Windows.Controls.MenuItem menuItem = new System.Windows.Controls.MenuItem();
+		menuItem.Header = L("按 IP 添加", "Add by IP");
+		System.Windows.Controls.MenuItem item = menuItem;
+		item.Click += delegate
+		{
+			((System.Windows.UIElement)AddressEntry).Visibility = System.Windows.Visibility.Visible;
+			((System.Windows.UIElement)AddressText).Focus();
+		};
+		((System.Windows.Controls.ItemsControl)contextMenu).Items.Add(item);
+		System.Windows.Controls.MenuItem menuItem2 = new System.Windows.Controls.MenuItem();
+		menuItem2.Header = T("finding_devices");
+		System.Windows.Controls.MenuItem item2 = menuItem2;
+		item2.Click += async delegate
+		{
+			if (node != null)
+			{
+				await node.Refresh();
+			}
+		};
+		((System.Windows.Controls.ItemsControl)contextMenu).Items.Add(item2);
+		contextMenu.PlacementTarget = AddressButton;
+		contextMenu.IsOpen = true;
+	}
+
+	private async void ConnectAddress(object sender, System.Windows.RoutedEventArgs e)
+	{
+		await AddAddress();
+	}
+
+	private async void AddressKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+	{
+		if (e.Key == System.Windows.Input.Key.Return)
+		{
+			e.Handled = true;
+			await AddAddress();
+		}
+	}
+
+	private async System.Threading.Tasks.Task AddAddress()
+	{
+		string text = AddressText.Text.Trim();
+		// Nothing happens before startup ends, while a connect is in flight (button off), or
+		// without a node.
+		if (!(ready && ((System.Windows.UIElement)ConnectButton).IsEnabled) || node == null)
+		{
+			return;
+		}
+		if (!LanAddress.TryParse(text, out var host))
+		{
+			Notice("not_connected");
+			return;
+		}
+		((System.Windows.UIElement)ConnectButton).IsEnabled = false;
+		// The button is turned back on in finally, so a throwing AddDisplay cannot leave it off.
+		try
+		{
+			if (await node.AddDisplay(host))
+			{
+				((System.Windows.UIElement)AddressEntry).Visibility = System.Windows.Visibility.Collapsed;
+				RefreshUi();
+			}
+			else
+			{
+				Notice("not_connected");
+			}
+		}
+		finally
+		{
+			((System.Windows.UIElement)ConnectButton).IsEnabled = true;
+		}
+	}
+
+	private void Back(object sender, System.Windows.RoutedEventArgs e)
+	{
+		BackPage();
+	}
+
+	private void BackPage()
+	{
+		if (((System.Windows.UIElement)LiveToolsHost).IsVisible)
+		{
+			CloseLivePanel();
+			return;
+		}
+		if (((System.Windows.UIElement)WebCastHost).IsVisible)
+		{
+			DeclineWebRequest();
+			return;
+		}
+		// Back does nothing while the number page is shown or a stop is in progress; open overlays
+		// close before any page changes.
+		if (((System.Windows.UIElement)NumberPage).Visibility == System.Windows.Visibility.Visible || stopping)
+		{
+			return;
+		}
+		if (page == "PLAYING")
+		{
+			if (replyPending)
+			{
+				Stop(this, new System.Windows.RoutedEventArgs());
+			}
+			else
+			{
+				MinimizeWindow(this, new System.Windows.RoutedEventArgs());
+			}
+			return;
+		}
+		if (page == "WALL")
+		{
+			// The numbering is cleared before closing it on the node, so nothing else picks up a
+			// numbering that is being closed.
+			TalriRelNode.Numbering numbering = this.numbering;
+			this.numbering = null;
+			node?.CloseNumbers(numbering);
+			ShowPage("DEVICES");
+			return;
+		}
+		if (page == "DEVICES")
+		{
+			selectedIds.Clear();
+			ShowPage("QUICK");
+			RefreshUi();
+			return;
+		}
+		if (page == "QUICK")
+		{
+			ResetQuickMode();
+		}
+		if (page == "RECEIVING")
+		{
+			if (focusedTile != null)
+			{
+				ShowAllViews(this, new System.Windows.RoutedEventArgs());
+			}
+			else
+			{
+				SmallView(this, new System.Windows.RoutedEventArgs());
+			}
+		}
+	}
+
+	private void WindowKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+	{
+		if (e.Key == System.Windows.Input.Key.Escape)
+		{
+			BackPage();
+			e.Handled = true;
+		}
+	}
+
+	private void BrandPressed(object sender, System.Windows.Input.MouseButtonEventArgs e)
+	{
+		brandPressed = true;
+		brandLongPress = false;
+		brandHold.Start();
+	}
+
+	private void BrandPointerLeft(object sender, System.Windows.Input.MouseEventArgs e)
+	{
+		brandHold.Stop();
+		brandPressed = false;
+	}
+
+	private void BrandTapped(object sender, System.Windows.Input.MouseButtonEventArgs e)
+	{
+		brandHold.Stop();
+		if (!brandPressed)
+		{
+			return;
+		}
+		brandPressed = false;
+		// A long press ends the press without counting as a tap.
+		if (brandLongPress)
+		{
+			return;
+		}
+		// The first tap puts back the short version text and restarts the count; after that, five
+		// taps with gaps under 1700 ms open the diagnostics.
+		if (VersionLabel.Text != TalriRelText.Version)
+		{
+			VersionLabel.Text = TalriRelText.Version;
+			brandTaps = 0;
+			return;
+		}
+		long tickCount = System.Environment.TickCount64;
+		// A gap over 1700 ms starts the tap count again from zero.
+		if (tickCount - lastBrandTap > 1700)
+		{
+			brandTaps = 0;
+		}
+		lastBrandTap = tickCount;
+		if (++brandTaps != 5)
+		{
+			return;
+		}
+		brandTaps = 0;
+		// The readout counts sender displays whose state is exactly "Playing"; without a node it
+		// shows zero.
+		int value = (node == null) ? 0 : System.Linq.Enumerable.Count(node.SenderDisplays, (SenderDisplay s) => s.State == "Playing");
+		string[] value2 = new string[4]
+		{
+			TalriRelText.FullVersion,
+			$"{T("diagnostics_resolution")}  {screenWidth} × {screenHeight}",
+			T("diagnostics_playing_devices", value),
+			T("diagnostics_unknown")
+		};
+		System.Windows.MessageBox.Show(this, string.Join(System.Environment.NewLine, value2), T("advanced_diagnostics"));
+	}
+
+	private static void AssignTitleButtonName(System.Windows.Controls.Button button, string name)
+	{
+		((System.Windows.FrameworkElement)button).ToolTip = name;
+		System.Windows.Automation.AutomationProperties.SetName((System.Windows.DependencyObject)(object)button, name);
+	}
+
+	private void UpdateTitleControls()
+	{
+		UpdateWindowInsets();
+		bool flag = base.WindowState == System.Windows.WindowState.Maximized;
+		System.Windows.Shapes.Path titleResizeGlyph = TitleResizeGlyph;
+		System.Windows.Media.Geometry data = (flag ? RestoreGlyph : MaximizeGlyph);
+		titleResizeGlyph.Data = data;
+		nint window = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+		// Labels come from the system menu, so button names follow the OS language; without a
+		// handle the given fallback is used.
+		nint systemMenu = ((window != 0) ? GetSystemMenu(window, bRevert: false) : 0);
+		AssignTitleButtonName(TitleMinimize, CaptionLabel(systemMenu, 61472u, L("最小化", "Minimize")));
+		AssignTitleButtonName(TitleResize, flag ? CaptionLabel(systemMenu, 61728u, L("还原", "Restore")) : CaptionLabel(systemMenu, 61488u, L("最大化", "Maximize")));
+		AssignTitleButtonName(TitleClose, CaptionLabel(systemMenu, 61536u, L("关闭", "Close")));
+		// Maximizing leaves small-window mode and puts back the normal minimum size and topmost
+		// state.
+		if (flag && smallWindow)
+		{
+			smallWindow = false;
+			base.Topmost = false;
+			base.MinWidth = normalMinimum.Width;
+			base.MinHeight = normalMinimum.Height;
+			SetTileFocus(focusedTile);
+		}
+	}
+
+	private void UpdateWindowInsets()
+	{
+		nint handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+		// Insets apply only to a maximized window with a handle; otherwise the margin is zero.
+		System.Windows.Thickness thickness = ((base.WindowState != System.Windows.WindowState.Maximized || handle == 0) ? default(System.Windows.Thickness) : DesktopWindowSize.MaximizedInsets(handle, System.Windows.Media.VisualTreeHelper.GetDpi(this)));
+		// The margin is set only on change, so layout is not needlessly redone.
+		if (WindowContent.Margin != thickness)
+		{
+			WindowContent.Margin = thickness;
+		}
+	}
+
+	private static string CaptionLabel(nint menu, uint command, string fallback)
+	{
+		if (menu == 0)
+		{
+			return fallback;
+		}
+		System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(128);
+		if (GetMenuString(menu, command, stringBuilder, stringBuilder.Capacity, 0u) <= 0)
+		{
+			return fallback;
+		}
+		// Keeps only the text before a tab (the shortcut), drops a trailing "(&X)" accelerator,
+		// then strips remaining ampersands; for example "Close\tAlt+F4" gives "Close".
+		string text = stringBuilder.ToString().Split('\t')[0];
+		int num = text.LastIndexOf("(&", System.StringComparison.Ordinal);
+		if (num >= 0 && text.EndsWith(')'))
+		{
+			text = text[..num];
+		}
+		text = text.Replace("&", "").Trim();
+		// An empty result falls back to the given label.
+		return (text.Length == 0) ? fallback : text;
+	}
+
+	private void MinimizeWindow(object sender, System.Windows.RoutedEventArgs e)
+	{
+		// With incoming tiles open, minimize first shrinks to the small view; a second press
+		// minimizes.
+		if (tiles.Count > 0 && !smallWindow)
+		{
+			SmallView(sender, e);
+		}
+		else
+		{
+			base.WindowState = System.Windows.WindowState.Minimized;
+		}
+	}
+
+	private void ToggleWindowSize(object sender, System.Windows.RoutedEventArgs e)
+	{
+		if (base.WindowState == System.Windows.WindowState.Maximized)
+		{
+			System.Windows.SystemCommands.RestoreWindow(this);
+		}
+		else
+		{
+			System.Windows.SystemCommands.MaximizeWindow(this);
+		}
+	}
+
+	private void CloseWindow(object sender, System.Windows.RoutedEventArgs e)
+	{
+		System.Windows.SystemCommands.CloseWindow(this);
+	}
+
+	private static System.Windows.Controls.MediaElement CreateFilePlayer()
+	{
+		return new System.Windows.Controls.MediaElement
+		{
+			LoadedBehavior = System.Windows.Controls.MediaState.Manual,
+			UnloadedBehavior = System.Windows.Controls.MediaState.Manual,
+			Stretch = System.Windows.Media.Stretch.Uniform,
+			ScrubbingEnabled = true,
+			IsMuted = true
+		};
+	}
+
+	private void PrepareSelectedVideo(TalriRelNode.ReceivedOpening opening)
+	{
+		// Acts only for an opening still pending on the node that is not already held by either
+		// preview player; any other preview is retired first so only one preview owns
+		// SelectedVideoHost.
+		if (node?.IsPendingOpening(opening) == true && (selectedPlayer?.Opening != opening && selectedFrames?.Item1 != opening))
+		{
+			SelectedPlayer selectedPlayer = this.selectedPlayer;
+			if (selectedPlayer != null)
+			{
+				RetireSelectedVideo(selectedPlayer.Opening);
+			}
+			if (selectedFrames is (TalriRelNode.ReceivedOpening Item1, FileFramePlayer Item2) valueTuple)
+			{
+				RetireSelectedVideo(valueTuple.Item1);
+			}
+			// The frame player is tried first; when it cannot open, a paused, muted MediaElement
+			// takes the preview instead.
+			FileFramePlayer fileFramePlayer = FileFramePlayer.TryOpen(opening.PlayerUri, (System.Threading.CancellationToken token) => new CachedFileStream(opening.OpenMedia(), token, opening.AllowForwardLabels));
+			if (fileFramePlayer != null)
+			{
+				selectedFrames = (opening, fileFramePlayer);
+				fileFramePlayer.Prepared += delegate
+				{
+					// Work is dispatched with the opening's generation, and pending status is
+					// checked again, since the opening may have been accepted or dropped before
+					// Prepared fires.
+					Dispatch(opening.Generation, delegate
+					{
+						if (node?.IsPendingOpening(opening) == true)
+						{
+							fileFramePlayer.PrepareDisplay();
+							System.Windows.Media.Brush lastLabelStripeBrush = fileFramePlayer.LastLabelStripeBrush;
+							if (lastLabelStripeBrush != null)
+							{
+								((System.Windows.UIElement)SelectedVideoHost).Background = lastLabelStripeBrush;
+							}
+						}
+					});
+				};
+				((System.Windows.Controls.Decorator)SelectedVideoHost).Child = fileFramePlayer;
+			}
+			else
+			{
+				System.Windows.Controls.MediaElement mediaElement = CreateFilePlayer();
+				SelectedPlayer selectedPlayer2 = this.selectedPlayer = new SelectedPlayer(opening, mediaElement);
+				mediaElement.MediaOpened += selectedPlayer2.Opened;
+				mediaElement.MediaFailed += selectedPlayer2.Unavailable;
+				((System.Windows.Controls.Decorator)SelectedVideoHost).Child = mediaElement;
+				mediaElement.Source = opening.PlayerUri;
+				mediaElement.Pause();
+			}
+		}
+	}
+
+	private void RetireSelectedVideo(TalriRelNode.ReceivedOpening opening)
+	{
+		if (selectedFrames is (TalriRelNode.ReceivedOpening Item1, FileFramePlayer Item2) valueTuple && valueTuple.Item1 == opening)
+		{
+			selectedFrames = null;
+			valueTuple.Item2.Dispose();
+			((System.Windows.Controls.Decorator)SelectedVideoHost).Child = null;
+		}
+		SelectedPlayer selectedPlayer = this.selectedPlayer;
+		if (selectedPlayer != null && selectedPlayer.Opening == opening)
+		{
+			this.selectedPlayer = null;
+			selectedPlayer.Detach();
+			selectedPlayer.Player.Close();
+			((System.Windows.Controls.Decorator)SelectedVideoHost).Child = null;
+		}
+	}
+
+	private SelectedPlayer TakeSelectedPlayer(Incoming cast)
+	{
+		SelectedPlayer selectedPlayer = this.selectedPlayer;
+		// The preview is reused only when it belongs to the opening this cast chose; a failed
+		// preview is disposed rather than handed over.
+		if (selectedPlayer == null || selectedPlayer.Opening != cast.SelectedOpening)
+		{
+			return null;
+		}
+		if (selectedPlayer.Failed)
+		{
+			RetireSelectedVideo(selectedPlayer.Opening);
+			return null;
+		}
+		// Detaching and clearing the host child before returning lets the same MediaElement be
+		// placed in the tile, as an element can have only one parent.
+		this.selectedPlayer = null;
+		selectedPlayer.Detach();
+		((System.Windows.Controls.Decorator)SelectedVideoHost).Child = null;
+		return selectedPlayer;
+	}
+
+	private void ShowIncoming(Incoming cast)
+	{
+		// A cast already shown, or no longer current on the node, gets no second tile.
+		if (tiles.ContainsKey(cast) || node?.IsCurrent(cast) != true)
+		{
+			return;
+		}
+		System.Windows.Controls.Border canvas = new System.Windows.Controls.Border
+		{
+			Background = System.Windows.Media.Brushes.Black
+		};
+		((System.Windows.UIElement)canvas).ClipToBounds = true;
+		ReceivedTile tile = new ReceivedTile(cast, canvas);
+		tile.NativeFirstPicture = delegate
+		{
+			FirstPicture(tile);
+		};
+		// A paused video starts fully transparent, so no unsized or black frame flashes before its
+		// first picture.
+		if (cast.Kind == "video" && !cast.Play)
+		{
+			((System.Windows.UIElement)tile.Media).Opacity = 0.0;
+		}
+		if (cast.Kind == "live")
+		{
+			((System.Windows.UIElement)canvas).IsVisibleChanged += delegate
+			{
+				// Hiding a live tile ends its observation, so frames are not counted for a tile
+				// nobody sees.
+				if (!((System.Windows.UIElement)canvas).IsVisible)
+				{
+					ClearLiveObservation(cast);
+				}
+			};
+		}
+		AttachReceiverControls(tile);
+		tiles.Add(cast, tile);
+		MediaTiles.Children.Add(canvas);
+		EnterReceiver(cast);
+		((System.Windows.FrameworkElement)tile.Media).SizeChanged += delegate
+		{
+			Place(tile);
+			tile.FileFrames?.PrepareDisplay();
+		};
+		// The web cast reuses its existing view, moved into this tile, and needs no local player.
+		if (cast.Protocol == "WebCast" && cast == webIncoming)
+		{
+			MoveWeb(null, tile.Media);
+			WebCommand("webCastSetMuted", webSession, tile.Muted);
+			return;
+		}
+		DesktopMirrorStream mirrorStream = cast.MirrorStream;
+		if (mirrorStream != null)
+		{
+			mirrorStream.Mute(tile.Muted);
+			System.Windows.Controls.Image picture = new System.Windows.Controls.Image
+			{
+				Stretch = System.Windows.Media.Stretch.Uniform
+			};
+			if (mirrorStream.AudioOnly)
+			{
+				SetPicture(tile, new System.Windows.Controls.TextBlock
+				{
+					Text = (cast.Protocol + "  ♪"),
+					Foreground = System.Windows.Media.Brushes.White,
+					HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+					VerticalAlignment = System.Windows.VerticalAlignment.Center
+				});
+			}
+			else
+			{
+				SetPicture(tile, picture);
+			}
+			mirrorStream.Viewer = delegate(int width, int height, byte[] pixels)
+			{
+				// Frames arrive off the UI thread; at most one dispatch per tile is queued at a
+				// time, and frames that come while one is pending are dropped rather than piled up
+				// behind the renderer.
+				lock (tile)
+				{
+					if (tile.LiveUpdatePending || tile.Work.IsCancellationRequested)
+					{
+						return;
+					}
+					tile.LiveUpdatePending = true;
+				}
+				((System.Windows.Threading.DispatcherObject)this).Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, (System.Delegate)new System.Action(delegate
+				{
+					try
+					{
+						if (tile.Work.IsCancellationRequested)
+						{
+							return;
+						}
+						if (tile.Picture != picture)
+						{
+							SetPicture(tile, picture);
+						}
+						// The bitmap is rebuilt only when the incoming frame size changes;
+						// otherwise the same WriteableBitmap is written in place.
+						if (!(picture.Source is System.Windows.Media.Imaging.WriteableBitmap writeableBitmap) || ((System.Windows.Media.Imaging.BitmapSource)writeableBitmap).PixelWidth != width || ((System.Windows.Media.Imaging.BitmapSource)writeableBitmap).PixelHeight != height)
+						{
+							picture.Source = new System.Windows.Media.Imaging.WriteableBitmap(width, height, 96.0, 96.0, System.Windows.Media.PixelFormats.Bgra32, null);
+						}
+						((System.Windows.Media.Imaging.WriteableBitmap)picture.Source).WritePixels(new System.Windows.Int32Rect(0, 0, width, height), pixels, width * 4, 0);
+						FirstPicture(tile);
+						cast.Prepared = (cast.Moving = true);
+						System.Threading.Interlocked.Increment(ref cast.LiveFrames);
+					}
+					finally
+					{
+						// The pending flag is cleared in finally, so a failed write still lets the
+						// next frame through instead of stalling the tile for good.
+						lock (tile)
+						{
+							tile.LiveUpdatePending = false;
+						}
+					}
+				}));
+			};
+			// Sets the viewer first and then replays the first frame, so a tile opened after the
+			// stream began still gets a picture straight away.
+			mirrorStream.ReplayFirstFrame();
+		}
+		else if (cast.Kind == "video")
+		{
+			StartFilePlayer(tile);
+		}
+		else if (cast.Kind == "image")
+		{
+			tile.LiveTask = ReceiveImage(tile);
+		}
+		else
+		{
+			tile.DecoderAudio = new ReceiverAudio();
+			System.Windows.Media.Imaging.WriteableBitmap writeableBitmap2 = new System.Windows.Media.Imaging.WriteableBitmap(960, 540, 96.0, 96.0, System.Windows.Media.PixelFormats.Bgra32, null);
+			SetPicture(tile, new System.Windows.Controls.Image
+			{
+				Source = writeableBitmap2,
+				Stretch = System.Windows.Media.Stretch.Uniform
+			});
+			if (cast.PrivateOpening != null || cast.NextPrivateOpening != null)
+			{
+				ShowPrivateLiveOpening(tile, writeableBitmap2);
+			}
+			tile.LiveTask = ReceiveLive(tile, writeableBitmap2);
+		}
+	}
+
+	private void StartFilePlayer(ReceivedTile tile)
+	{
+		Incoming cast = tile.Cast;
+		SelectedPlayer selected = TakeSelectedPlayer(cast);
+		FileFramePlayer frames = null;
+		// A prepared frame player from the preview is handed over only when it matches this cast's
+		// opening; a failed one is disposed so the cast falls back below.
+		if (selectedFrames is (TalriRelNode.ReceivedOpening Item1, FileFramePlayer Item2) valueTuple && valueTuple.Item1 == cast.SelectedOpening)
+		{
+			selectedFrames = null;
+			((System.Windows.Controls.Decorator)SelectedVideoHost).Child = null;
+			if (valueTuple.Item2.Failed)
+			{
+				valueTuple.Item2.Dispose();
+			}
+			else
+			{
+				frames = valueTuple.Item2;
+			}
+		}
+		// Opens a new frame player only for grouped files without a protocol when no preview was
+		// handed over; anything else goes to the system player.
+		if (frames == null && selected == null && cast.GroupFile && cast.Protocol == null)
+		{
+			System.Uri uri = TalriRelNode.RenderingUri(cast);
+			IncomingVideoCache cache = cast.FileCache;
+			frames = FileFramePlayer.TryOpen(uri, (cache != null) ? new System.Func<System.Threading.CancellationToken, CachedFileStream>((System.Threading.CancellationToken token) => new CachedFileStream(cache, token)) : null);
+		}
+		if (frames == null)
+		{
+			StartSystemFilePlayer(tile, selected);
+			return;
+		}
+		tile.FileFrames = frames;
+		System.Threading.Volatile.Write(ref cast.RefreshFileSample, cast.WaitForFilePicture);
+		void OnPrepared()
+		{
+			FileFramePlayer f = frames;
+			Dispatch(cast.MediaFile?.Generation, delegate
+			{
+				if (tile.FileFrames == f && !tile.Work.IsCancellationRequested)
+				{
+					f.PrepareDisplay();
+					cast.MediaFile.MediaInformation(f.DurationNs, f.CurrentImage != null || !cast.Video);
+				}
+			});
+		}
+		frames.Unavailable += delegate
+		{
+			Dispatch(cast.MediaFile.Generation, delegate
+			{
+				RestoreSystemFilePlayer(tile, frames);
+			});
+		};
+		frames.Prepared += OnPrepared;
+		frames.FirstPictureAfterSeek += delegate
+		{
+			Dispatch(cast.MediaFile.Generation, delegate
+			{
+				FirstPicture(tile);
+			});
+		};
+		frames.Presented += delegate(long num, long num2, bool flag)
+		{
+			// Presented can fire off the UI thread; checking that this player still owns the tile
+			// stops a replaced player from reporting position.
+			if ((object)frames == tile.FileFrames && !tile.Work.IsCancellationRequested)
+			{
+				cast.PresentFile(num, num2 > 0, num2, flag);
+			}
+		};
+		frames.Ended += delegate
+		{
+			Dispatch(cast.MediaFile.Generation, delegate
+			{
+				if (tile.FileFrames == frames && !tile.Work.IsCancellationRequested)
+				{
+					cast.FileEnded();
+				}
+			});
+		};
+		SetPicture(tile, frames);
+		// If the player was already prepared before the handler was added, Prepared will not fire
+		// again, so the handler is run directly.
+		if (frames.Ready)
+		{
+			OnPrepared();
+		}
+	}
+
+	private void RestoreSystemFilePlayer(ReceivedTile tile, FileFramePlayer frames)
+	{
+		// Only the current, live frame player may be replaced; a second Unavailable for the same
+		// player is ignored.
+		if (tile.FileFrames != frames || tile.Work.IsCancellationRequested)
+		{
+			return;
+		}
+		tile.FileFrames = null;
+		System.Threading.Volatile.Write(ref tile.Cast.RefreshFileSample, null);
+		tile.Cast.NotifyFilePicture();
+		frames.Dispose();
+		Incoming cast = tile.Cast;
+		lock (cast)
+		{
+			// While playing, the current position is re-sent as a seek so the system player
+			// continues from where the frame player stopped.
+			if (cast.Moving && cast.Play && cast.Duration > 0 && cast.Position > 0)
+			{
+				long num = TalriRelNode.MonotonicNs();
+				long num2 = cast.Position;
+				cast.SeekFile(num2, receiver: false, num, num2, forward: false);
+			}
+			cast.Prepared = false;
+			cast.SetFileMoving(moving: false);
+			cast.SampledAt = 0L;
+		}
+		StartSystemFilePlayer(tile, null);
+	}
+
+	private void StartSystemFilePlayer(ReceivedTile tile, SelectedPlayer selected)
+	{
+		Incoming cast = tile.Cast;
+		System.Windows.Controls.MediaElement mediaElement = selected?.Player ?? CreateFilePlayer();
+		mediaElement.Volume = cast.StreamVolume;
+		mediaElement.IsMuted = tile.Muted || cast.StreamMuted;
+		tile.Video = mediaElement;
+		// The sample refresher reads the mute state now and mutes the element on the UI thread
+		// only when it was not already muted.
+		System.Threading.Volatile.Write(ref cast.RefreshFileSample, delegate(System.Threading.CancellationToken token)
+		{
+			bool muted = mediaElement.IsMuted;
+			return Dispatch(cast.MediaFile.Generation, delegate
+			{
+				if (!muted)
+				{
+					mediaElement.IsMuted = true;
+				}
+			}, token);
+		});
+		void Opened()
+		{
+			if (tile.Video == mediaElement)
+			{
+				FirstPicture(tile);
+				cast.MediaFile.MediaInformation(mediaElement.NaturalDuration.HasTimeSpan ? TalriRelNode.EpochNs(mediaElement.NaturalDuration.TimeSpan.Ticks) : 0, cast.Video);
+				if (tile.Muted || cast.StreamMuted)
+				{
+					mediaElement.IsMuted = true;
+				}
+			}
+		}
+		mediaElement.MediaOpened += delegate
+		{
+			Dispatch(cast.MediaFile.Generation, Opened);
+		};
+		mediaElement.MediaEnded += delegate
+		{
+			Dispatch(cast.MediaFile.Generation, delegate
+			{
+				if (tile.Video == mediaElement)
+				{
+					cast.FileEnded();
+				}
+			});
+		};
+		mediaElement.MediaFailed += delegate
+		{
+			Dispatch(cast.MediaFile.Generation, delegate
+			{
+				if (tile.Video == mediaElement)
+				{
+					PlaybackFailed(tile);
+				}
+			});
+		};
+		((System.Windows.FrameworkElement)mediaElement).Loaded += delegate
+		{
+			// The native surface is resized only while the cast is moving and the element carries
+			// a surface id that parses as an unsigned number.
+			if (cast.Moving && uint.TryParse(mediaElement.GetValue(SharedWindow.SurfaceProperty)?.ToString(), out var result))
+			{
+				SharedWindow.Size(result, ((System.Windows.FrameworkElement)RenderHost).ActualWidth * TalriRelCapture.DpiScale(this), ((System.Windows.FrameworkElement)RenderHost).ActualHeight * TalriRelCapture.DpiScale(this), result: false, surface: true);
+			}
+		};
+		if (selected == null)
+		{
+			mediaElement.Source = TalriRelNode.RenderingUri(cast);
+		}
+		SetPicture(tile, mediaElement);
+		// A handed-over preview that already opened will not raise MediaOpened again, so Opened
+		// runs here.
+		if (selected?.Ready ?? false)
+		{
+			Opened();
+		}
+	}
+
+	private async System.Threading.Tasks.Task ReceiveImage(ReceivedTile tile)
+	{
+		System.Threading.CancellationToken token = tile.Work.Token;
+		try
+		{
+			System.Windows.Media.Imaging.BitmapSource bitmap = await (tile.Cast.ImagePreparation ?? node.PrepareImage(tile.Cast, token)).WaitAsync(token);
+			// The tile may have been closed while the image loaded; the result is then discarded.
+			if (!tiles.ContainsKey(tile.Cast) || token.IsCancellationRequested)
+			{
+				return;
+			}
+			SetPicture(tile, new System.Windows.Controls.Image
+			{
+				Source = (System.Windows.Media.ImageSource)(object)bitmap,
+				Stretch = System.Windows.Media.Stretch.Uniform
+			});
+			FirstPicture(tile);
+			tile.Cast.Moving = (tile.Cast.Prepared = true);
+			StatusText.Text = L("正在接收图片", "Receiving image");
+		}
+		catch (System.Exception ex) when (ex is System.Net.Http.HttpRequestException || ex is System.UnauthorizedAccessException || ex is System.InvalidOperationException || ex is System.OperationCanceledException || ex is System.ComponentModel.Win32Exception || ex is System.Runtime.InteropServices.COMException || ex is System.NotSupportedException || ex is System.FormatException || ex is System.IO.IOException || ex is System.OutOfMemoryException)
+		{
+			if (!token.IsCancellationRequested)
+			{
+				PlaybackFailed(tile);
+			}
+		}
+	}
+
+	private async System.Threading.Tasks.Task ShowPrivateLiveOpening(ReceivedTile tile, System.Windows.Media.Imaging.WriteableBitmap bitmap)
+	{
+		// The pending opening is taken and cleared in one step, so a second call on the same cast
+		// finds nothing and draws it only once.
+		TalriRelNode.OpeningPixels frame = tile.Cast.PrivateOpening;
+		tile.Cast.PrivateOpening = null;
+		if (frame == null)
+		{
+			System.Threading.Tasks.Task<TalriRelNode.OpeningPixels> task = tile.Cast.NextPrivateOpening;
+			if (task != null)
+			{
+				tile.Cast.NextPrivateOpening = null;
+				try
+				{
+					frame = await task.WaitAsync(tile.Work.Token);
+				}
+				catch (System.OperationCanceledException)
+				{
+					return;
+				}
+			}
+		}
+		if (frame == null)
+		{
+			return;
+		}
+		// PrivateShowNs is a monotonic deadline in nanoseconds; the wait converts the remaining
+		// gap to 100 ns ticks, so 5,000,000 ns left becomes 50,000 ticks, a 5 ms delay. A deadline
+		// already passed shows the frame at once.
+		long num = tile.Cast.PrivateShowNs - TalriRelNode.MonotonicNs();
+		try
+		{
+			if (num > 0)
+			{
+				await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromTicks(num / 100), tile.Work.Token);
+			}
+		}
+		catch (System.OperationCanceledException)
+		{
+			return;
+		}
+		// The opening frame is drawn only while no real live frame has arrived, so a late opening
+		// never paints over live video, and never onto a tile that has been removed.
+		if (!tile.Work.IsCancellationRequested && tile.Cast.LiveFrames <= 0 && tiles.ContainsKey(tile.Cast))
+		{
+			// The opening frame fills the fixed 960×540 Bgra32 bitmap, so its stride is 960 × 4 =
+			// 3840 bytes per row.
+			bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, 960, 540), frame.Bytes, 3840, 0);
+			FirstPicture(tile);
+		}
+	}
+
+	private async System.Threading.Tasks.Task ReceiveLive(ReceivedTile tile, System.Windows.Media.Imaging.WriteableBitmap bitmap)
+	{
+		try
+		{
+			await LiveViewer.Play(tile.Cast, delegate(byte[] bytes)
+			{
+				QueueDecodedFrame(tile, bitmap, bytes);
+			}, delegate(WallTile layout)
+			{
+				Dispatch(delegate
+				{
+					tile.Layout = layout;
+					Place(tile);
+				});
+			}, screenWidth, screenHeight, node.Name + "-desktop", tile.Work.Token, tile.DecoderAudio);
+		}
+		catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.OperationCanceledException || ex is System.FormatException || ex is System.InvalidOperationException || ex is System.Net.Sockets.SocketException)
+		{
+			if (!tile.Work.IsCancellationRequested)
+			{
+				Dispatch(delegate
+				{
+					PlaybackFailed(tile);
+				});
+			}
+		}
+	}
+
+	private async System.Threading.Tasks.Task ReceiveCompatibleVideo(ReceivedTile tile, System.Windows.Media.Imaging.WriteableBitmap bitmap)
+	{
+		System.Threading.CancellationToken token = tile.Work.Token;
+		System.Threading.Tasks.Task timing = null;
+		try
+		{
+			await FileVideo.Play(tile.Cast, delegate(byte[] bytes, long position, int seek)
+			{
+				QueueDecodedFrame(tile, bitmap, bytes, position, seek);
+				// File timing starts on the first decoded frame only; finally waits for it so the
+				// task ends only after timing does.
+				if (timing == null)
+				{
+					timing = StartFileTiming(tile);
+				}
+			}, token);
+		}
+		catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.OperationCanceledException || ex is System.InvalidOperationException || ex is System.ComponentModel.Win32Exception)
+		{
+			if (!token.IsCancellationRequested)
+			{
+				PlaybackFailed(tile);
+			}
+		}
+		finally
+		{
+			if (timing != null)
+			{
+				await timing;
+			}
+		}
+	}
+}
