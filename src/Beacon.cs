@@ -75,6 +75,43 @@ static class Beacon
         if (self.ScreenRequestState != 0) s.Write(stackalloc byte[] { 3, 1, (byte)self.ScreenRequestState });
         return s.ToArray();
     }
+    /// <summary>
+    /// The reverse of Encode. Node is 16 bytes, Boot 8 and an invitation 8. Anything that is not
+    /// one whole, valid beacon gives null.
+    /// </summary>
+    public static Peer? Decode(byte[] datagram, IPAddress source) {
+        try {
+            using var s = new MemoryStream(datagram, false);
+            Span<byte> magic = stackalloc byte[4]; s.ReadExactly(magic);
+            int flags = s.ReadByte();
+            if (!magic.SequenceEqual("FGB1"u8) || flags is < 0 or > 7) return null;
+            string node = Hex(s, 16), boot = Hex(s, 8);
+            long generation = ReadNumber(s), sequence = ReadNumber(s);
+            // The sender's clock and beacon interval are not used by this build.
+            ReadNumber(s); ReadNumber(s);
+            var name = new byte[Bounded(s, datagram.Length)]; s.ReadExactly(name);
+            int port = Bounded(s, 65535), width = Bounded(s, 65535), height = Bounded(s, 65535);
+            ReadNumber(s);
+            int receivers = Bounded(s, 65535);
+            ReadNumber(s);
+            var invite = (flags & 4) != 0 ? Hex(s, 8) : null;
+            int entries = Bounded(s, 9), posture = 0, request = 0;
+            if (entries % 3 != 0) return null;
+            bool wallBusy = false;
+            for (int i = 0; i < entries / 3; i++) {
+                int tag = s.ReadByte(), length = s.ReadByte(), value = s.ReadByte();
+                if (value < 0 || length != 1) return null;
+                // Tags this build does not know are skipped, as a newer sender may add them.
+                if (tag == 1) posture = value;
+                else if (tag == 2) wallBusy = value != 0;
+                else if (tag == 3) request = value;
+            }
+            if (s.Position != s.Length) return null;
+            return new Peer(node, boot, generation, sequence, source, port, StrictUtf8.GetString(name), width, height,
+                invite, (flags & 1) != 0, (flags & 2) != 0, Environment.TickCount64, wallBusy, posture, receivers, request);
+        }
+        catch (Exception e) when (e is EndOfStreamException or InvalidDataException or ArgumentException) { return null; }
+    }
     static string Hex(Stream s, int count) {
         Span<byte> b = stackalloc byte[count]; s.ReadExactly(b); return Convert.ToHexStringLower(b);
     }

@@ -192,6 +192,14 @@ internal sealed class DesktopAirPlay : IAsyncDisposable
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     internal static extern void velsaren_sound_close(nint stream);
 
+    // The receivers' shared sound output: 16-bit interleaved samples to the default device.
+    [DllImport("muplex_airplay", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern nint muplex_sound_open_default_output(int rate, int channels, int frames);
+    [DllImport("muplex_airplay", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void muplex_sound_write(nint stream, short[] samples, int count);
+    [DllImport("muplex_airplay", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void muplex_sound_close(nint stream);
+
     private readonly TalriRelNode node;
     private readonly string installId;
     private const string Library = "velsaren_airplay";

@@ -56,9 +56,9 @@ internal sealed class DesktopDlna : IAsyncDisposable
             app.MapGet("/upnp/" + service + ".xml", () => Results.Stream(
                 typeof(DesktopDlna).Assembly.GetManifestResourceStream("Muplex.UPnP." + service + ".xml")!,
                 "text/xml"));
-            app.MapPost("/upnp/control/" + service, (HttpContext http) => Control(http, service));
+            app.MapPost("/upnp/control/" + service, Task<IResult> (HttpContext http) => Control(http, service));
             app.MapMethods("/upnp/event/" + service, ["SUBSCRIBE", "UNSUBSCRIBE"],
-                (HttpContext http) => Subscribe(http, service));
+                Task<IResult> (HttpContext http) => Subscribe(http, service));
         }
     }
     private string Description()

@@ -218,7 +218,7 @@ internal sealed class DesktopMiracast : IAsyncDisposable
             // table, so its media source is ignored.
             if (stream.Cast == null)
             {
-                incoming.Disconnect(MiracastReceiverDisconnectReason.ConnectRequestRejected); return;
+                incoming.Disconnect(MiracastReceiverDisconnectReason.ConnectionNotAccepted); return;
             }
             // Set only once OpenExternal has returned the stream to present.
             frames.FirstFrame = () => ann.PresentExternal(stream.Cast);

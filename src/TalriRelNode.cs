@@ -1,0 +1,239 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+
+namespace TalriRel.Windows;
+
+/// <summary>
+/// This installation on the network: its identity, its web host, discovery of the other
+/// installations, and the casts it receives. The window creates it with its callbacks and the
+/// screen size it measured, starts it, and disposes it when it shuts down.
+/// </summary>
+internal sealed class TalriRelNode : IAsyncDisposable
+{
+    /// <summary>The web host's port when none is given; beside Beacon.Port.</summary>
+    public const int DefaultPort = 48812;
+
+    /// <summary>A video announced by a sender before its cast, held open for a quick start.</summary>
+    public sealed class ReceivedOpening
+    {
+        public required Uri PlayerUri { get; init; }
+        public required bool AllowForwardLabels { get; init; }
+        public required long Generation { get; init; }
+    }
+
+    /// <summary>A 960×540 BGRA picture of a private live preview.</summary>
+    public sealed class OpeningPixels(byte[] bytes)
+    {
+        public byte[] Bytes { get; } = bytes;
+    }
+
+    public string InstallId { get; }
+    public string Name { get; } = Environment.MachineName;
+    public int Port { get; }
+
+    private readonly string nodeId, boot = Convert.ToHexStringLower(Guid.NewGuid().ToByteArray()[..8]);
+    // Each start of the program is a newer generation, so peers replace what they knew of the
+    // previous one.
+    private readonly long generation = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+    private long sequence, nextCast;
+    private readonly int width, height;
+    private readonly Action<Incoming> show;
+    private readonly Func<Incoming, Task> remove;
+    private readonly Action<Incoming, string> report;
+    private readonly object gate = new();
+    private readonly HashSet<Incoming> incoming = [], shown = [];
+    private readonly ConcurrentDictionary<IPAddress, byte> added = new();
+    private readonly HttpClient http = new(new SocketsHttpHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(4) };
+    private readonly Discovery discovery;
+    private readonly DesktopDlna dlna;
+    private readonly DesktopAirPlay airPlay;
+    private readonly DesktopCast cast;
+    private readonly DesktopMiracast? miracast;
+    private WebApplication? web;
+    private volatile bool closing;
+
+    /// <summary>
+    /// The state folder keeps the install id; it is MUPLEX_STATE_DIR, else %LocalAppData%\Muplex.
+    /// </summary>
+    public TalriRelNode(int width, int height, Action<Incoming> show, Func<Incoming, Task> remove,
+        Action<Incoming, string> report, int port = DefaultPort, string? stateFolder = null)
+    {
+        (this.width, this.height, this.show, this.remove, this.report, Port) = (width, height, show, remove, report, port);
+        stateFolder ??= Environment.GetEnvironmentVariable("MUPLEX_STATE_DIR")
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Muplex");
+        Directory.CreateDirectory(stateFolder);
+        var file = Path.Combine(stateFolder, "install-id");
+        if (!File.Exists(file) || !Guid.TryParse(File.ReadAllText(file).Trim(), out var install))
+            File.WriteAllText(file, (install = Guid.NewGuid()).ToString());
+        InstallId = install.ToString();
+        nodeId = install.ToString("N");
+        discovery = new Discovery(Self);
+        dlna = new DesktopDlna(this, InstallId, Name, port);
+        airPlay = new DesktopAirPlay(this, InstallId);
+        cast = new DesktopCast(this, InstallId);
+        // Miracast is a WinRT receiver whose view lives on the WPF dispatcher: Windows only.
+        miracast = OperatingSystem.IsWindows() ? new DesktopMiracast(this) : null;
+    }
+
+    public static long MonotonicNs()
+    {
+        var ticks = Stopwatch.GetTimestamp();
+        return ticks / Stopwatch.Frequency * 1_000_000_000 + ticks % Stopwatch.Frequency * 1_000_000_000 / Stopwatch.Frequency;
+    }
+
+    /// <summary>A duration in TimeSpan ticks, in nanoseconds.</summary>
+    public static long EpochNs(long ticks) => ticks * 100;
+
+    /// <summary>
+    /// Where a file that was at startPositionMs at monotonic startAtNs is at nowNs: it wraps when
+    /// looping and stops at its end otherwise.
+    /// </summary>
+    public static long FilePositionAt(long startPositionMs, long startAtNs, long nowNs, long durationMs, bool loop)
+    {
+        var position = startPositionMs + Math.Max(0, nowNs - startAtNs) / 1_000_000;
+        if (durationMs <= 0) return position;
+        return loop ? position % durationMs : Math.Min(position, durationMs);
+    }
+
+    public static string FFmpeg => LiveCodec.Executable ?? "ffmpeg";
+
+    /// <summary>This node as its beacon describes it; each beacon takes the next sequence.</summary>
+    private Peer Self(bool request) => Presence(request, Interlocked.Increment(ref sequence));
+
+    private Peer Presence(bool request, long number)
+    {
+        lock (gate)
+            return new Peer(nodeId, boot, generation, number, IPAddress.None, Port, Name, width, height, null,
+                request, false, Environment.TickCount64, ReceivingWall, IncomingCount: incoming.Count);
+    }
+
+    public async Task Start()
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        // Every address of both families, so displays reach it on whichever they found it.
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenAnyIP(Port));
+        web = builder.Build();
+        dlna.Map(web);
+        // Presence asked for by address carries sequence 0: it is not a beacon in order, and the
+        // asker's discovery merges it with what it has heard.
+        web.MapGet("/peer/presence", () => Results.Bytes(Beacon.Encode(Presence(false, 0), IncomingCount), "application/octet-stream"));
+        await web.StartAsync();
+        discovery.Start();
+        dlna.Start();
+        airPlay.Start();
+        cast.Start();
+        miracast?.Start();
+    }
+
+    private int IncomingCount { get { lock (gate) return incoming.Count; } }
+
+    public bool ReceivingWall { get { lock (gate) return incoming.Any(c => c.WallSession); } }
+
+    public IEnumerable<Peer> Peers => discovery.Snapshot();
+
+    public async Task Refresh()
+    {
+        await discovery.Refresh();
+        await Task.WhenAll(added.Keys.Select(AddDisplay));
+    }
+
+    /// <summary>
+    /// Asks the installation at host, on the default port, for its presence; true when it answered.
+    /// </summary>
+    public async Task<bool> AddDisplay(IPAddress host)
+    {
+        var asked = Environment.TickCount64;
+        try
+        {
+            var bytes = await http.GetByteArrayAsync("http://" + LanAddress.Authority(host, DefaultPort, true) + "/peer/presence");
+            if (Beacon.Decode(bytes, host) is not { } peer) return false;
+            added[host] = 0;
+            discovery.RememberPresence(peer, asked);
+            return true;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return false; }
+    }
+
+    /// <summary>
+    /// A cast from an outside sender, or null when this node refuses it: while a wall is being
+    /// received, or while closing. One with only a URI is shown at once; one with a picture
+    /// stream when its first frame arrives.
+    /// </summary>
+    public Incoming? OpenExternal(string protocol, IPAddress source, string kind, Uri? media = null,
+        DesktopMirrorStream? display = null, bool defer = false)
+    {
+        Incoming opened;
+        lock (gate)
+        {
+            if (closing || incoming.Any(c => c.WallSession)) return null;
+            opened = new Incoming(Interlocked.Increment(ref nextCast), kind, media ?? new Uri("about:blank"), null, false,
+                defer, source) { Protocol = protocol, MirrorStream = display };
+            incoming.Add(opened);
+        }
+        if (media is not null) PresentExternal(opened);
+        return opened;
+    }
+
+    /// <summary>Shows the cast in the window, once.</summary>
+    public void PresentExternal(Incoming cast)
+    {
+        lock (gate) if (!incoming.Contains(cast) || !shown.Add(cast)) return;
+        show(cast);
+    }
+
+    public bool IsCurrent(Incoming cast) { lock (gate) return incoming.Contains(cast); }
+
+    public void ExternalControl(Incoming cast, string command)
+    {
+        if (!IsCurrent(cast)) return;
+        switch (command)
+        {
+            case "play": cast.Play = true; cast.NotifyFileControl(); break;
+            case "pause": cast.Play = false; cast.NotifyFileControl(); break;
+            case "seek": cast.SeekFile(cast.DesiredPosition); break;
+        }
+        report(cast, command);
+    }
+
+    /// <summary>
+    /// Ends the cast: the window removes it, then its protocol side is told, a stream through its
+    /// MirrorStream and a DLNA cast through the renderer.
+    /// </summary>
+    public async Task CloseIncoming(Incoming cast)
+    {
+        lock (gate)
+        {
+            if (!incoming.Remove(cast)) return;
+            shown.Remove(cast);
+        }
+        try { await remove(cast); }
+        finally
+        {
+            cast.MirrorStream?.Dispose();
+            if (cast.Protocol == "DLNA") dlna.Closed(cast);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        closing = true;
+        if (miracast is not null) await miracast.DisposeAsync();
+        await cast.DisposeAsync();
+        await airPlay.DisposeAsync();
+        await dlna.DisposeAsync();
+        Incoming[] open;
+        lock (gate) open = [.. incoming];
+        foreach (var left in open) await CloseIncoming(left);
+        await discovery.DisposeAsync();
+        if (web is not null) await web.DisposeAsync();
+        http.Dispose();
+    }
+}

@@ -1,0 +1,44 @@
+using System.IO;
+using System.Threading.Channels;
+
+namespace TalriRel.Windows;
+
+/// <summary>
+/// A started node on loopback with its own port and state folder, recording what it hands the
+/// window.
+/// </summary>
+sealed class TestNode : IAsyncDisposable
+{
+    private static int nextPort = 49100;
+    public readonly Channel<Incoming> Shown = Channel.CreateUnbounded<Incoming>();
+    public readonly Channel<Incoming> Removed = Channel.CreateUnbounded<Incoming>();
+    public readonly Channel<(Incoming Cast, string Command)> Reports = Channel.CreateUnbounded<(Incoming, string)>();
+    public readonly string State = Directory.CreateTempSubdirectory("talrirel-").FullName;
+    public readonly TalriRelNode Node;
+    public int Port => Node.Port;
+
+    private TestNode(int port) => Node = new TalriRelNode(1920, 1080,
+        cast => Shown.Writer.TryWrite(cast),
+        cast => { Removed.Writer.TryWrite(cast); return Task.CompletedTask; },
+        (cast, command) => Reports.Writer.TryWrite((cast, command)),
+        port, State);
+
+    public static async Task<TestNode> Start(int? port = null)
+    {
+        var test = new TestNode(port ?? Interlocked.Increment(ref nextPort));
+        await test.Node.Start();
+        return test;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Node.DisposeAsync();
+        Directory.Delete(State, true);
+    }
+}
+
+static class ChannelWait
+{
+    public static async Task<T> Next<T>(this Channel<T> channel) =>
+        await channel.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+}
