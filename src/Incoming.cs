@@ -100,6 +100,30 @@ sealed class Incoming(long id, string kind, Uri uri, WallTile? wall, bool loop, 
     public int ReplaySeekSequence;
     public System.Threading.CancellationTokenSource? ActiveFileRead;
 
+    /* The file this cast plays. Each file takes the next generation, by which the window drops work queued for an older one. */
+    public sealed class PlayedFile(Incoming cast)
+    {
+        static long generations;
+        public long Generation { get; } = System.Threading.Interlocked.Increment(ref generations);
+        /* What the player learned on opening: the length, and whether the file has pictures. */
+        public void MediaInformation(long durationNs, bool video)
+        {
+            if (durationNs > 0) System.Threading.Interlocked.Exchange(ref cast.Duration, durationNs / 1_000_000);
+            cast.pictures = video;
+        }
+    }
+    PlayedFile? mediaFile;
+    bool? pictures;
+    public PlayedFile MediaFile => System.Threading.LazyInitializer.EnsureInitialized(ref mediaFile, () => new(this));
+    /* A video until its player finds no pictures in it. */
+    public bool Video => pictures ?? Kind == "video";
+
+    /* The player reached the end of a file that does not loop. */
+    internal void FileEnded()
+    {
+        lock (this) { Completed = true; SetFileMoving(false); NotifyFilePicture(); }
+    }
+
     /* Player intents performed by TalriRelPlay take precedence only during one bounded media seek. */
 
     internal async System.Threading.Tasks.ValueTask<long?> FindShownFilePicture(long position, long revision, long sampleAt, long deadline,

@@ -682,7 +682,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			// stops a replaced player from reporting position.
 			if ((object)frames == tile.FileFrames && !tile.Work.IsCancellationRequested)
 			{
-				cast.PresentFile(num, num2 > 0, num2, flag);
+				cast.PresentFileFrame(num, num2, tile.AppliedSeek, tile.AppliedPlaybackRevision, flag);
 			}
 		};
 		frames.Ended += delegate
@@ -725,7 +725,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			{
 				long num = TalriRelNode.MonotonicNs();
 				long num2 = cast.Position;
-				cast.SeekFile(num2, receiver: false, num, num2, forward: false);
+				cast.SeekFile(num2, announcedReplay: false, num, num2, joining: false);
 			}
 			cast.Prepared = false;
 			cast.SetFileMoving(moving: false);

@@ -15,7 +15,7 @@ namespace TalriRel.Windows;
 /// installations, and the casts it receives. The window creates it with its callbacks and the
 /// screen size it measured, starts it, and disposes it when it shuts down.
 /// </summary>
-internal sealed class TalriRelNode : IAsyncDisposable
+internal sealed partial class TalriRelNode : IAsyncDisposable
 {
     /// <summary>The web host's port when none is given; beside Beacon.Port.</summary>
     public const int DefaultPort = 48812;
@@ -27,6 +27,9 @@ internal sealed class TalriRelNode : IAsyncDisposable
         public required bool AllowForwardLabels { get; init; }
         public required long Generation { get; init; }
     }
+
+    /// <summary>Display numbers shown on a set of displays until closed.</summary>
+    public sealed class Numbering;
 
     /// <summary>A 960×540 BGRA picture of a private live preview.</summary>
     public sealed class OpeningPixels(byte[] bytes)
@@ -111,7 +114,7 @@ internal sealed class TalriRelNode : IAsyncDisposable
     {
         lock (gate)
             return new Peer(nodeId, boot, generation, number, IPAddress.None, Port, Name, width, height, null,
-                request, false, Environment.TickCount64, ReceivingWall, IncomingCount: incoming.Count);
+                request, IsSending, Environment.TickCount64, ReceivingWall, IncomingCount: incoming.Count);
     }
 
     public async Task Start()
@@ -122,6 +125,7 @@ internal sealed class TalriRelNode : IAsyncDisposable
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenAnyIP(Port));
         web = builder.Build();
         dlna.Map(web);
+        MapCasting(web);
         // Presence asked for by address carries sequence 0: it is not a beacon in order, and the
         // asker's discovery merges it with what it has heard.
         web.MapGet("/peer/presence", () => Results.Bytes(Beacon.Encode(Presence(false, 0), IncomingCount), "application/octet-stream"));
@@ -213,18 +217,26 @@ internal sealed class TalriRelNode : IAsyncDisposable
         {
             if (!incoming.Remove(cast)) return;
             shown.Remove(cast);
+            // A cast from another installation is remembered as left, which its sender reads.
+            foreach (var key in received.Where(r => r.Value == cast).Select(r => r.Key).ToArray())
+            {
+                received.Remove(key);
+                left.Add(key);
+            }
         }
         try { await remove(cast); }
         finally
         {
             cast.MirrorStream?.Dispose();
             if (cast.Protocol == "DLNA") dlna.Closed(cast);
+            if (cast.FileCache is { } cache) await cache.DisposeAsync();
         }
     }
 
     public async ValueTask DisposeAsync()
     {
         closing = true;
+        await StopSending();
         if (miracast is not null) await miracast.DisposeAsync();
         await cast.DisposeAsync();
         await airPlay.DisposeAsync();

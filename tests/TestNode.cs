@@ -23,9 +23,15 @@ sealed class TestNode : IAsyncDisposable
         (cast, command) => Reports.Writer.TryWrite((cast, command)),
         port, State);
 
+    /// <summary>This node as a display that another node's window selected.</summary>
+    public Peer AsDisplay(string node) => new(node, "00", 1, 1, System.Net.IPAddress.Loopback, Port, "Display " + node,
+        1920, 1080, null, false, false, Environment.TickCount64);
+
+    public static int FreePort() => Interlocked.Increment(ref nextPort);
+
     public static async Task<TestNode> Start(int? port = null)
     {
-        var test = new TestNode(port ?? Interlocked.Increment(ref nextPort));
+        var test = new TestNode(port ?? FreePort());
         await test.Node.Start();
         return test;
     }
@@ -39,6 +45,16 @@ sealed class TestNode : IAsyncDisposable
 
 static class ChannelWait
 {
+    /// <summary>Waits up to ten seconds for the condition to hold.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 50)
+        {
+            if (waited > 10_000) throw new TimeoutException();
+            await Task.Delay(50);
+        }
+    }
+
     public static async Task<T> Next<T>(this Channel<T> channel) =>
         await channel.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
 }

@@ -1,0 +1,377 @@
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.StaticFiles;
+
+namespace TalriRel.Windows;
+
+/// <summary>
+/// Casting a file between installations. The sender serves the file and offers it to each display
+/// over the peer API, then commands and watches them; the receiver turns an accepted offer into an
+/// Incoming and applies the sender's commands to it.
+/// </summary>
+internal sealed partial class TalriRelNode
+{
+    /// <summary>How much of a video a display fetches before it accepts; players start from it.</summary>
+    private const int HeadBytes = 1 << 20;
+    private static readonly FileExtensionContentTypeProvider ContentTypes = new();
+
+    private sealed record Offer(string Node, string Cast, string Name, int Port, string Kind, string Path,
+        long Length, string Suffix, bool Loop, bool Wait);
+    private sealed record Command(string Node, string Cast, string Op, long Position = 0, long StartInMs = 0);
+    private sealed record CastReference(string Node, string Cast);
+    private sealed record DisplayReport(string State, long Position, long Duration);
+
+    /// <summary>One display of the current cast, as its reports leave it.</summary>
+    private sealed class Display(Peer peer)
+    {
+        public readonly Peer Peer = peer;
+        public string State = "Preparing";
+        public long Position = -1, Duration;
+        public int Misses;
+    }
+
+    /// <summary>The cast this node sends: the file, its displays, and its start anchor.</summary>
+    private sealed class Outgoing(string id, string kind, string? file, Peer[] peers, IReadOnlyDictionary<string, WallTile> layout)
+    {
+        public readonly string Id = id, Kind = kind;
+        public readonly string? File = file;
+        public readonly string Suffix = file is null ? "" : Path.GetExtension(file).ToLowerInvariant();
+        public readonly Dictionary<string, Display> Displays = peers.DistinctBy(p => p.Node).ToDictionary(p => p.Node, p => new Display(p));
+        public readonly IReadOnlyDictionary<string, WallTile> Layout = layout;
+        public readonly CancellationTokenSource Life = new();
+        public bool Loop;
+        // Where the video was at monotonic StartAt.
+        public long StartAt, StartPosition;
+        public string Mode => Layout.Count > 0 ? "extend" : Kind;
+    }
+
+    private Outgoing? outgoing;
+    private readonly Dictionary<(string Node, string Cast), Incoming> received = [];
+    private readonly HashSet<(string Node, string Cast)> left = [];
+
+    private void MapCasting(WebApplication app)
+    {
+        app.MapGet("/peer/media/{cast}/{name}", (HttpContext http, string cast) =>
+        {
+            var current = outgoing;
+            var from = LanAddress.Wire(http.Connection.RemoteIpAddress!);
+            // Only the displays the file was offered to may read it.
+            if (current?.Id != cast || current.File is null
+                || !current.Displays.Values.Any(d => LanAddress.Wire(d.Peer.Address) == from)) return Results.NotFound();
+            return Results.File(current.File, ContentType(current.Suffix), enableRangeProcessing: true);
+        });
+        app.MapGet("/peer/incoming/{id:long}/{name}", ServeIncoming);
+        app.MapPost("/peer/offer", (HttpContext http, Offer offer) => Accept(offer, http.Connection.RemoteIpAddress!));
+        app.MapPost("/peer/command", (Command command) =>
+        {
+            if (Received(command.Node, command.Cast) is not { } cast) return Results.NotFound();
+            Apply(cast, command);
+            return Results.Ok();
+        });
+        app.MapPost("/peer/stop", async (CastReference stop) =>
+        {
+            if (Received(stop.Node, stop.Cast) is { } cast) await CloseIncoming(cast);
+            return Results.Ok();
+        });
+        app.MapGet("/peer/state/{node}/{cast}", (string node, string cast) =>
+        {
+            lock (gate)
+            {
+                if (left.Contains((node, cast))) return Results.Ok(new DisplayReport("Left", -1, 0));
+                if (!received.TryGetValue((node, cast), out var shown)) return Results.NotFound();
+                return Results.Ok(new DisplayReport(shown.Failed ? "Failed" : shown.Prepared ? "Playing" : "Preparing",
+                    shown.Position, shown.Duration));
+            }
+        });
+    }
+
+    private static string ContentType(string suffix) =>
+        ContentTypes.TryGetContentType("file" + suffix, out var type) ? type : "application/octet-stream";
+
+    private Incoming? Received(string node, string cast)
+    {
+        lock (gate) return received.GetValueOrDefault((node, cast));
+    }
+
+    // ---- Sender ----
+
+    public bool IsSending => outgoing is not null;
+    public bool SendingMode(string mode) => outgoing?.Mode == mode;
+    public string[] PlayingModes => outgoing is { } current ? [current.Mode] : [];
+
+    public SenderDisplay[] SenderDisplays
+    {
+        get
+        {
+            if (outgoing is not { } current) return [];
+            lock (current)
+                return [.. current.Displays.Values.Select(d => new SenderDisplay(d.Peer.Node, d.Peer.Name, d.State,
+                    d.State == "Playing" ? d.Position : -1))];
+        }
+    }
+
+    /// <summary>The sender's own clock of the video it sends, once a display has told its length.</summary>
+    public VideoReference? PassiveVideoReference
+    {
+        get
+        {
+            if (outgoing is not { Kind: "video" } current) return null;
+            lock (current)
+            {
+                var duration = current.Displays.Values.Max(d => d.Duration);
+                return duration <= 0 ? null
+                    : new VideoReference(current.StartPosition, duration, current.Loop, true, current.StartAt);
+            }
+        }
+    }
+
+    /// <summary>
+    /// "" when this computer may cast in that mode now, else the reason, as a display would give it
+    /// for this computer. Its own cast is no reason, since a new one replaces it.
+    /// </summary>
+    public string LocalCastBlock(string mode) => (Presence(false, 0) with { Sending = false }).UnavailableReason(mode);
+
+    /// <summary>
+    /// Casts the file to the displays and returns how many accepted. A video is offered waiting, then
+    /// started on every display from one anchor.
+    /// </summary>
+    public async Task<int> Send(string? file, string kind, Peer[] peers, IReadOnlyDictionary<string, WallTile> layout,
+        string videoMode, Numbering? numbers, string? returnTicket)
+    {
+        await StopSending();
+        var current = new Outgoing(Convert.ToHexStringLower(Guid.NewGuid().ToByteArray()), kind, file, peers, layout)
+        { Loop = videoMode != "once" };
+        outgoing = current;
+        var accepted = await Task.WhenAll(current.Displays.Values.Select(d => OfferTo(current, d)));
+        if (kind == "video")
+        {
+            lock (current) (current.StartAt, current.StartPosition) = (MonotonicNs(), 0);
+            await CommandAll(current, "play");
+        }
+        _ = Watch(current);
+        return accepted.Count(a => a);
+    }
+
+    private async Task<bool> OfferTo(Outgoing current, Display display)
+    {
+        var offer = new Offer(nodeId, current.Id, Name, Port, current.Kind, $"/peer/media/{current.Id}/media{current.Suffix}",
+            new FileInfo(current.File!).Length, current.Suffix, current.Loop, current.Kind == "video");
+        bool accepted;
+        try
+        {
+            using var answer = await http.PostAsJsonAsync(Url(display.Peer, "/peer/offer"), offer, current.Life.Token);
+            accepted = answer.IsSuccessStatusCode && await answer.Content.ReadFromJsonAsync<bool>(current.Life.Token);
+        }
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { accepted = false; }
+        lock (current) (display.State, display.Misses) = (accepted ? "Preparing" : "Failed", 0);
+        return accepted;
+    }
+
+    private static string Url(Peer peer, string path) => "http://" + LanAddress.Authority(peer.Address, peer.Port, true) + path;
+
+    /// <summary>
+    /// The command goes to every display still in the cast, with the anchor as a delay from now, so
+    /// each display places it on its own clock.
+    /// </summary>
+    private Task CommandAll(Outgoing current, string op) =>
+        Task.WhenAll(current.Displays.Values.Where(d => d.State is "Preparing" or "Playing").Select(d => CommandOne(current, d, op)));
+
+    private async Task CommandOne(Outgoing current, Display display, string op)
+    {
+        Command command;
+        lock (current) command = new Command(nodeId, current.Id, op, current.StartPosition, (current.StartAt - MonotonicNs()) / 1_000_000);
+        try { using var _ = await http.PostAsJsonAsync(Url(display.Peer, "/peer/command"), command, current.Life.Token); }
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { }
+    }
+
+    /// <summary>
+    /// Asks every display for its state each second. Three unanswered asks in a row make a display
+    /// Failed; one that says Left stays so.
+    /// </summary>
+    private async Task Watch(Outgoing current)
+    {
+        using var clock = new PeriodicTimer(TimeSpan.FromSeconds(1));
+        try
+        {
+            while (await clock.WaitForNextTickAsync(current.Life.Token))
+                await Task.WhenAll(current.Displays.Values.Where(d => d.State is "Preparing" or "Playing").Select(async display =>
+                {
+                    DisplayReport? report = null;
+                    try { report = await http.GetFromJsonAsync<DisplayReport>(Url(display.Peer, $"/peer/state/{nodeId}/{current.Id}"), current.Life.Token); }
+                    catch (HttpRequestException) { }
+                    lock (current)
+                    {
+                        if (report is null) { if (++display.Misses >= 3) display.State = "Failed"; return; }
+                        (display.State, display.Position, display.Duration, display.Misses) = (report.State, report.Position, report.Duration, 0);
+                    }
+                }));
+        }
+        catch (OperationCanceledException) { }
+    }
+
+    public async Task SetVideoMode(string mode)
+    {
+        if (outgoing is not { Kind: "video" } current) return;
+        lock (current)
+        {
+            if (mode == "replay") (current.StartAt, current.StartPosition) = (MonotonicNs(), 0);
+            else current.Loop = mode == "loop";
+        }
+        await CommandAll(current, mode);
+    }
+
+    /// <summary>Offers the current cast again to one failed display; a video joins at the anchor.</summary>
+    public async Task RetryDisplay(string displayId)
+    {
+        if (outgoing is not { } current || !current.Displays.TryGetValue(displayId, out var display)) return;
+        if (await OfferTo(current, display) && current.Kind == "video") await CommandOne(current, display, "play");
+    }
+
+    /// <summary>Ends the cast on every display and releases the file.</summary>
+    public async Task StopSending()
+    {
+        if (Interlocked.Exchange(ref outgoing, null) is not { } current) return;
+        current.Life.Cancel();
+        var stop = new CastReference(nodeId, current.Id);
+        await Task.WhenAll(current.Displays.Values.Where(d => d.State is not "Failed").Select(async display =>
+        {
+            try { using var _ = await http.PostAsJsonAsync(Url(display.Peer, "/peer/stop"), stop); }
+            catch (HttpRequestException) { }
+        }));
+    }
+
+    // ---- Receiver ----
+
+    /// <summary>
+    /// Accepts an offer from another installation: a video's head is fetched first, so an accepted
+    /// cast can start. A new cast from the same sender replaces its previous one.
+    /// </summary>
+    private async Task<bool> Accept(Offer offer, IPAddress from)
+    {
+        if (closing) return false;
+        from = LanAddress.Normalize(from);
+        var uri = new Uri("http://" + LanAddress.Authority(from, offer.Port, true) + offer.Path);
+        IncomingVideoCache? cache = null;
+        byte[] head = [];
+        if (offer.Kind == "video")
+        {
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Get, uri)
+                { Headers = { Range = new RangeHeaderValue(0, Math.Min(offer.Length, HeadBytes) - 1) } };
+                using var answer = await http.SendAsync(request);
+                head = await answer.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
+            }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return false; }
+            // A server that ignored the range sent the whole file; only the head is kept.
+            if (head.Length > HeadBytes) head = head[..HeadBytes];
+            cache = new IncomingVideoCache(http, uri, offer.Length, head);
+        }
+        var cast = new Incoming(Interlocked.Increment(ref nextCast), offer.Kind, uri, null, offer.Loop, offer.Wait, from, offer.Port)
+        { Suffix = offer.Suffix, FileCache = cache, SelectionHead = head };
+        if (cache is not null) Renderings.Add(cast, new Uri($"http://127.0.0.1:{Port}/peer/incoming/{cast.Id}/media{cast.Suffix}"));
+        Incoming? replaced;
+        lock (gate)
+        {
+            if (closing) return false;
+            replaced = received.GetValueOrDefault((offer.Node, offer.Cast));
+            replaced ??= received.FirstOrDefault(r => r.Key.Node == offer.Node).Value;
+            received[(offer.Node, offer.Cast)] = cast;
+            incoming.Add(cast);
+        }
+        if (replaced is not null) await CloseIncoming(replaced);
+        PresentExternal(cast);
+        return true;
+    }
+
+    /// <summary>Applies a command of the sender to its cast and tells the window.</summary>
+    private void Apply(Incoming cast, Command command)
+    {
+        lock (cast)
+        {
+            var revision = Interlocked.Increment(ref cast.PlaybackCommandRevision);
+            Interlocked.Exchange(ref cast.ControlRevision, revision);
+            Interlocked.Exchange(ref cast.EffectivePlaybackRevision, revision);
+            var at = MonotonicNs() + command.StartInMs * 1_000_000;
+            switch (command.Op)
+            {
+                case "loop" or "once":
+                    cast.Loop = command.Op == "loop";
+                    // The anchor stands; it only moves to the new revision.
+                    if (cast.FileStart is { } start) cast.FileStart = start with { Revision = revision };
+                    break;
+                case "pause":
+                    cast.Play = false;
+                    cast.SeekFile(command.Position);
+                    break;
+                case "play" or "seek" or "replay":
+                    cast.Play = true;
+                    cast.Completed = false;
+                    if (command.Op == "replay") Interlocked.Exchange(ref cast.ScheduledReplay, revision);
+                    // A display that starts after the anchor joins where the others already are.
+                    cast.SeekFile(command.Position, command.Op == "replay", at, command.Position,
+                        joining: command.Op == "play" && command.StartInMs < 0);
+                    break;
+            }
+            cast.NotifyFileControl();
+        }
+        report(cast, command.Op);
+    }
+
+    /// <summary>
+    /// The URI a player opens: for a cast with a file cache, this node's loopback address serving
+    /// byte ranges from the cache; otherwise the cast's own.
+    /// </summary>
+    public static Uri RenderingUri(Incoming cast) => Renderings.TryGetValue(cast, out var uri) ? uri : cast.Uri;
+
+    /// <summary>The loopback address of each cast with a file cache, on the web host of the node that received it.</summary>
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Incoming, Uri> Renderings = new();
+
+    private async Task ServeIncoming(HttpContext http, long id)
+    {
+        Incoming? cast;
+        lock (gate) cast = incoming.FirstOrDefault(c => c.Id == id && c.FileCache is not null);
+        if (cast?.FileCache is not { } cache || !IPAddress.IsLoopback(http.Connection.RemoteIpAddress!))
+        {
+            http.Response.StatusCode = 404;
+            return;
+        }
+        long first = 0, last = cache.Length - 1;
+        var range = http.Request.Headers.Range.Count > 0 && RangeHeaderValue.TryParse(http.Request.Headers.Range, out var parsed)
+            ? parsed.Ranges.FirstOrDefault() : null;
+        if (range is not null)
+        {
+            (first, last) = range.From is { } from ? (from, Math.Min(range.To ?? last, last)) : (Math.Max(0, cache.Length - range.To!.Value), last);
+            if (first > last || first >= cache.Length)
+            {
+                http.Response.StatusCode = 416;
+                http.Response.Headers.ContentRange = "bytes */" + cache.Length;
+                return;
+            }
+            http.Response.StatusCode = 206;
+            http.Response.Headers.ContentRange = $"bytes {first}-{last}/{cache.Length}";
+        }
+        http.Response.Headers.AcceptRanges = "bytes";
+        http.Response.ContentType = ContentType(cast.Suffix);
+        http.Response.ContentLength = cache.Length == 0 ? 0 : last - first + 1;
+        if (cache.Length > 0) await cache.CopyTo(http.Response.Body, first, last, http.RequestAborted);
+    }
+
+    /// <summary>Downloads the cast's image and decodes it into a frozen bitmap.</summary>
+    public async Task<System.Windows.Media.Imaging.BitmapSource> PrepareImage(Incoming cast, CancellationToken token)
+    {
+        var bytes = await http.GetByteArrayAsync(RenderingUri(cast), token);
+        var image = new System.Windows.Media.Imaging.BitmapImage();
+        image.BeginInit();
+        image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+        image.StreamSource = new MemoryStream(bytes);
+        image.EndInit();
+        image.Freeze();
+        return image;
+    }
+}
