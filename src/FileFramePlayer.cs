@@ -486,6 +486,26 @@ sealed class FileFramePlayer : WindowsImage, IDisposable
         RenderTransform = new MatrixTransform(placement);
     }
 
+    /// <summary>
+    /// The colour along the bottom of the picture shown last, so the host behind a picture that
+    /// does not fill it continues its edge; null before the first picture.
+    /// </summary>
+    internal Brush? LastLabelStripeBrush
+    {
+        get
+        {
+            if (bitmap is not { PixelWidth: > 0, PixelHeight: > 0 } shown) return null;
+            var row = new byte[shown.PixelWidth * 4];
+            shown.CopyPixels(new Int32Rect(0, shown.PixelHeight - 1, shown.PixelWidth, 1), row, row.Length, 0);
+            long blue = 0, green = 0, red = 0;
+            for (int i = 0; i < row.Length; i += 4) { blue += row[i]; green += row[i + 1]; red += row[i + 2]; }
+            var brush = new SolidColorBrush(Color.FromRgb((byte)(red / shown.PixelWidth),
+                (byte)(green / shown.PixelWidth), (byte)(blue / shown.PixelWidth)));
+            brush.Freeze();
+            return brush;
+        }
+    }
+
     internal void PrepareDisplay()
     {
         // This shows the cached still at wall size before playback, and only once a first picture

@@ -103,8 +103,7 @@ sealed class Incoming(long id, string kind, Uri uri, WallTile? wall, bool loop, 
     /* The file this cast plays. Each file takes the next generation, by which the window drops work queued for an older one. */
     public sealed class PlayedFile(Incoming cast)
     {
-        static long generations;
-        public long Generation { get; } = System.Threading.Interlocked.Increment(ref generations);
+        public long Generation { get; } = TalriRelNode.NextFileGeneration();
         /* What the player learned on opening: the length, and whether the file has pictures. */
         public void MediaInformation(long durationNs, bool video)
         {

@@ -657,7 +657,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 				if (tile.FileFrames == f && !tile.Work.IsCancellationRequested)
 				{
 					f.PrepareDisplay();
-					cast.MediaFile.MediaInformation(f.DurationNs, f.CurrentImage != null || !cast.Video);
+					cast.MediaFile.MediaInformation(f.DurationMs * 1_000_000, f.Source != null || !cast.Video);
 				}
 			});
 		}

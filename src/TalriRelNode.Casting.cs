@@ -58,12 +58,11 @@ internal sealed partial class TalriRelNode
     {
         app.MapGet("/peer/media/{cast}/{name}", (HttpContext http, string cast) =>
         {
-            var current = outgoing;
             var from = LanAddress.Wire(http.Connection.RemoteIpAddress!);
-            // Only the displays the file was offered to may read it.
-            if (current?.Id != cast || current.File is null
-                || !current.Displays.Values.Any(d => LanAddress.Wire(d.Peer.Address) == from)) return Results.NotFound();
-            return Results.File(current.File, ContentType(current.Suffix), enableRangeProcessing: true);
+            // Only the displays the file was offered or announced to may read it.
+            var file = outgoing is { } current && current.Id == cast && current.Displays.Values.Any(d => LanAddress.Wire(d.Peer.Address) == from)
+                ? current.File : Announced(cast, from);
+            return file is null ? Results.NotFound() : Results.File(file, ContentType(Path.GetExtension(file)), enableRangeProcessing: true);
         });
         app.MapGet("/peer/incoming/{id:long}/{name}", ServeIncoming);
         app.MapPost("/peer/offer", (HttpContext http, Offer offer) => Accept(offer, http.Connection.RemoteIpAddress!));
@@ -144,7 +143,8 @@ internal sealed partial class TalriRelNode
         string videoMode, Numbering? numbers, string? returnTicket)
     {
         await StopSending();
-        var current = new Outgoing(Convert.ToHexStringLower(Guid.NewGuid().ToByteArray()), kind, file, peers, layout)
+        // A video announced to the displays keeps its announcement's id, so they find what they opened.
+        var current = new Outgoing(SelectionId(file) ?? NewId(), kind, file, peers, layout)
         { Loop = videoMode != "once" };
         outgoing = current;
         var accepted = await Task.WhenAll(current.Displays.Values.Select(d => OfferTo(current, d)));
@@ -171,6 +171,8 @@ internal sealed partial class TalriRelNode
         lock (current) (display.State, display.Misses) = (accepted ? "Preparing" : "Failed", 0);
         return accepted;
     }
+
+    private static string NewId() => Convert.ToHexStringLower(Guid.NewGuid().ToByteArray());
 
     private static string Url(Peer peer, string path) => "http://" + LanAddress.Authority(peer.Address, peer.Port, true) + path;
 
@@ -258,22 +260,16 @@ internal sealed partial class TalriRelNode
         var uri = new Uri("http://" + LanAddress.Authority(from, offer.Port, true) + offer.Path);
         IncomingVideoCache? cache = null;
         byte[] head = [];
-        if (offer.Kind == "video")
+        // A video this display opened when it was announced starts from that opening.
+        var opening = offer.Kind == "video" ? TakeOpening(offer.Node, offer.Cast) : null;
+        if (opening is not null) (cache, head) = (opening.Cache, opening.Head);
+        else if (offer.Kind == "video")
         {
-            try
-            {
-                using var request = new HttpRequestMessage(HttpMethod.Get, uri)
-                { Headers = { Range = new RangeHeaderValue(0, Math.Min(offer.Length, HeadBytes) - 1) } };
-                using var answer = await http.SendAsync(request);
-                head = await answer.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
-            }
-            catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return false; }
-            // A server that ignored the range sent the whole file; only the head is kept.
-            if (head.Length > HeadBytes) head = head[..HeadBytes];
-            cache = new IncomingVideoCache(http, uri, offer.Length, head);
+            if (await OpenCache(uri, offer.Length) is not { } opened) return false;
+            (cache, head) = opened;
         }
         var cast = new Incoming(Interlocked.Increment(ref nextCast), offer.Kind, uri, null, offer.Loop, offer.Wait, from, offer.Port)
-        { Suffix = offer.Suffix, FileCache = cache, SelectionHead = head };
+        { Suffix = offer.Suffix, FileCache = cache, SelectionHead = head, SelectedOpening = opening };
         if (cache is not null) Renderings.Add(cast, new Uri($"http://127.0.0.1:{Port}/peer/incoming/{cast.Id}/media{cast.Suffix}"));
         Incoming? replaced;
         lock (gate)

@@ -20,13 +20,24 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     /// <summary>The web host's port when none is given; beside Beacon.Port.</summary>
     public const int DefaultPort = 48812;
 
-    /// <summary>A video announced by a sender before its cast, held open for a quick start.</summary>
-    public sealed class ReceivedOpening
+    /// <summary>
+    /// A video a sender announced while this display is selected for it, opened ahead of its cast
+    /// from a cache over the sender's file.
+    /// </summary>
+    public sealed class ReceivedOpening(Uri playerUri, IncomingVideoCache cache, byte[] head)
     {
-        public required Uri PlayerUri { get; init; }
-        public required bool AllowForwardLabels { get; init; }
-        public required long Generation { get; init; }
+        public Uri PlayerUri { get; } = playerUri;
+        public long Generation { get; } = NextFileGeneration();
+        /// <summary>A file longer than its head has more that a reader may fetch ahead.</summary>
+        public bool AllowForwardLabels => cache.Length > head.Length;
+        internal IncomingVideoCache Cache => cache;
+        internal byte[] Head => head;
+        public Stream OpenMedia() => new CacheReadStream(cache);
     }
+
+    private static long fileGenerations;
+    /// <summary>Received files and openings share one order, by which the window drops stale work.</summary>
+    internal static long NextFileGeneration() => Interlocked.Increment(ref fileGenerations);
 
     /// <summary>Display numbers shown on a set of displays until closed.</summary>
     public sealed class Numbering;
@@ -50,6 +61,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     private readonly Action<Incoming> show;
     private readonly Func<Incoming, Task> remove;
     private readonly Action<Incoming, string> report;
+    private readonly Action<ReceivedOpening> prepare, retire;
     private readonly object gate = new();
     private readonly HashSet<Incoming> incoming = [], shown = [];
     private readonly ConcurrentDictionary<IPAddress, byte> added = new();
@@ -66,9 +78,11 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     /// The state folder keeps the install id; it is MUPLEX_STATE_DIR, else %LocalAppData%\Muplex.
     /// </summary>
     public TalriRelNode(int width, int height, Action<Incoming> show, Func<Incoming, Task> remove,
-        Action<Incoming, string> report, int port = DefaultPort, string? stateFolder = null)
+        Action<Incoming, string> report, Action<ReceivedOpening> prepare, Action<ReceivedOpening> retire,
+        int port = DefaultPort, string? stateFolder = null)
     {
         (this.width, this.height, this.show, this.remove, this.report, Port) = (width, height, show, remove, report, port);
+        (this.prepare, this.retire) = (prepare, retire);
         stateFolder ??= Environment.GetEnvironmentVariable("MUPLEX_STATE_DIR")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Muplex");
         Directory.CreateDirectory(stateFolder);
@@ -126,6 +140,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         web = builder.Build();
         dlna.Map(web);
         MapCasting(web);
+        MapOpenings(web);
         // Presence asked for by address carries sequence 0: it is not a beacon in order, and the
         // asker's discovery merges it with what it has heard.
         web.MapGet("/peer/presence", () => Results.Bytes(Beacon.Encode(Presence(false, 0), IncomingCount), "application/octet-stream"));
@@ -242,7 +257,10 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         await airPlay.DisposeAsync();
         await dlna.DisposeAsync();
         Incoming[] open;
-        lock (gate) open = [.. incoming];
+        ReceivedOpening[] pending;
+        lock (gate) (open, pending) = ([.. incoming], [.. openings.Values]);
+        lock (gate) openings.Clear();
+        foreach (var opening in pending) await Drop(opening);
         foreach (var left in open) await CloseIncoming(left);
         await discovery.DisposeAsync();
         if (web is not null) await web.DisposeAsync();

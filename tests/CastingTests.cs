@@ -12,7 +12,7 @@ public class CastingTests
     private static readonly HttpClient Http = new();
     private static readonly Dictionary<string, WallTile> NoWall = [];
 
-    private static string TempFile(string suffix, int length)
+    internal static string TempFile(string suffix, int length)
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + suffix);
         var bytes = new byte[length];

@@ -13,6 +13,8 @@ sealed class TestNode : IAsyncDisposable
     public readonly Channel<Incoming> Shown = Channel.CreateUnbounded<Incoming>();
     public readonly Channel<Incoming> Removed = Channel.CreateUnbounded<Incoming>();
     public readonly Channel<(Incoming Cast, string Command)> Reports = Channel.CreateUnbounded<(Incoming, string)>();
+    public readonly Channel<TalriRelNode.ReceivedOpening> Prepared = Channel.CreateUnbounded<TalriRelNode.ReceivedOpening>();
+    public readonly Channel<TalriRelNode.ReceivedOpening> Retired = Channel.CreateUnbounded<TalriRelNode.ReceivedOpening>();
     public readonly string State = Directory.CreateTempSubdirectory("talrirel-").FullName;
     public readonly TalriRelNode Node;
     public int Port => Node.Port;
@@ -21,6 +23,7 @@ sealed class TestNode : IAsyncDisposable
         cast => Shown.Writer.TryWrite(cast),
         cast => { Removed.Writer.TryWrite(cast); return Task.CompletedTask; },
         (cast, command) => Reports.Writer.TryWrite((cast, command)),
+        opening => Prepared.Writer.TryWrite(opening), opening => Retired.Writer.TryWrite(opening),
         port, State);
 
     /// <summary>This node as a display that another node's window selected.</summary>
