@@ -21,7 +21,7 @@ internal sealed partial class TalriRelNode
     private static readonly FileExtensionContentTypeProvider ContentTypes = new();
 
     private sealed record Offer(string Node, string Cast, string Name, int Port, string Kind, string Path,
-        long Length, string Suffix, bool Loop, bool Wait);
+        long Length, string Suffix, bool Loop, bool Wait, WallTile? Wall = null, string? Numbering = null);
     private sealed record Command(string Node, string Cast, string Op, long Position = 0, long StartInMs = 0);
     private sealed record CastReference(string Node, string Cast);
     private sealed record DisplayReport(string State, long Position, long Duration);
@@ -45,6 +45,7 @@ internal sealed partial class TalriRelNode
         public readonly IReadOnlyDictionary<string, WallTile> Layout = layout;
         public readonly CancellationTokenSource Life = new();
         public bool Loop;
+        public string? Numbering;
         // Where the video was at monotonic StartAt.
         public long StartAt, StartPosition;
         public string Mode => Layout.Count > 0 ? "extend" : Kind;
@@ -147,6 +148,7 @@ internal sealed partial class TalriRelNode
         var current = new Outgoing(SelectionId(file) ?? NewId(), kind, file, peers, layout)
         { Loop = videoMode != "once" };
         outgoing = current;
+        current.Numbering = numbers?.Id;
         var accepted = await Task.WhenAll(current.Displays.Values.Select(d => OfferTo(current, d)));
         if (kind == "video")
         {
@@ -160,7 +162,8 @@ internal sealed partial class TalriRelNode
     private async Task<bool> OfferTo(Outgoing current, Display display)
     {
         var offer = new Offer(nodeId, current.Id, Name, Port, current.Kind, $"/peer/media/{current.Id}/media{current.Suffix}",
-            new FileInfo(current.File!).Length, current.Suffix, current.Loop, current.Kind == "video");
+            new FileInfo(current.File!).Length, current.Suffix, current.Loop, current.Kind == "video",
+            current.Layout.GetValueOrDefault(display.Peer.Node), current.Numbering);
         bool accepted;
         try
         {
@@ -268,7 +271,7 @@ internal sealed partial class TalriRelNode
             if (await OpenCache(uri, offer.Length) is not { } opened) return false;
             (cache, head) = opened;
         }
-        var cast = new Incoming(Interlocked.Increment(ref nextCast), offer.Kind, uri, null, offer.Loop, offer.Wait, from, offer.Port)
+        var cast = new Incoming(Interlocked.Increment(ref nextCast), offer.Kind, uri, offer.Wall, offer.Loop, offer.Wait, from, offer.Port)
         { Suffix = offer.Suffix, FileCache = cache, SelectionHead = head, SelectedOpening = opening };
         if (cache is not null) Renderings.Add(cast, new Uri($"http://127.0.0.1:{Port}/peer/incoming/{cast.Id}/media{cast.Suffix}"));
         Incoming? replaced;
@@ -282,6 +285,7 @@ internal sealed partial class TalriRelNode
         }
         if (replaced is not null) await CloseIncoming(replaced);
         PresentExternal(cast);
+        await Renumber(offer.Node, offer.Numbering, cast);
         return true;
     }
 
@@ -306,6 +310,7 @@ internal sealed partial class TalriRelNode
                     cast.SeekFile(command.Position);
                     break;
                 case "play" or "seek" or "replay":
+                    _ = Numbered(cast);
                     cast.Play = true;
                     cast.Completed = false;
                     if (command.Op == "replay") Interlocked.Exchange(ref cast.ScheduledReplay, revision);

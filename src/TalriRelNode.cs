@@ -39,8 +39,14 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     /// <summary>Received files and openings share one order, by which the window drops stale work.</summary>
     internal static long NextFileGeneration() => Interlocked.Increment(ref fileGenerations);
 
-    /// <summary>Display numbers shown on a set of displays until closed.</summary>
-    public sealed class Numbering;
+    /// <summary>Display numbers shown on a set of displays, 1, 2, … in their order, until closed.</summary>
+    public sealed class Numbering(Peer[] displays, bool video)
+    {
+        public readonly string Id = NewId();
+        public readonly Peer[] Displays = displays;
+        /// <summary>A video wall keeps its numbers until the video starts, not until it is offered.</summary>
+        public readonly bool Video = video;
+    }
 
     /// <summary>A 960×540 BGRA picture of a private live preview.</summary>
     public sealed class OpeningPixels(byte[] bytes)
@@ -62,6 +68,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     private readonly Func<Incoming, Task> remove;
     private readonly Action<Incoming, string> report;
     private readonly Action<ReceivedOpening> prepare, retire;
+    private readonly Func<int?, Task> waitingNumber;
     private readonly object gate = new();
     private readonly HashSet<Incoming> incoming = [], shown = [];
     private readonly ConcurrentDictionary<IPAddress, byte> added = new();
@@ -79,10 +86,10 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     /// </summary>
     public TalriRelNode(int width, int height, Action<Incoming> show, Func<Incoming, Task> remove,
         Action<Incoming, string> report, Action<ReceivedOpening> prepare, Action<ReceivedOpening> retire,
-        int port = DefaultPort, string? stateFolder = null)
+        Func<int?, Task> waitingNumber, int port = DefaultPort, string? stateFolder = null)
     {
         (this.width, this.height, this.show, this.remove, this.report, Port) = (width, height, show, remove, report, port);
-        (this.prepare, this.retire) = (prepare, retire);
+        (this.prepare, this.retire, this.waitingNumber) = (prepare, retire, waitingNumber);
         stateFolder ??= Environment.GetEnvironmentVariable("MUPLEX_STATE_DIR")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Muplex");
         Directory.CreateDirectory(stateFolder);
@@ -141,6 +148,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         dlna.Map(web);
         MapCasting(web);
         MapOpenings(web);
+        MapNumbers(web);
         // Presence asked for by address carries sequence 0: it is not a beacon in order, and the
         // asker's discovery merges it with what it has heard.
         web.MapGet("/peer/presence", () => Results.Bytes(Beacon.Encode(Presence(false, 0), IncomingCount), "application/octet-stream"));

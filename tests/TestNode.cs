@@ -15,6 +15,7 @@ sealed class TestNode : IAsyncDisposable
     public readonly Channel<(Incoming Cast, string Command)> Reports = Channel.CreateUnbounded<(Incoming, string)>();
     public readonly Channel<TalriRelNode.ReceivedOpening> Prepared = Channel.CreateUnbounded<TalriRelNode.ReceivedOpening>();
     public readonly Channel<TalriRelNode.ReceivedOpening> Retired = Channel.CreateUnbounded<TalriRelNode.ReceivedOpening>();
+    public readonly Channel<int?> Numbers = Channel.CreateUnbounded<int?>();
     public readonly string State = Directory.CreateTempSubdirectory("talrirel-").FullName;
     public readonly TalriRelNode Node;
     public int Port => Node.Port;
@@ -24,6 +25,7 @@ sealed class TestNode : IAsyncDisposable
         cast => { Removed.Writer.TryWrite(cast); return Task.CompletedTask; },
         (cast, command) => Reports.Writer.TryWrite((cast, command)),
         opening => Prepared.Writer.TryWrite(opening), opening => Retired.Writer.TryWrite(opening),
+        number => { Numbers.Writer.TryWrite(number); return Task.CompletedTask; },
         port, State);
 
     /// <summary>This node as a display that another node's window selected.</summary>
