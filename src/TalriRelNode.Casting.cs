@@ -21,7 +21,7 @@ internal sealed partial class TalriRelNode
     private static readonly FileExtensionContentTypeProvider ContentTypes = new();
 
     private sealed record Offer(string Node, string Cast, string Name, int Port, string Kind, string Path,
-        long Length, string Suffix, bool Loop, bool Wait, WallTile? Wall = null, string? Numbering = null);
+        long Length, string Suffix, bool Loop, bool Wait, WallTile? Wall = null, string? Numbering = null, string? ReturnTicket = null);
     private sealed record Command(string Node, string Cast, string Op, long Position = 0, long StartInMs = 0);
     private sealed record CastReference(string Node, string Cast);
     private sealed record DisplayReport(string State, long Position, long Duration);
@@ -45,7 +45,7 @@ internal sealed partial class TalriRelNode
         public readonly IReadOnlyDictionary<string, WallTile> Layout = layout;
         public readonly CancellationTokenSource Life = new();
         public bool Loop;
-        public string? Numbering;
+        public string? Numbering, ReturnTicket;
         // Where the video was at monotonic StartAt.
         public long StartAt, StartPosition;
         public string Mode => Layout.Count > 0 ? "extend" : Kind;
@@ -134,7 +134,7 @@ internal sealed partial class TalriRelNode
     /// "" when this computer may cast in that mode now, else the reason, as a display would give it
     /// for this computer. Its own cast is no reason, since a new one replaces it.
     /// </summary>
-    public string LocalCastBlock(string mode) => (Presence(false, 0) with { Sending = false }).UnavailableReason(mode);
+    public string LocalCastBlock(string mode) => (Presence(false, 0) with { Sending = false, ScreenRequestState = 0 }).UnavailableReason(mode);
 
     /// <summary>
     /// Casts the file to the displays and returns how many accepted. A video is offered waiting, then
@@ -148,7 +148,7 @@ internal sealed partial class TalriRelNode
         var current = new Outgoing(SelectionId(file) ?? NewId(), kind, file, peers, layout)
         { Loop = videoMode != "once" };
         outgoing = current;
-        current.Numbering = numbers?.Id;
+        (current.Numbering, current.ReturnTicket) = (numbers?.Id, returnTicket);
         var accepted = await Task.WhenAll(current.Displays.Values.Select(d => OfferTo(current, d)));
         if (kind == "video")
         {
@@ -163,7 +163,7 @@ internal sealed partial class TalriRelNode
     {
         var offer = new Offer(nodeId, current.Id, Name, Port, current.Kind, $"/peer/media/{current.Id}/media{current.Suffix}",
             new FileInfo(current.File!).Length, current.Suffix, current.Loop, current.Kind == "video",
-            current.Layout.GetValueOrDefault(display.Peer.Node), current.Numbering);
+            current.Layout.GetValueOrDefault(display.Peer.Node), current.Numbering, current.ReturnTicket);
         bool accepted;
         try
         {
@@ -272,7 +272,7 @@ internal sealed partial class TalriRelNode
             (cache, head) = opened;
         }
         var cast = new Incoming(Interlocked.Increment(ref nextCast), offer.Kind, uri, offer.Wall, offer.Loop, offer.Wait, from, offer.Port)
-        { Suffix = offer.Suffix, FileCache = cache, SelectionHead = head, SelectedOpening = opening };
+        { Suffix = offer.Suffix, FileCache = cache, SelectionHead = head, SelectedOpening = opening, RequestedScreen = Invited(offer.ReturnTicket) };
         if (cache is not null) Renderings.Add(cast, new Uri($"http://127.0.0.1:{Port}/peer/incoming/{cast.Id}/media{cast.Suffix}"));
         Incoming? replaced;
         lock (gate)

@@ -69,6 +69,9 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     private readonly Action<Incoming, string> report;
     private readonly Action<ReceivedOpening> prepare, retire;
     private readonly Func<int?, Task> waitingNumber;
+    private readonly Action<Peer, string> answerQuick;
+    private readonly Action rejectQuick;
+    private readonly Action<MeetingLink, bool> announceLive;
     private readonly object gate = new();
     private readonly HashSet<Incoming> incoming = [], shown = [];
     private readonly ConcurrentDictionary<IPAddress, byte> added = new();
@@ -86,8 +89,10 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     /// </summary>
     public TalriRelNode(int width, int height, Action<Incoming> show, Func<Incoming, Task> remove,
         Action<Incoming, string> report, Action<ReceivedOpening> prepare, Action<ReceivedOpening> retire,
-        Func<int?, Task> waitingNumber, int port = DefaultPort, string? stateFolder = null)
+        Func<int?, Task> waitingNumber, Action<Peer, string> answerQuick, Action rejectQuick,
+        Action<MeetingLink, bool> announceLive, int port = DefaultPort, string? stateFolder = null)
     {
+        (this.answerQuick, this.rejectQuick, this.announceLive) = (answerQuick, rejectQuick, announceLive);
         (this.width, this.height, this.show, this.remove, this.report, Port) = (width, height, show, remove, report, port);
         (this.prepare, this.retire, this.waitingNumber) = (prepare, retire, waitingNumber);
         stateFolder ??= Environment.GetEnvironmentVariable("MUPLEX_STATE_DIR")
@@ -134,8 +139,10 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     private Peer Presence(bool request, long number)
     {
         lock (gate)
-            return new Peer(nodeId, boot, generation, number, IPAddress.None, Port, Name, width, height, null,
-                request, IsSending, Environment.TickCount64, ReceivingWall, IncomingCount: incoming.Count);
+            return new Peer(nodeId, boot, generation, number, IPAddress.None, Port, Name, width, height, Invitation,
+                request, IsSending, Environment.TickCount64, ReceivingWall, IncomingCount: incoming.Count,
+                // Another computer may ask for this screen only while it shows nothing and its user can be asked.
+                ScreenRequestState: incoming.Count > 0 ? 2 : ScreenPromptAvailable ? 0 : 3);
     }
 
     public async Task Start()
@@ -149,6 +156,8 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         MapCasting(web);
         MapOpenings(web);
         MapNumbers(web);
+        MapInvite(web);
+        MapMeetings(web);
         // Presence asked for by address carries sequence 0: it is not a beacon in order, and the
         // asker's discovery merges it with what it has heard.
         web.MapGet("/peer/presence", () => Results.Bytes(Beacon.Encode(Presence(false, 0), IncomingCount), "application/octet-stream"));

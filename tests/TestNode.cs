@@ -16,6 +16,9 @@ sealed class TestNode : IAsyncDisposable
     public readonly Channel<TalriRelNode.ReceivedOpening> Prepared = Channel.CreateUnbounded<TalriRelNode.ReceivedOpening>();
     public readonly Channel<TalriRelNode.ReceivedOpening> Retired = Channel.CreateUnbounded<TalriRelNode.ReceivedOpening>();
     public readonly Channel<int?> Numbers = Channel.CreateUnbounded<int?>();
+    public readonly Channel<(Peer Viewer, string Ticket)> Asked = Channel.CreateUnbounded<(Peer, string)>();
+    public readonly Channel<(MeetingLink Link, bool Camera)> Live = Channel.CreateUnbounded<(MeetingLink, bool)>();
+    public int Rejected;
     public readonly string State = Directory.CreateTempSubdirectory("talrirel-").FullName;
     public readonly TalriRelNode Node;
     public int Port => Node.Port;
@@ -26,6 +29,8 @@ sealed class TestNode : IAsyncDisposable
         (cast, command) => Reports.Writer.TryWrite((cast, command)),
         opening => Prepared.Writer.TryWrite(opening), opening => Retired.Writer.TryWrite(opening),
         number => { Numbers.Writer.TryWrite(number); return Task.CompletedTask; },
+        (viewer, ticket) => Asked.Writer.TryWrite((viewer, ticket)), () => Interlocked.Increment(ref Rejected),
+        (link, camera) => Live.Writer.TryWrite((link, camera)),
         port, State);
 
     /// <summary>This node as a display that another node's window selected.</summary>
