@@ -81,7 +81,7 @@ internal sealed class ReceiverAudio : IDisposable
         var playback = current = new();
         async Task decode() {
             var start = new ProcessStartInfo(TalriRelNode.FFmpeg, new string[] {
-                "-hide_banner","-loglevel","warning","-f","s32le","-ar","48000","-ac","2"}) {
+                "-hide_banner","-loglevel","warning","-f","f32le","-ar","48000","-ac","2"}) {
                 RedirectStandardInput = feed, RedirectStandardOutput = true, RedirectStandardError = true,
                 CreateNoWindow = true
             };
