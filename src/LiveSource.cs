@@ -24,10 +24,12 @@ internal sealed partial class LiveSource : IAsyncDisposable
         Code = RandomNumberGenerator.GetInt32(100_000, 1_000_000).ToString();
         session = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         lifetime = new CancellationTokenSource();
-        listener = LanAddress.ListenTcp(48765);
+        listener = LanAddress.ListenTcp(Port);
     }
 
     public string Code { get; }
+    /// <summary>The port displays connect to for the stream.</summary>
+    public const int Port = 48765;
     public event Action? Ended;
 
     private const int OpeningFrames = 24;

@@ -421,6 +421,34 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>Sends the panel's message to the meeting's display, from this panel's window.</summary>
+    private async Task SendMeetingControl(MeetingLink link, JsonObject message)
+    {
+        try
+        {
+            if (node != null) await node.MeetingSend(link, instance, message);
+        }
+        catch (Exception error) when (error is HttpRequestException or OperationCanceledException) { }
+    }
+
+    /// <summary>
+    /// Offers the display control of this computer as the page asked for it: the document and the
+    /// control it named, and the pairing by which the display confirms it.
+    /// </summary>
+    private Task AssistedControl(MeetingLink link, string document, string control, bool confirmed, JsonNode? pairing) =>
+        SendMeetingControl(link, new JsonObject
+        {
+            ["op"] = "assistedControl", ["doc"] = document, ["control"] = control,
+            ["confirmed"] = confirmed, ["pairing"] = pairing?.DeepClone()
+        });
+
+    /// <summary>The live tools page may use the camera; nothing else is granted.</summary>
+    private void MeetingPermissionRequested(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2PermissionRequestedEventArgs e) =>
+        e.State = e.PermissionKind == Microsoft.Web.WebView2.Core.CoreWebView2PermissionKind.Camera
+            && e.Uri.StartsWith(new Uri(LocalTools).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase)
+            ? Microsoft.Web.WebView2.Core.CoreWebView2PermissionState.Allow
+            : Microsoft.Web.WebView2.Core.CoreWebView2PermissionState.Deny;
+
     private async Task StartMeeting(MeetingLink link)
     {
         if (link == activeMeeting)
@@ -474,6 +502,15 @@ public partial class MainWindow : Window
                 // for this window.
                 CloseLivePanel();
                 await AssistedControl(link, document, control, false, pairing);
+            };
+            core.NavigationCompleted += (_, done) =>
+            {
+                if (view != toolsWeb || !done.IsSuccess) return;
+                // The page is ready: a camera asked for while it loaded is applied now, and the
+                // display learns that this panel answers for the meeting.
+                meetingReady = true;
+                if (pendingMeetingCamera is { } camera) SetMeetingCamera(camera);
+                _ = SendMeetingControl(link, new JsonObject { ["op"] = "ready" });
             };
             core.Navigate(LocalTools);
         }

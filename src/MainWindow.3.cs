@@ -275,7 +275,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		nint window = new System.Windows.Interop.WindowInteropHelper(this).Handle;
 		// Labels come from the system menu, so button names follow the OS language; without a
 		// handle the given fallback is used.
-		nint systemMenu = ((window != 0) ? GetSystemMenu(window, bRevert: false) : 0);
+		nint systemMenu = ((window != 0) ? GetSystemMenu(window, reset: false) : 0);
 		AssignTitleButtonName(TitleMinimize, CaptionLabel(systemMenu, 61472u, L("最小化", "Minimize")));
 		AssignTitleButtonName(TitleResize, flag ? CaptionLabel(systemMenu, 61728u, L("还原", "Restore")) : CaptionLabel(systemMenu, 61488u, L("最大化", "Maximize")));
 		AssignTitleButtonName(TitleClose, CaptionLabel(systemMenu, 61536u, L("关闭", "Close")));
@@ -405,7 +405,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 							System.Windows.Media.Brush lastLabelStripeBrush = fileFramePlayer.LastLabelStripeBrush;
 							if (lastLabelStripeBrush != null)
 							{
-								((System.Windows.UIElement)SelectedVideoHost).Background = lastLabelStripeBrush;
+								SelectedVideoHost.Background = lastLabelStripeBrush;
 							}
 						}
 					});
@@ -784,20 +784,20 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		{
 			Dispatch(cast.MediaFile.Generation, delegate
 			{
-				if (tile.Video == mediaElement)
+				if (tile.Video == mediaElement && LiveCodec.Available)
+				{
+					// What the system player cannot open is decoded through FFmpeg instead.
+					tile.Video = null;
+					mediaElement.Close();
+					System.Windows.Media.Imaging.WriteableBitmap frames = new System.Windows.Media.Imaging.WriteableBitmap(960, 540, 96.0, 96.0, System.Windows.Media.PixelFormats.Bgra32, null);
+					SetPicture(tile, new System.Windows.Controls.Image { Source = frames, Stretch = System.Windows.Media.Stretch.Uniform });
+					tile.LiveTask = ReceiveCompatibleVideo(tile, frames);
+				}
+				else if (tile.Video == mediaElement)
 				{
 					PlaybackFailed(tile);
 				}
 			});
-		};
-		((System.Windows.FrameworkElement)mediaElement).Loaded += delegate
-		{
-			// The native surface is resized only while the cast is moving and the element carries
-			// a surface id that parses as an unsigned number.
-			if (cast.Moving && uint.TryParse(mediaElement.GetValue(SharedWindow.SurfaceProperty)?.ToString(), out var result))
-			{
-				SharedWindow.Size(result, ((System.Windows.FrameworkElement)RenderHost).ActualWidth * TalriRelCapture.DpiScale(this), ((System.Windows.FrameworkElement)RenderHost).ActualHeight * TalriRelCapture.DpiScale(this), result: false, surface: true);
-			}
 		};
 		if (selected == null)
 		{

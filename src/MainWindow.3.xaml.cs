@@ -275,10 +275,10 @@ public partial class MainWindow {
     public MainWindow() {
         InitializeComponent();
         var presentation=DesktopWindowSize.Primary();
-        screenWidth=presentation.Width;screenHeight=presentation.Height;
-        MinWidth=Math.Min(MinWidth,presentation.WorkArea.Width);
-        MinHeight=Math.Min(MinHeight,presentation.WorkArea.Height);
-        Width=presentation.WorkArea.Width;Height=presentation.WorkArea.Height;
+        screenWidth=presentation.DisplayWidth;screenHeight=presentation.DisplayHeight;
+        MinWidth=Math.Min(MinWidth,presentation.Size.Width);
+        MinHeight=Math.Min(MinHeight,presentation.Size.Height);
+        Width=presentation.Size.Width;Height=presentation.Size.Height;
         HomeActions.SizeChanged+=(_,_)=>FitDockModes();
         MeetingBody.SizeChanged+=(_,_)=>UpdateMeetingLayout();
         SizeChanged+=(_,_)=>{
@@ -338,38 +338,28 @@ public partial class MainWindow {
     static string L(string zh,string en)=>System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName=="zh"?zh:en;
     async void Start(object sender,RoutedEventArgs e){
         try{
-            instance=Guid.NewGuid().ToString()[..8];
-            host=new FlexHost(credential);bool retained=File.Exists(userDataFolder);
-            await host.StartAsync(details=>{port=details.Port;
-                Dispatch(()=>pipLink.Text=FlexHost.WebAddress(details.Port,webPin,
-                    StringComparer.OrdinalIgnoreCase.Equals(page,"WEB"),PinningHelper.Pin(details.Port)));},
-                async port=>{
-                    if(!receiverCore){
-                        // The WebView2 core and its handlers are set up only once, on the first
-                        // start callback, so later callbacks do not add handlers twice.
-                        await EnsureWebRuntimeAsync();await idleView.EnsureCoreWebView2Async(webEnv);
-                        idleView.CoreWebView2.Settings.IsStatusBarEnabled=false;
-                        idleView.CoreWebView2.NavigationStarting+=HandleNavigation;
-                        receiverCore=true;
-                    }
-                    if(!page.Equals("QUICK",StringComparison.OrdinalIgnoreCase))
-                        LoadLauncher("HOME");
-                    NetworkIp.Text=host.AddressText;
-                    bool secure=host.LanTlsReady;
-                    // The secure web address is offered only when LAN TLS is ready; otherwise it
-                    // stays empty.
-                    webPending=secure?FlexHost.WebAddress(port,webPin,true,PinningHelper.Pin(port)):"";
-                    await NativePing(()=>idleView.CoreWebView2.ExecuteScriptAsync(
-                        "window.selrivioPrelaunchReady?window.selrivioPrelaunchReady():(window.__selrivioReady=true)"));
-                    Network(); RefreshReceiverAddress(); TryModelWindow();
-                });
+            node=new TalriRelNode(screenWidth,screenHeight,Show,Remove,Report,Prepare,Retire,WaitingNumber,
+                AnswerQuick,RejectQuick,AnnounceLive,StartFailed);
+            await (nodeStartup=node.Start());
             ready=true;
-            if(TalriRelText.FullDiagnostics)
-                Log.Connection(2,$"{Log.Ip()}:{port}",null,retained?"retained pin kept":"created");
+            timer.Start();
+            _=ShowNetwork();
+            RestoreWebCast();
+            ShowDeviceBadge(node.Name);
+            await node.Refresh();
         }catch(Exception ex){Waiting.Text=ex.Message;}}
     /// <summary>
     /// Work queued after closing has begun is dropped, so late host callbacks do not touch a window
     /// that is shutting down.
     /// </summary>
     void Dispatch(Action work)=>Dispatcher.BeginInvoke(()=>{if(!closing)work();});
+    /// <summary>
+    /// Work for a received file runs only while that file, or the opening it came from, is still
+    /// shown; work for an older generation is dropped.
+    /// </summary>
+    void Dispatch(long? generation,Action work)=>Dispatch(()=>{if(CurrentGeneration(generation))work();});
+    Task Dispatch(long? generation,Action work,CancellationToken token)=>
+        Dispatcher.InvokeAsync(()=>{if(!closing&&CurrentGeneration(generation))work();},DispatcherPriority.Normal,token).Task;
+    bool CurrentGeneration(long? generation)=>generation is null||tiles.Keys.Any(c=>c.MediaFile.Generation==generation)
+        ||selectedPlayer?.Opening.Generation==generation||selectedFrames?.Opening.Generation==generation;
 }

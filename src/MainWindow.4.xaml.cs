@@ -26,7 +26,7 @@ namespace TalriRel.Windows
     public partial class MainWindow : Window
     {
         void QueueDecodedFrame(ReceivedTile tile, WriteableBitmap bitmap, byte[] bytes,
-            long? position, int seek = 0)
+            long? position = null, int seek = 0)
         {
             lock (tile)
             {
@@ -216,6 +216,44 @@ namespace TalriRel.Windows
             if (element is FileFramePlayer player)
                 player.SetWallPlacement(matrix, width, height, wall);
             else element.RenderTransform = new MatrixTransform(matrix);
+        }
+        /// <summary>
+        /// Applies the cast's state after a command of its sender to the tile's player: the frame
+        /// player follows play, loop, speed, seek and volume; the system player plays or pauses and
+        /// takes the seek at once.
+        /// </summary>
+        void UpdatePlayback(Incoming cast, string command)
+        {
+            if (!tiles.TryGetValue(cast, out var tile)) return;
+            bool muted = tile.Muted || cast.StreamMuted;
+            tile.DecoderAudio?.Volume(muted, cast.StreamVolume);
+            if (tile.Video is { } video) { video.Volume = cast.StreamVolume; video.IsMuted = muted; }
+            tile.FileFrames?.SetVolume(cast.StreamVolume, muted);
+            if (command == "volume") return;
+            tile.AppliedPlaybackRevision = Interlocked.Read(in cast.EffectivePlaybackRevision);
+            if (tile.FileFrames is { } frames)
+            {
+                frames.SetLoop(cast.Loop);
+                frames.SetSpeed(cast.Speed);
+                if (tile.AppliedSeek != cast.SeekSequence)
+                {
+                    long position;
+                    lock (cast)
+                    {
+                        tile.AppliedSeek = cast.SeekSequence;
+                        position = cast.Play && cast.FileStart is { } start && start.Revision == tile.AppliedPlaybackRevision
+                            ? TalriRelNode.FilePositionAt(start.Position, start.At, TalriRelNode.MonotonicNs(), cast.Duration, cast.Loop)
+                            : cast.SeekPosition;
+                    }
+                    frames.Seek(Math.Max(0, position));
+                }
+                frames.SetPlaying(cast.Play && !cast.Completed);
+            }
+            else if (tile.Video is { } player)
+            {
+                if (cast.Play) player.Play(); else player.Pause();
+                ApplyPendingFileSeek(tile, player);
+            }
         }
         static void SampleNativeFile(ReceivedTile tile, MediaElement video)
         {

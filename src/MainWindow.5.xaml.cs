@@ -1,8 +1,3 @@
-using TalriRel.Core;
-using TalriRel.Core.Crypto;
-using TalriRel.Core.Identity;
-using TalriRel.Core.Protocol;
-using TalriRel.Core.Transport;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Web.WebView2.Core;
@@ -20,7 +15,6 @@ using Windows.Graphics.Capture;
 using Windows.Media.Capture;
 using Windows.Media.Capture.Frames;
 using Window = System.Windows.Window;
-using TalriRel.Core.Cast;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -87,7 +81,7 @@ public partial class MainWindow : Window
         public bool LiveUpdatePending;
         public bool ArrivalAnnounced;
         public Action? NativeFirstPicture;
-        public (WriteableBitmap Target, byte[] Pixels, long? Timestamp, int Width)? PendingDecodedFrame;
+        public (WriteableBitmap Bitmap, byte[] Bytes, long? Position, int Seek)? PendingDecodedFrame;
         public System.Windows.Threading.DispatcherOperation? PendingFrameDraw;
         /// <summary>
         /// -1 means no file seek has been painted yet, so the first seek always differs.

@@ -18,7 +18,6 @@ using System.Windows.Media;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Win32;
-using Velsaren;
 using Windows.Graphics.Capture;
 using Windows.Media.Core;
 using Windows.Media.Playback;
@@ -26,7 +25,7 @@ using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.Win32;
 using Windows.Win32.UI.WindowsAndMessaging;
-using WF = System.Windows.Forms;
+using System.IO;
 using SWC = System.Windows.Controls;
 
 namespace TalriRel.Windows;

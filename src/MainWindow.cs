@@ -334,8 +334,17 @@ public partial class MainWindow
             await Task.WhenAll(batch.Select(RequestIncoming));
         }
         else if (extendMode) BeginWall();
-        else await BeginCast();
+        else await BeginCast(false);
     }
+    /// <summary>
+    /// A menu of choices under its owner. The dock's menus (addForward) open above it, toward the
+    /// page, since the dock lies at the window's foot.
+    /// </summary>
+    private ContextMenu ChoiceMenu(FrameworkElement? owner, bool addForward) => new()
+    {
+        PlacementTarget = owner,
+        Placement = addForward ? PlacementMode.Top : PlacementMode.Bottom,
+    };
     private void OpenCastMenu(object sender, RoutedEventArgs e)
     {
         var owner = (Button)sender;

@@ -4,6 +4,9 @@ namespace TalriRel.Windows;
 
 static class Program
 {
+    [STAThread]
+    static void Main() => new System.Windows.Application().Run(new MainWindow());
+
     internal static class Log
     {
         /// <summary>

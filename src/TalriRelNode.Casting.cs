@@ -21,10 +21,11 @@ internal sealed partial class TalriRelNode
     private static readonly FileExtensionContentTypeProvider ContentTypes = new();
 
     private sealed record Offer(string Node, string Cast, string Name, int Port, string Kind, string Path,
-        long Length, string Suffix, bool Loop, bool Wait, WallTile? Wall = null, string? Numbering = null, string? ReturnTicket = null);
+        long Length, string Suffix, bool Loop, bool Wait, WallTile? Wall = null, string? Numbering = null, string? ReturnTicket = null,
+        int LivePort = 0, string? Code = null);
     private sealed record Command(string Node, string Cast, string Op, long Position = 0, long StartInMs = 0);
     private sealed record CastReference(string Node, string Cast);
-    private sealed record DisplayReport(string State, long Position, long Duration);
+    private sealed record DisplayReport(string State, long Position, long Duration, bool Stall = false);
 
     /// <summary>One display of the current cast, as its reports leave it.</summary>
     private sealed class Display(Peer peer)
@@ -32,6 +33,7 @@ internal sealed partial class TalriRelNode
         public readonly Peer Peer = peer;
         public string State = "Preparing";
         public long Position = -1, Duration;
+        public bool Stall;
         public int Misses;
     }
 
@@ -85,7 +87,9 @@ internal sealed partial class TalriRelNode
                 if (left.Contains((node, cast))) return Results.Ok(new DisplayReport("Left", -1, 0));
                 if (!received.TryGetValue((node, cast), out var shown)) return Results.NotFound();
                 return Results.Ok(new DisplayReport(shown.Failed ? "Failed" : shown.Prepared ? "Playing" : "Preparing",
-                    shown.Position, shown.Duration));
+                    shown.Position, shown.Duration,
+                    // A picture that stood still on the network in the last five seconds.
+                    Environment.TickCount64 - Interlocked.Read(ref shown.LastVisibleStallMs) < 5000));
             }
         });
     }
@@ -111,7 +115,7 @@ internal sealed partial class TalriRelNode
             if (outgoing is not { } current) return [];
             lock (current)
                 return [.. current.Displays.Values.Select(d => new SenderDisplay(d.Peer.Node, d.Peer.Name, d.State,
-                    d.State == "Playing" ? d.Position : -1))];
+                    d.State == "Playing" ? d.Position : -1, d.Stall))];
         }
     }
 
@@ -141,7 +145,7 @@ internal sealed partial class TalriRelNode
     /// started on every display from one anchor.
     /// </summary>
     public async Task<int> Send(string? file, string kind, Peer[] peers, IReadOnlyDictionary<string, WallTile> layout,
-        string videoMode, Numbering? numbers, string? returnTicket)
+        string videoMode, LiveSource? live, Numbering? numbers, string? returnTicket)
     {
         await StopSending();
         // A video announced to the displays keeps its announcement's id, so they find what they opened.
@@ -149,6 +153,7 @@ internal sealed partial class TalriRelNode
         { Loop = videoMode != "once" };
         outgoing = current;
         (current.Numbering, current.ReturnTicket) = (numbers?.Id, returnTicket);
+        if (live is not null) Share(live, current);
         var accepted = await Task.WhenAll(current.Displays.Values.Select(d => OfferTo(current, d)));
         if (kind == "video")
         {
@@ -162,8 +167,9 @@ internal sealed partial class TalriRelNode
     private async Task<bool> OfferTo(Outgoing current, Display display)
     {
         var offer = new Offer(nodeId, current.Id, Name, Port, current.Kind, $"/peer/media/{current.Id}/media{current.Suffix}",
-            new FileInfo(current.File!).Length, current.Suffix, current.Loop, current.Kind == "video",
-            current.Layout.GetValueOrDefault(display.Peer.Node), current.Numbering, current.ReturnTicket);
+            current.File is null ? 0 : new FileInfo(current.File).Length, current.Suffix, current.Loop, current.Kind == "video",
+            current.Layout.GetValueOrDefault(display.Peer.Node), current.Numbering, current.ReturnTicket,
+            LiveSource.Port, SharedCapture?.Code);
         bool accepted;
         try
         {
@@ -212,7 +218,9 @@ internal sealed partial class TalriRelNode
                     lock (current)
                     {
                         if (report is null) { if (++display.Misses >= 3) display.State = "Failed"; return; }
-                        (display.State, display.Position, display.Duration, display.Misses) = (report.State, report.Position, report.Duration, 0);
+                        (display.State, display.Position, display.Duration, display.Stall, display.Misses) = (report.State, report.Position, report.Duration, report.Stall, 0);
+                        // A display that left no longer reads the screen.
+                        if (report.State == "Left") SharedCapture?.RemoveTargets([display.Peer]);
                     }
                 }));
         }
@@ -248,6 +256,12 @@ internal sealed partial class TalriRelNode
             try { using var _ = await http.PostAsJsonAsync(Url(display.Peer, "/peer/stop"), stop); }
             catch (HttpRequestException) { }
         }));
+        // The screen's capture ends with the cast that shared it.
+        if (current.Kind == "live" && SharedCapture is { } live)
+        {
+            SharedCapture = null;
+            await live.DisposeAsync();
+        }
     }
 
     // ---- Receiver ----
@@ -271,7 +285,8 @@ internal sealed partial class TalriRelNode
             if (await OpenCache(uri, offer.Length) is not { } opened) return false;
             (cache, head) = opened;
         }
-        var cast = new Incoming(Interlocked.Increment(ref nextCast), offer.Kind, uri, offer.Wall, offer.Loop, offer.Wait, from, offer.Port)
+        var cast = new Incoming(Interlocked.Increment(ref nextCast), offer.Kind, uri, offer.Wall, offer.Loop, offer.Wait, from,
+            offer.Kind == "live" ? offer.LivePort : offer.Port, offer.Code)
         { Suffix = offer.Suffix, FileCache = cache, SelectionHead = head, SelectedOpening = opening, RequestedScreen = Invited(offer.ReturnTicket) };
         if (cache is not null) Renderings.Add(cast, new Uri($"http://127.0.0.1:{Port}/peer/incoming/{cast.Id}/media{cast.Suffix}"));
         Incoming? replaced;
@@ -284,6 +299,7 @@ internal sealed partial class TalriRelNode
             incoming.Add(cast);
         }
         if (replaced is not null) await CloseIncoming(replaced);
+        if (offer.Kind == "live") TakePreview(offer.Node, cast);
         PresentExternal(cast);
         await Renumber(offer.Node, offer.Numbering, cast);
         return true;

@@ -17,6 +17,8 @@ internal sealed partial class TalriRelNode
 
     /// <summary>While false, a request is refused without asking; the window keeps it current.</summary>
     public bool ScreenPromptAvailable { get; set; }
+    /// <summary>The mode the window's user chose to cast in; one who invites screens is receiving.</summary>
+    public string SelectedSender { private get; set; } = "";
     // The asker's open requests, and the tickets whose screen is on its way.
     private readonly Dictionary<string, CancellationTokenSource> asking = [];
     private readonly HashSet<string> invited = [];

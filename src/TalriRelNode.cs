@@ -72,6 +72,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     private readonly Action<Peer, string> answerQuick;
     private readonly Action rejectQuick;
     private readonly Action<MeetingLink, bool> announceLive;
+    private readonly Action startFailed;
     private readonly object gate = new();
     private readonly HashSet<Incoming> incoming = [], shown = [];
     private readonly ConcurrentDictionary<IPAddress, byte> added = new();
@@ -90,8 +91,9 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     public TalriRelNode(int width, int height, Action<Incoming> show, Func<Incoming, Task> remove,
         Action<Incoming, string> report, Action<ReceivedOpening> prepare, Action<ReceivedOpening> retire,
         Func<int?, Task> waitingNumber, Action<Peer, string> answerQuick, Action rejectQuick,
-        Action<MeetingLink, bool> announceLive, int port = DefaultPort, string? stateFolder = null)
+        Action<MeetingLink, bool> announceLive, Action startFailed, int port = DefaultPort, string? stateFolder = null)
     {
+        this.startFailed = startFailed;
         (this.answerQuick, this.rejectQuick, this.announceLive) = (answerQuick, rejectQuick, announceLive);
         (this.width, this.height, this.show, this.remove, this.report, Port) = (width, height, show, remove, report, port);
         (this.prepare, this.retire, this.waitingNumber) = (prepare, retire, waitingNumber);
@@ -141,8 +143,8 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         lock (gate)
             return new Peer(nodeId, boot, generation, number, IPAddress.None, Port, Name, width, height, Invitation,
                 request, IsSending, Environment.TickCount64, ReceivingWall, IncomingCount: incoming.Count,
-                // Another computer may ask for this screen only while it shows nothing and its user can be asked.
-                ScreenRequestState: incoming.Count > 0 ? 2 : ScreenPromptAvailable ? 0 : 3);
+                // Another computer may ask for this screen only while it receives nothing and its user can be asked.
+                ScreenRequestState: incoming.Count > 0 || SelectedSender == "pull" ? 2 : ScreenPromptAvailable ? 0 : 3);
     }
 
     public async Task Start()
@@ -158,6 +160,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         MapNumbers(web);
         MapInvite(web);
         MapMeetings(web);
+        MapLive(web);
         // Presence asked for by address carries sequence 0: it is not a beacon in order, and the
         // asker's discovery merges it with what it has heard.
         web.MapGet("/peer/presence", () => Results.Bytes(Beacon.Encode(Presence(false, 0), IncomingCount), "application/octet-stream"));

@@ -27,7 +27,7 @@ public class CastingTests
         await using var sender = await TestNode.Start();
         await using var receiver = await TestNode.Start();
         var file = TempFile(".png", 200_000);
-        Assert.Equal(1, await sender.Node.Send(file, "image", [receiver.AsDisplay("d1")], NoWall, "loop", null, null));
+        Assert.Equal(1, await sender.Node.Send(file, "image", [receiver.AsDisplay("d1")], NoWall, "loop", null, null, null));
         var cast = await receiver.Shown.Next();
         Assert.Equal(("image", true), (cast.Kind, cast.Play));
         Assert.Equal(File.ReadAllBytes(file), await Http.GetByteArrayAsync(cast.Uri));
@@ -41,7 +41,7 @@ public class CastingTests
         await using var sender = await TestNode.Start();
         await using var receiver = await TestNode.Start();
         var file = TempFile(".mp4", 1_500_000);
-        Assert.Equal(1, await sender.Node.Send(file, "video", [receiver.AsDisplay("d1")], NoWall, "loop", null, null));
+        Assert.Equal(1, await sender.Node.Send(file, "video", [receiver.AsDisplay("d1")], NoWall, "loop", null, null, null));
         var cast = await receiver.Shown.Next();
         Assert.Equal((cast, "play"), await receiver.Reports.Next());
         Assert.True(cast is { GroupFile: true, Play: true, Loop: true, FileStart: not null });
@@ -69,7 +69,7 @@ public class CastingTests
         var absent = TestNode.FreePort();
         var file = TempFile(".png", 1000);
         Assert.Equal(1, await sender.Node.Send(file, "image", [receiver.AsDisplay("d1"),
-            receiver.AsDisplay("d2") with { Port = absent }], NoWall, "loop", null, null));
+            receiver.AsDisplay("d2") with { Port = absent }], NoWall, "loop", null, null, null));
         string State(string id) => sender.Node.SenderDisplays.Single(d => d.Id == id).State;
         Assert.Equal(("Preparing", "Failed"), (State("d1"), State("d2")));
 

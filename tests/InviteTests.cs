@@ -24,7 +24,7 @@ public class InviteTests
         Assert.Equal((true, ticket), (answer.Accepted, answer.Return));
         // The cast back carries the ticket; the asker knows it for the screen it asked for.
         await asked.Node.Send(CastingTests.TempFile(".png", 100), "image", [asker.AsDisplay("a")],
-            new Dictionary<string, WallTile>(), "loop", null, answer.Return);
+            new Dictionary<string, WallTile>(), "loop", null, null, answer.Return);
         Assert.True((await asker.Shown.Next()).RequestedScreen);
     }
 

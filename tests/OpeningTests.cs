@@ -23,7 +23,7 @@ public class OpeningTests
             Assert.Equal(File.ReadAllBytes(file), media.ToArray());
         }
 
-        Assert.Equal(1, await sender.Node.Send(file, "video", [display], new Dictionary<string, WallTile>(), "loop", null, null));
+        Assert.Equal(1, await sender.Node.Send(file, "video", [display], new Dictionary<string, WallTile>(), "loop", null, null, null));
         var cast = await receiver.Shown.Next();
         Assert.Same(opening, cast.SelectedOpening);
         Assert.False(receiver.Node.IsPendingOpening(opening));

@@ -30,7 +30,7 @@ sealed class TestNode : IAsyncDisposable
         opening => Prepared.Writer.TryWrite(opening), opening => Retired.Writer.TryWrite(opening),
         number => { Numbers.Writer.TryWrite(number); return Task.CompletedTask; },
         (viewer, ticket) => Asked.Writer.TryWrite((viewer, ticket)), () => Interlocked.Increment(ref Rejected),
-        (link, camera) => Live.Writer.TryWrite((link, camera)),
+        (link, camera) => Live.Writer.TryWrite((link, camera)), () => { },
         port, State);
 
     /// <summary>This node as a display that another node's window selected.</summary>

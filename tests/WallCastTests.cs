@@ -16,7 +16,7 @@ public class WallCastTests
         var tile = new WallTile(new WallRect(0, 0, 3840, 1080), new WallRect(1920, 0, 1920, 1080));
         var file = CastingTests.TempFile(".png", 1000);
         Assert.Equal(1, await sender.Node.Send(file, "image", [display], new Dictionary<string, WallTile> { ["d1"] = tile },
-            "loop", numbers, null));
+            "loop", null, numbers, null));
         var cast = await receiver.Shown.Next();
         Assert.Null(await receiver.Numbers.Next());
         Assert.Equal((tile, true), (cast.Wall, cast.WallSession));
