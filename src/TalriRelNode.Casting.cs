@@ -61,10 +61,9 @@ internal sealed partial class TalriRelNode
     {
         app.MapGet("/peer/media/{cast}/{name}", (HttpContext http, string cast) =>
         {
-            var from = LanAddress.Wire(http.Connection.RemoteIpAddress!);
             // Only the displays the file was offered or announced to may read it.
-            var file = outgoing is { } current && current.Id == cast && current.Displays.Values.Any(d => LanAddress.Wire(d.Peer.Address) == from)
-                ? current.File : Announced(cast, from);
+            var file = outgoing is { } current && current.Id == cast && Among(current.Displays.Values.Select(d => d.Peer), http)
+                ? current.File : Announced(cast, http);
             return file is null ? Results.NotFound() : Results.File(file, ContentType(Path.GetExtension(file)), enableRangeProcessing: true);
         });
         app.MapGet("/peer/incoming/{id:long}/{name}", ServeIncoming);
@@ -183,7 +182,22 @@ internal sealed partial class TalriRelNode
 
     private static string NewId() => Convert.ToHexStringLower(Guid.NewGuid().ToByteArray());
 
-    private static string Url(Peer peer, string path) => "http://" + LanAddress.Authority(peer.Address, peer.Port, true) + path;
+    private static string Url(Peer peer, string path) => Url(peer.Address, peer.Port, path);
+    private static string Url(IPAddress host, int port, string path) => "http://" + LanAddress.Authority(host, port, true) + path;
+
+    /// <summary>Posts a message to another installation; one that cannot be reached is left to its state.</summary>
+    private async Task Tell<T>(Peer display, string path, T message, CancellationToken token = default)
+    {
+        try { using var _ = await http.PostAsJsonAsync(Url(display, path), message, token); }
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { }
+    }
+
+    /// <summary>Whether the request comes from one of the displays.</summary>
+    private static bool Among(IEnumerable<Peer> displays, HttpContext http)
+    {
+        var from = LanAddress.Wire(http.Connection.RemoteIpAddress!);
+        return displays.Any(d => LanAddress.Wire(d.Address) == from);
+    }
 
     /// <summary>
     /// The command goes to every display still in the cast, with the anchor as a delay from now, so
@@ -196,8 +210,7 @@ internal sealed partial class TalriRelNode
     {
         Command command;
         lock (current) command = new Command(nodeId, current.Id, op, current.StartPosition, (current.StartAt - MonotonicNs()) / 1_000_000);
-        try { using var _ = await http.PostAsJsonAsync(Url(display.Peer, "/peer/command"), command, current.Life.Token); }
-        catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { }
+        await Tell(display.Peer, "/peer/command", command, current.Life.Token);
     }
 
     /// <summary>
@@ -251,11 +264,7 @@ internal sealed partial class TalriRelNode
         if (Interlocked.Exchange(ref outgoing, null) is not { } current) return;
         current.Life.Cancel();
         var stop = new CastReference(nodeId, current.Id);
-        await Task.WhenAll(current.Displays.Values.Where(d => d.State is not "Failed").Select(async display =>
-        {
-            try { using var _ = await http.PostAsJsonAsync(Url(display.Peer, "/peer/stop"), stop); }
-            catch (HttpRequestException) { }
-        }));
+        await Task.WhenAll(current.Displays.Values.Where(d => d.State is not "Failed").Select(d => Tell(d.Peer, "/peer/stop", stop)));
         // The screen's capture ends with the cast that shared it.
         if (current.Kind == "live" && SharedCapture is { } live)
         {
@@ -274,7 +283,7 @@ internal sealed partial class TalriRelNode
     {
         if (closing) return false;
         from = LanAddress.Normalize(from);
-        var uri = new Uri("http://" + LanAddress.Authority(from, offer.Port, true) + offer.Path);
+        var uri = new Uri(Url(from, offer.Port, offer.Path));
         IncomingVideoCache? cache = null;
         byte[] head = [];
         // A video this display opened when it was announced starts from that opening.

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net.Http;
-using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
@@ -81,11 +80,7 @@ internal sealed partial class TalriRelNode
                     changes.Add((added, "/peer/preview", new LiveSelect(nodeId, current.Id, Port)));
             }
             foreach (var change in changes)
-                announcing = announcing.ContinueWith(async _ =>
-                {
-                    try { using var answer = await http.PostAsJsonAsync(Url(change.Display, change.Path), change.Message); }
-                    catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
-                }).Unwrap();
+                announcing = announcing.ContinueWith(_ => Tell(change.Display, change.Path, change.Message)).Unwrap();
         }
     }
 
@@ -94,10 +89,8 @@ internal sealed partial class TalriRelNode
         // The sender: the preview stream, for the displays told about it.
         app.MapGet("/peer/preview/{id}", async (HttpContext http, string id) =>
         {
-            var from = LanAddress.Wire(http.Connection.RemoteIpAddress!);
             LiveSource? source;
-            lock (gate) source = preview is { } current && current.Id == id
-                && current.Displays.Values.Any(d => LanAddress.Wire(d.Address) == from) ? current.Source : null;
+            lock (gate) source = preview is { } current && current.Id == id && Among(current.Displays.Values, http) ? current.Source : null;
             if (source is null) { http.Response.StatusCode = 404; return; }
             try { await source.WriteSelected(http.Response.Body, http.RequestAborted); }
             catch (Exception e) when (e is IOException or OperationCanceledException or TimeoutException) { }
@@ -106,8 +99,7 @@ internal sealed partial class TalriRelNode
         app.MapPost("/peer/preview", (HttpContext http, LiveSelect select) =>
         {
             var stop = new CancellationTokenSource();
-            var uri = "http://" + LanAddress.Authority(LanAddress.Normalize(http.Connection.RemoteIpAddress!), select.Port, true)
-                + "/peer/preview/" + select.Id;
+            var uri = Url(LanAddress.Normalize(http.Connection.RemoteIpAddress!), select.Port, "/peer/preview/" + select.Id);
             lock (gate)
             {
                 if (previews.Remove(select.Node, out var old)) old.Stop.Cancel();

@@ -78,8 +78,7 @@ internal sealed partial class TalriRelNode
             if (message["op"]?.GetValue<string>() == "close") { if (link.Window == windowKey) link.Window = ""; }
             else if (windowKey != "") link.Window = windowKey;
         }
-        var url = "http://" + LanAddress.Authority(link.Address, link.Port, true) + "/peer/meeting/" + link.Token;
-        using var answer = await http.PostAsJsonAsync(url, message);
+        using var answer = await http.PostAsJsonAsync(Url(link.Address, link.Port, "/peer/meeting/" + link.Token), message);
         answer.EnsureSuccessStatusCode();
     }
 

@@ -2,7 +2,6 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
@@ -17,7 +16,7 @@ internal sealed partial class TalriRelNode
     /// <summary>The chosen video and the displays told about it.</summary>
     private sealed class Selection(string file)
     {
-        public readonly string Id = NewId(), File = file;
+        public readonly string Id = NewId(), File = file, Suffix = Path.GetExtension(file).ToLowerInvariant();
         public readonly Dictionary<string, Peer> Displays = [];
     }
 
@@ -58,17 +57,14 @@ internal sealed partial class TalriRelNode
         }
     }
 
-    private async Task Announce(Peer display, Selection of, bool open)
+    private Task Announce(Peer display, Selection of, bool open)
     {
-        try
-        {
-            using var _ = open
-                ? await http.PostAsJsonAsync(Url(display, "/peer/select"), new Offer(nodeId, of.Id, Name, Port, "video",
-                    $"/peer/media/{of.Id}/media{Path.GetExtension(of.File).ToLowerInvariant()}", new FileInfo(of.File).Length,
-                    Path.GetExtension(of.File).ToLowerInvariant(), true, true))
-                : await http.PostAsJsonAsync(Url(display, "/peer/unselect"), new CastReference(nodeId, of.Id));
-        }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException) { }
+        if (!open) return Tell(display, "/peer/unselect", new CastReference(nodeId, of.Id));
+        long length;
+        try { length = new FileInfo(of.File).Length; }
+        catch (IOException) { return Task.CompletedTask; }
+        return Tell(display, "/peer/select", new Offer(nodeId, of.Id, Name, Port, "video",
+            $"/peer/media/{of.Id}/media{of.Suffix}", length, of.Suffix, true, true));
     }
 
     private string? SelectionId(string? file)
@@ -77,11 +73,9 @@ internal sealed partial class TalriRelNode
     }
 
     /// <summary>The announced file with that id, when the asking address is one of its displays.</summary>
-    private string? Announced(string id, string from)
+    private string? Announced(string id, HttpContext http)
     {
-        lock (gate)
-            return selection is { } current && current.Id == id
-                && current.Displays.Values.Any(d => LanAddress.Wire(d.Address) == from) ? current.File : null;
+        lock (gate) return selection is { } current && current.Id == id && Among(current.Displays.Values, http) ? current.File : null;
     }
 
     // ---- Receiver ----
@@ -90,7 +84,7 @@ internal sealed partial class TalriRelNode
     {
         app.MapPost("/peer/select", async (HttpContext http, Offer offer) =>
         {
-            var uri = new Uri("http://" + LanAddress.Authority(LanAddress.Normalize(http.Connection.RemoteIpAddress!), offer.Port, true) + offer.Path);
+            var uri = new Uri(Url(LanAddress.Normalize(http.Connection.RemoteIpAddress!), offer.Port, offer.Path));
             if (closing || await OpenCache(uri, offer.Length) is not { } opened) return Results.Ok(false);
             var opening = new ReceivedOpening(uri, opened.Cache, opened.Head);
             ReceivedOpening? replaced;

@@ -1,5 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 
 namespace TalriRel.Windows;
@@ -26,12 +24,6 @@ internal sealed partial class TalriRelNode
 
     public Task CloseNumbers(Numbering? numbers) => numbers is null ? Task.CompletedTask
         : Task.WhenAll(numbers.Displays.Select(display => Tell(display, "/peer/unnumber", new NumberMessage(nodeId, numbers.Id))));
-
-    private async Task Tell(Peer display, string path, NumberMessage message)
-    {
-        try { using var _ = await http.PostAsJsonAsync(Url(display, path), message); }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
-    }
 
     /// <summary>True while the display is part of the wall this node sends and has not left or failed.</summary>
     public bool PlayingOnWall(string node)

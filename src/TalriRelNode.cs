@@ -192,7 +192,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         var asked = Environment.TickCount64;
         try
         {
-            var bytes = await http.GetByteArrayAsync("http://" + LanAddress.Authority(host, DefaultPort, true) + "/peer/presence");
+            var bytes = await http.GetByteArrayAsync(Url(host, DefaultPort, "/peer/presence"));
             if (Beacon.Decode(bytes, host) is not { } peer) return false;
             added[host] = 0;
             discovery.RememberPresence(peer, asked);
@@ -278,8 +278,11 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         await dlna.DisposeAsync();
         Incoming[] open;
         ReceivedOpening[] pending;
-        lock (gate) (open, pending) = ([.. incoming], [.. openings.Values]);
-        lock (gate) openings.Clear();
+        lock (gate)
+        {
+            (open, pending) = ([.. incoming], [.. openings.Values]);
+            openings.Clear();
+        }
         foreach (var opening in pending) await Drop(opening);
         foreach (var left in open) await CloseIncoming(left);
         await discovery.DisposeAsync();
