@@ -104,11 +104,12 @@ sealed class Incoming(long id, string kind, Uri uri, WallTile? wall, bool loop, 
     public sealed class PlayedFile(Incoming cast)
     {
         public long Generation { get; } = TalriRelNode.NextFileGeneration();
-        /* What the player learned on opening: the length, and whether the file has pictures. */
+        /* What the player learned on opening: the length, and whether the file has pictures; an opened file is prepared. */
         public void MediaInformation(long durationNs, bool video)
         {
             if (durationNs > 0) System.Threading.Interlocked.Exchange(ref cast.Duration, durationNs / 1_000_000);
             cast.pictures = video;
+            cast.Prepared = true;
         }
     }
     PlayedFile? mediaFile;

@@ -289,6 +289,9 @@ public partial class MainWindow
 
     void FirstPicture(ReceivedTile tile)
     {
+        // A video that arrived paused and hidden shows at its first picture once it plays; a
+        // hidden join reveals itself when it reaches the sender.
+        if (tile.Cast.Play && tile.JoiningFileRender == null) tile.Media.Opacity = 1;
         // An arrival is announced once per tile. The arrival animation runs only when the home
         // view is visible and the window is not minimised, small, focused on a tile or showing a
         // number.

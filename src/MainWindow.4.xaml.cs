@@ -265,7 +265,7 @@ namespace TalriRel.Windows
             tile.Cast.SampleNativeFilePosition(position, stampedAt, (float)video.SpeedRatio,
                 tile.AppliedPlaybackRevision, video.IsBuffering);
             if (tile.NativeFirstPicture != null && tile.Cast.Play && tile.Cast.Moving &&
-                video.NaturalVideoWidth > 0 && !video.IsBuffering && tile.Media.Opacity > 0)
+                video.NaturalVideoWidth > 0 && !video.IsBuffering)
             {
                 tile.NativeFirstPicture();
                 tile.NativeFirstPicture = null;

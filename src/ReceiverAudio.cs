@@ -81,12 +81,13 @@ internal sealed class ReceiverAudio : IDisposable
         var playback = current = new();
         async Task decode() {
             var start = new ProcessStartInfo(TalriRelNode.FFmpeg, new string[] {
-                "-hide_banner","-loglevel","warning","-f","f32le","-ar","48000","-ac","2"}) {
+                "-hide_banner","-loglevel","warning"}) {
                 RedirectStandardInput = feed, RedirectStandardOutput = true, RedirectStandardError = true,
                 CreateNoWindow = true
             };
             foreach (string word in input) start.ArgumentList.Add(word);
-            start.ArgumentList.Add("pipe:1");
+            // The output's options come after the input, so FFmpeg does not take them for the input's.
+            foreach (string word in new[] {"-f","f32le","-ar","48000","-ac","2","pipe:1"}) start.ArgumentList.Add(word);
             Process? decoder = null;
             CancellationTokenRegistration registration = default;
             try {

@@ -67,14 +67,15 @@ public class CastingTests
         await using var sender = await TestNode.Start();
         await using var receiver = await TestNode.Start();
         var absent = TestNode.FreePort();
-        var file = TempFile(".png", 1000);
-        Assert.Equal(1, await sender.Node.Send(file, "image", [receiver.AsDisplay("d1"),
+        var file = TempFile(".mp4", 1000);
+        Assert.Equal(1, await sender.Node.Send(file, "video", [receiver.AsDisplay("d1"),
             receiver.AsDisplay("d2") with { Port = absent }], NoWall, "loop", null, null, null));
         string State(string id) => sender.Node.SenderDisplays.Single(d => d.Id == id).State;
         Assert.Equal(("Preparing", "Failed"), (State("d1"), State("d2")));
 
         var cast = await receiver.Shown.Next();
-        cast.Prepared = true;
+        // The display's player has opened the file.
+        cast.MediaFile.MediaInformation(2_000_000_000, true);
         await ChannelWait.Until(() => State("d1") == "Playing");
         await receiver.Node.CloseIncoming(cast);
         await ChannelWait.Until(() => State("d1") == "Left");
