@@ -22,6 +22,8 @@ internal sealed class Discovery : IAsyncDisposable
     private Task? receiver6;
     private Task? advertiser;
     private string selfNode = "";
+    /// <summary>Runs after each beacon: the node asks the hosts it knows by address.</summary>
+    public Func<Task> Beaconing { private get; init; } = () => Task.CompletedTask;
 
     public Discovery(Func<bool, Peer> self)
     {
@@ -247,6 +249,7 @@ internal sealed class Discovery : IAsyncDisposable
                 }
             }
             await Send(false, null, token).ConfigureAwait(false);
+            await Beaconing().ConfigureAwait(false);
         }
     }
 

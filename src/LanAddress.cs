@@ -68,14 +68,15 @@ static class LanAddress
 
     /// <summary>
     /// The host and port part of a URL: IPv6 in brackets, with its zone only when scoped is set,
-    /// since a zone means nothing to another host.
+    /// since a zone means nothing to another host; the zone is written plainly, as the HTTP client
+    /// reads it.
     /// </summary>
     public static string Authority(IPAddress address, int port, bool scoped)
     {
         address = Normalize(address);
         if (address.AddressFamily != AddressFamily.InterNetworkV6) return address + ":" + port;
         var host = new IPAddress(address.GetAddressBytes()).ToString();
-        return "[" + host + (scoped && address.ScopeId > 0 ? "%25" + address.ScopeId : "") + "]:" + port;
+        return "[" + host + (scoped && address.ScopeId > 0 ? "%" + address.ScopeId : "") + "]:" + port;
     }
 
     public static IPAddress Normalize(IPAddress address) => address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;

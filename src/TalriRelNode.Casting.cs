@@ -146,7 +146,7 @@ internal sealed partial class TalriRelNode
     public async Task<int> Send(string? file, string kind, Peer[] peers, IReadOnlyDictionary<string, WallTile> layout,
         string videoMode, LiveSource? live, Numbering? numbers, string? returnTicket)
     {
-        await StopSending();
+        await StopSending(live);
         // A video announced to the displays keeps its announcement's id, so they find what they opened.
         var current = new Outgoing(SelectionId(file) ?? NewId(), kind, file, peers, layout)
         { Loop = videoMode != "once" };
@@ -172,7 +172,8 @@ internal sealed partial class TalriRelNode
         bool accepted;
         try
         {
-            using var answer = await http.PostAsJsonAsync(Url(display.Peer, "/peer/offer"), offer, current.Life.Token);
+            // The display fetches a video's head before it answers, which takes what the download needs.
+            using var answer = await Reach(display.Peer, "/peer/offer", url => patientHttp.PostAsJsonAsync(url, offer, current.Life.Token), current.Life.Token);
             accepted = answer.IsSuccessStatusCode && await answer.Content.ReadFromJsonAsync<bool>(current.Life.Token);
         }
         catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { accepted = false; }
@@ -188,15 +189,36 @@ internal sealed partial class TalriRelNode
     /// <summary>Posts a message to another installation; one that cannot be reached is left to its state.</summary>
     private async Task Tell<T>(Peer display, string path, T message, CancellationToken token = default)
     {
-        try { using var _ = await http.PostAsJsonAsync(Url(display, path), message, token); }
+        try { using var _ = await Reach(display, path, url => http.PostAsJsonAsync(url, message, token), token); }
         catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { }
     }
 
-    /// <summary>Whether the request comes from one of the displays.</summary>
-    private static bool Among(IEnumerable<Peer> displays, HttpContext http)
+    /// <summary>
+    /// Makes a request to a display at each of its routes in discovery's order until one answers,
+    /// and reports each outcome; an answer with any status is reached. The last failure is thrown.
+    /// </summary>
+    private async Task<T> Reach<T>(Peer display, string path, Func<string, Task<T>> request, CancellationToken token)
+    {
+        var routes = discovery.Routes(display);
+        for (var i = 0; ; i++)
+            try
+            {
+                var answer = await request(Url(routes[i], path));
+                discovery.ReportReachability(routes[i], true);
+                return answer;
+            }
+            catch (Exception e) when (e is HttpRequestException { StatusCode: null } or TaskCanceledException && !token.IsCancellationRequested)
+            {
+                discovery.ReportReachability(routes[i], false);
+                if (i == routes.Length - 1) throw;
+            }
+    }
+
+    /// <summary>Whether the request comes from one of the displays, at any of their routes.</summary>
+    private bool Among(IEnumerable<Peer> displays, HttpContext http)
     {
         var from = LanAddress.Wire(http.Connection.RemoteIpAddress!);
-        return displays.Any(d => LanAddress.Wire(d.Address) == from);
+        return displays.SelectMany(discovery.Routes).Any(d => LanAddress.Wire(d.Address) == from);
     }
 
     /// <summary>
@@ -226,8 +248,13 @@ internal sealed partial class TalriRelNode
                 await Task.WhenAll(current.Displays.Values.Where(d => d.State is "Preparing" or "Playing").Select(async display =>
                 {
                     DisplayReport? report = null;
-                    try { report = await http.GetFromJsonAsync<DisplayReport>(Url(display.Peer, $"/peer/state/{nodeId}/{current.Id}"), current.Life.Token); }
-                    catch (HttpRequestException) { }
+                    try
+                    {
+                        report = await Reach(display.Peer, $"/peer/state/{nodeId}/{current.Id}",
+                            url => http.GetFromJsonAsync<DisplayReport>(url, current.Life.Token), current.Life.Token);
+                    }
+                    // A timed-out ask is an unanswered one; only the cast's end stops the watch.
+                    catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !current.Life.IsCancellationRequested) { }
                     lock (current)
                     {
                         if (report is null) { if (++display.Misses >= 3) display.State = "Failed"; return; }
@@ -258,15 +285,15 @@ internal sealed partial class TalriRelNode
         if (await OfferTo(current, display) && current.Kind == "video") await CommandOne(current, display, "play");
     }
 
-    /// <summary>Ends the cast on every display and releases the file.</summary>
-    public async Task StopSending()
+    /// <summary>Ends the cast on every display and releases the file; a new cast keeps the capture it shares.</summary>
+    public async Task StopSending(LiveSource? keep = null)
     {
         if (Interlocked.Exchange(ref outgoing, null) is not { } current) return;
         current.Life.Cancel();
         var stop = new CastReference(nodeId, current.Id);
         await Task.WhenAll(current.Displays.Values.Where(d => d.State is not "Failed").Select(d => Tell(d.Peer, "/peer/stop", stop)));
         // The screen's capture ends with the cast that shared it.
-        if (current.Kind == "live" && SharedCapture is { } live)
+        if (current.Kind == "live" && SharedCapture is { } live && live != keep)
         {
             SharedCapture = null;
             await live.DisposeAsync();
@@ -305,6 +332,7 @@ internal sealed partial class TalriRelNode
             replaced = received.GetValueOrDefault((offer.Node, offer.Cast));
             replaced ??= received.FirstOrDefault(r => r.Key.Node == offer.Node).Value;
             received[(offer.Node, offer.Cast)] = cast;
+            left.Remove((offer.Node, offer.Cast));
             incoming.Add(cast);
         }
         if (replaced is not null) await CloseIncoming(replaced);
@@ -391,7 +419,7 @@ internal sealed partial class TalriRelNode
     /// <summary>Downloads the cast's image and decodes it into a frozen bitmap.</summary>
     public async Task<System.Windows.Media.Imaging.BitmapSource> PrepareImage(Incoming cast, CancellationToken token)
     {
-        var bytes = await http.GetByteArrayAsync(RenderingUri(cast), token);
+        var bytes = await patientHttp.GetByteArrayAsync(RenderingUri(cast), token);
         var image = new System.Windows.Media.Imaging.BitmapImage();
         image.BeginInit();
         image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;

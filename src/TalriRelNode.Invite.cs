@@ -36,8 +36,8 @@ internal sealed partial class TalriRelNode
         try
         {
             // The answer comes when the user there has decided, so the wait is long.
-            using var answer = await http.PostAsJsonAsync(Url(peer, "/peer/screen"),
-                new ScreenRequest(nodeId, boot, Name, Port, ticket), cancel.Token).WaitAsync(TimeSpan.FromMinutes(2), cancel.Token);
+            using var answer = await Reach(peer, "/peer/screen", url => patientHttp.PostAsJsonAsync(url,
+                new ScreenRequest(nodeId, boot, Name, Port, ticket), cancel.Token), cancel.Token).WaitAsync(TimeSpan.FromMinutes(2), cancel.Token);
             if (!answer.IsSuccessStatusCode || await answer.Content.ReadFromJsonAsync<ScreenAnswer>(cancel.Token) is not { Accepted: true }) return false;
             lock (gate) invited.Add(ticket);
             _ = AwaitScreen(ticket);
@@ -82,8 +82,11 @@ internal sealed partial class TalriRelNode
             if (!ScreenPromptAvailable || closing) return new ScreenAnswer(false, null);
             var waiting = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (gate) asked[request.Ticket] = waiting;
+            var from = LanAddress.Normalize(http.Connection.RemoteIpAddress!);
+            // An asker never discovered is asked for its presence, so the window finds it to cast back to.
+            if (!Peers.Any(p => p.Node == request.Node && p.Boot == request.Boot)) await AskPresence(from, request.Port);
             var viewer = Peers.FirstOrDefault(p => p.Node == request.Node && p.Boot == request.Boot)
-                ?? new Peer(request.Node, request.Boot, 0, 0, LanAddress.Normalize(http.Connection.RemoteIpAddress!), request.Port,
+                ?? new Peer(request.Node, request.Boot, 0, 0, from, request.Port,
                     request.Name, 0, 0, null, false, false, Environment.TickCount64);
             answerQuick(viewer, request.Ticket);
             try { return new ScreenAnswer(await waiting.Task.WaitAsync(http.RequestAborted), request.Ticket); }

@@ -43,7 +43,7 @@ internal sealed partial class TalriRelNode
     {
         if (SharedCapture is { } old && old != live) _ = old.DisposeAsync();
         SharedCapture = live;
-        foreach (var display in current.Displays.Values) live.Allow(display.Peer);
+        foreach (var route in current.Displays.Values.SelectMany(d => discovery.Routes(d.Peer))) live.Allow(route);
         live.Publish(current.Layout);
         live.Ended += async () =>
         {

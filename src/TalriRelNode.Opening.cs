@@ -135,7 +135,7 @@ internal sealed partial class TalriRelNode
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, uri)
             { Headers = { Range = new RangeHeaderValue(0, Math.Min(length, HeadBytes) - 1) } };
-            using var answer = await http.SendAsync(request);
+            using var answer = await patientHttp.SendAsync(request);
             head = await answer.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return null; }

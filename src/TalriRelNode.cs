@@ -75,8 +75,12 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     private readonly Action startFailed;
     private readonly object gate = new();
     private readonly HashSet<Incoming> incoming = [], shown = [];
-    private readonly ConcurrentDictionary<IPAddress, byte> added = new();
+    // Hosts added by address, and askers known by their request, with their web ports.
+    private readonly ConcurrentDictionary<IPAddress, int> added = new();
     private readonly HttpClient http = new(new SocketsHttpHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(4) };
+    // For waits bounded by their own time: a screen request's answer, an offer and a download.
+    private readonly HttpClient patientHttp = new(new SocketsHttpHandler { UseProxy = false, ConnectTimeout = TimeSpan.FromSeconds(4) })
+    { Timeout = Timeout.InfiniteTimeSpan };
     private readonly Discovery discovery;
     private readonly DesktopDlna dlna;
     private readonly DesktopAirPlay airPlay;
@@ -105,7 +109,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
             File.WriteAllText(file, (install = Guid.NewGuid()).ToString());
         InstallId = install.ToString();
         nodeId = install.ToString("N");
-        discovery = new Discovery(Self);
+        discovery = new Discovery(Self) { Beaconing = AskAdded };
         dlna = new DesktopDlna(this, InstallId, Name, port);
         airPlay = new DesktopAirPlay(this, InstallId);
         cast = new DesktopCast(this, InstallId);
@@ -181,20 +185,25 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
     public async Task Refresh()
     {
         await discovery.Refresh();
-        await Task.WhenAll(added.Keys.Select(AddDisplay));
+        await AskAdded();
     }
+
+    /// <summary>Asks the added hosts again, as discovery beacons, so they stay listed while they answer.</summary>
+    private Task AskAdded() => Task.WhenAll(added.Select(host => AskPresence(host.Key, host.Value)));
 
     /// <summary>
     /// Asks the installation at host, on the default port, for its presence; true when it answered.
     /// </summary>
-    public async Task<bool> AddDisplay(IPAddress host)
+    public Task<bool> AddDisplay(IPAddress host) => AskPresence(host, DefaultPort);
+
+    private async Task<bool> AskPresence(IPAddress host, int port)
     {
         var asked = Environment.TickCount64;
         try
         {
-            var bytes = await http.GetByteArrayAsync(Url(host, DefaultPort, "/peer/presence"));
+            var bytes = await http.GetByteArrayAsync(Url(host, port, "/peer/presence"));
             if (Beacon.Decode(bytes, host) is not { } peer) return false;
-            added[host] = 0;
+            added[host] = port;
             discovery.RememberPresence(peer, asked);
             return true;
         }
@@ -235,8 +244,12 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         if (!IsCurrent(cast)) return;
         switch (command)
         {
-            case "play": cast.Play = true; cast.NotifyFileControl(); break;
-            case "pause": cast.Play = false; cast.NotifyFileControl(); break;
+            case "play" or "pause":
+                // A deferred cast's first command starts it where its sender asked.
+                if (cast.SeekSequence == 0) cast.SeekFile(cast.DesiredPosition);
+                cast.Play = command == "play";
+                cast.NotifyFileControl();
+                break;
             case "seek": cast.SeekFile(cast.DesiredPosition); break;
         }
         report(cast, command);
@@ -288,5 +301,6 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         await discovery.DisposeAsync();
         if (web is not null) await web.DisposeAsync();
         http.Dispose();
+        patientHttp.Dispose();
     }
 }

@@ -3,6 +3,10 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace TalriRel.Windows;
@@ -88,6 +92,48 @@ public class CastingTests
         await sender.Node.StopSending();
         Assert.Same(retried, await late.Removed.Next());
         Assert.False(sender.Node.IsSending);
+    }
+
+    [Fact]
+    public async Task AHangingDisplayDoesNotEndTheWatchOfTheOthers()
+    {
+        await using var sender = await TestNode.Start();
+        await using var receiver = await TestNode.Start();
+        // A display that takes the offer, then never answers an ask.
+        var port = TestNode.FreePort();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        await using var hanging = builder.Build();
+        hanging.MapPost("/peer/offer", () => true);
+        hanging.MapGet("/peer/state/{node}/{cast}", (HttpContext http) => Task.Delay(Timeout.Infinite, http.RequestAborted));
+        await hanging.StartAsync();
+
+        Assert.Equal(2, await sender.Node.Send(TempFile(".mp4", 1000), "video",
+            [receiver.AsDisplay("d1"), receiver.AsDisplay("d2") with { Port = port }], NoWall, "loop", null, null, null));
+        var cast = await receiver.Shown.Next();
+        // By now the first ask of the hanging display has timed out.
+        await Task.Delay(5500);
+        cast.MediaFile.MediaInformation(1_000_000_000, true);
+        await ChannelWait.Until(() => sender.Node.SenderDisplays.Single(d => d.Id == "d1").State == "Playing");
+    }
+
+    [Fact]
+    public async Task ASecondCastOfTheSelectedVideoPlays()
+    {
+        await using var sender = await TestNode.Start();
+        await using var receiver = await TestNode.Start();
+        var file = TempFile(".mp4", 1000);
+        Peer[] displays = [receiver.AsDisplay("d1")];
+        sender.Node.UpdateSelectedVideos(file, displays);
+        await receiver.Prepared.Next();
+        await sender.Node.Send(file, "video", displays, NoWall, "loop", null, null, null);
+        await sender.Node.StopSending();
+        Assert.Same(await receiver.Shown.Next(), await receiver.Removed.Next());
+
+        await sender.Node.Send(file, "video", displays, NoWall, "loop", null, null, null);
+        (await receiver.Shown.Next()).MediaFile.MediaInformation(1_000_000_000, true);
+        await ChannelWait.Until(() => sender.Node.SenderDisplays.Single().State == "Playing");
     }
 
     [Fact]

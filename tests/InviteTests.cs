@@ -29,6 +29,21 @@ public class InviteTests
     }
 
     [Fact]
+    public async Task AnAskerKnownOnlyByItsRequestIsListedAndALateAnswerHolds()
+    {
+        await using var asker = await TestNode.Start();
+        await using var asked = await TestNode.Start();
+        asked.Node.ScreenPromptAvailable = true;
+        var request = asker.Node.RequestScreen(asked.AsDisplay("d1") with { Address = TestNode.LanHosts[0] });
+        var (viewer, ticket) = await asked.Asked.Next();
+        Assert.Contains(asked.Node.Peers, peer => peer.Node == viewer.Node && peer.Port == asker.Port);
+        // The user there takes longer than the node's short requests may.
+        await Task.Delay(6000);
+        Assert.True((await asked.Node.AnswerScreen(viewer, ticket, true)).Accepted);
+        Assert.True(await request);
+    }
+
+    [Fact]
     public async Task ARefusalOrAnUnavailablePromptReturnsFalse()
     {
         await using var asker = await TestNode.Start();

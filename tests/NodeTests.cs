@@ -1,4 +1,5 @@
-using System.Net;
+using System.Net.Http;
+using System.Reflection;
 using Xunit;
 
 namespace TalriRel.Windows;
@@ -24,11 +25,34 @@ public class NodeTests
     }
 
     [Fact]
-    public async Task AddDisplayIsTrueOnlyWhenAnInstallationAnswers()
+    public async Task ADisplayAddedByAddressAnswersAndStaysListed()
     {
         await using var asking = await TestNode.Start();
-        Assert.False(await asking.Node.AddDisplay(IPAddress.Loopback));
+        Assert.False(await asking.Node.AddDisplay(TestNode.LanHosts[0]));
         await using var display = await TestNode.Start(TalriRelNode.DefaultPort);
-        Assert.True(await asking.Node.AddDisplay(IPAddress.Loopback));
+        Assert.True(await asking.Node.AddDisplay(TestNode.LanHosts[0]));
+        // Longer than discovery keeps a peer that it no longer hears.
+        await Task.Delay(20_000);
+        Assert.Equal(TalriRelNode.DefaultPort, asking.Node.Peers.Single().Port);
+    }
+
+    [Fact]
+    public async Task AnOfferTakesTheNextRouteWhenTheFirstDoesNotAnswer()
+    {
+        await using var receiver = await TestNode.Start();
+        await using var sender = await TestNode.Start();
+        // The receiver as beacons leave it: first heard where nothing answers, then at its own port.
+        using var http = new HttpClient();
+        var heard = Beacon.Decode(await http.GetByteArrayAsync($"http://127.0.0.1:{receiver.Port}/peer/presence"),
+            TestNode.LanHosts[0])! with { Sequence = 1 };
+        var discovery = (Discovery)typeof(TalriRelNode).GetField("discovery", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetValue(sender.Node)!;
+        discovery.Remember(heard with { Port = TestNode.FreePort() });
+        discovery.Remember(heard with { Address = TestNode.LanHosts[1] });
+
+        Assert.Equal(1, await sender.Node.Send(CastingTests.TempFile(".mp4", 1000), "video", [sender.Node.Peers.Single()],
+            new Dictionary<string, WallTile>(), "loop", null, null, null));
+        // The address that failed is passed over from now on.
+        Assert.Equal(TestNode.LanHosts[1], sender.Node.Peers.Single().Address);
     }
 }

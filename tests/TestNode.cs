@@ -39,6 +39,11 @@ sealed class TestNode : IAsyncDisposable
 
     public static int FreePort() => Interlocked.Increment(ref nextPort);
 
+    /// <summary>This machine's addresses that discovery takes for a network's; test.sh puts two on loopback.</summary>
+    public static readonly System.Net.IPAddress[] LanHosts = [.. System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+        .SelectMany(link => link.GetIPProperties().UnicastAddresses).Select(unicast => unicast.Address)
+        .Where(LanAddress.IsUnicast).OrderBy(address => address.ToString())];
+
     public static async Task<TestNode> Start(int? port = null)
     {
         var test = new TestNode(port ?? FreePort());
