@@ -5,4 +5,8 @@ set -e
 cd "$(dirname "$0")"
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 dotnet build tests
+# The stand-ins for the maker's native libraries go beside the tests, where DllImport finds lib<name>.so.
+for name in velsaren_airplay muplex_airplay; do
+    cc -shared -fPIC -pthread -o tests/bin/Debug/net10.0-windows10.0.19041.0/lib$name.so stubs/$name.c
+done
 unshare -n sh -c 'ip link set lo up && dotnet test tests --no-build'

@@ -1,5 +1,9 @@
 using System.IO;
 using System.Threading.Channels;
+using Xunit;
+
+// Only one node at a time holds the receivers' fixed ports, so the tests run one after another.
+[assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly)]
 
 namespace TalriRel.Windows;
 
