@@ -12,7 +12,7 @@ namespace TalriRel.Windows;
 public class LiveTests
 {
     /// <summary>An H.264 stream as LiveSource's encoder makes it: a delimiter before every picture.</summary>
-    private static byte[] Encode(int frames)
+    internal static byte[] Encode(int frames)
     {
         using var ffmpeg = LiveCodec.Start(["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=10",
             "-frames:v", frames.ToString(), "-c:v", "libx264", "-profile:v", "baseline", "-pix_fmt", "yuv420p", "-g", "6",
