@@ -52,13 +52,15 @@ public class ReceiverTests
         var status = await ask("urn:x-cast:com.google.cast.receiver", "receiver-0", new { type = "LAUNCH", appId = "CC1AD845", requestId = 1 });
         var transport = (string)status["status"]!["applications"]![0]!["transportId"]!;
         var video = new Uri("http://127.0.0.1:9/clip.mp4");
-        await ask(Media, transport, new { type = "LOAD", requestId = 2, media = new { contentId = video, contentType = "video/mp4" } });
+        await ask(Media, transport, new { type = "LOAD", requestId = 2, currentTime = 12.5, media = new { contentId = video, contentType = "video/mp4" } });
         var cast = await receiver.Shown.Next();
         Assert.Equal(("Google Cast", video), (cast.Protocol, cast.Uri));
         await ask(Media, transport, new { type = "PAUSE", requestId = 3 });
         // A load sets the volume and plays before the pause.
         Assert.Equal([(cast, "volume"), (cast, "play"), (cast, "pause")],
             [await receiver.Reports.Next(), await receiver.Reports.Next(), await receiver.Reports.Next()]);
+        // The load's play started it where the sender asked.
+        Assert.Equal(12500, cast.SeekPosition);
 
         sender.Close();
         Assert.Same(cast, await receiver.Removed.Next());
