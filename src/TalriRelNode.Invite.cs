@@ -83,9 +83,9 @@ internal sealed partial class TalriRelNode
             var waiting = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (gate) asked[request.Ticket] = waiting;
             var from = LanAddress.Normalize(http.Connection.RemoteIpAddress!);
+            Peer? Known() => Peers.FirstOrDefault(p => p.Node == request.Node && p.Boot == request.Boot);
             // An asker never discovered is asked for its presence, so the window finds it to cast back to.
-            if (!Peers.Any(p => p.Node == request.Node && p.Boot == request.Boot)) await AskPresence(from, request.Port);
-            var viewer = Peers.FirstOrDefault(p => p.Node == request.Node && p.Boot == request.Boot)
+            var viewer = Known() ?? (await AskPresence(from, request.Port) ? Known() : null)
                 ?? new Peer(request.Node, request.Boot, 0, 0, from, request.Port,
                     request.Name, 0, 0, null, false, false, Environment.TickCount64);
             answerQuick(viewer, request.Ticket);
