@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Reflection;
 using Xunit;
 
 namespace TalriRel.Windows;
@@ -45,8 +44,7 @@ public class NodeTests
         using var http = new HttpClient();
         var heard = Beacon.Decode(await http.GetByteArrayAsync($"http://127.0.0.1:{receiver.Port}/peer/presence"),
             TestNode.LanHosts[0])! with { Sequence = 1 };
-        var discovery = (Discovery)typeof(TalriRelNode).GetField("discovery", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .GetValue(sender.Node)!;
+        var discovery = sender.Part<Discovery>("discovery");
         discovery.Remember(heard with { Port = TestNode.FreePort() });
         discovery.Remember(heard with { Address = TestNode.LanHosts[1] });
 

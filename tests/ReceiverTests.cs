@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -18,8 +17,7 @@ public class ReceiverTests
     private static async Task<TestNode> Start()
     {
         var test = await TestNode.Start();
-        object field(string name) => typeof(TalriRelNode).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(test.Node)!;
-        var (airPlay, cast) = ((DesktopAirPlay)field("airPlay"), (DesktopCast)field("cast"));
+        var (airPlay, cast) = (test.Part<DesktopAirPlay>("airPlay"), test.Part<DesktopCast>("cast"));
         await ChannelWait.Until(() => airPlay.State == "LISTENING 7000" && cast.State == "LISTENING");
         return test;
     }

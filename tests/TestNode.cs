@@ -43,6 +43,10 @@ sealed class TestNode : IAsyncDisposable
 
     public static int FreePort() => Interlocked.Increment(ref nextPort);
 
+    /// <summary>A part of the node that nothing outside it exposes.</summary>
+    public T Part<T>(string field) => (T)typeof(TalriRelNode)
+        .GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(Node)!;
+
     /// <summary>This machine's addresses that discovery takes for a network's; test.sh puts two on loopback.</summary>
     public static readonly System.Net.IPAddress[] LanHosts = [.. System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
         .SelectMany(link => link.GetIPProperties().UnicastAddresses).Select(unicast => unicast.Address)
