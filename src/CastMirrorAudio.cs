@@ -152,6 +152,9 @@ internal sealed class CastMirrorAudio : IDisposable
                 // is never played.
                 await process.StandardOutput.BaseStream.ReadExactlyAsync(raw, stop.Token);
                 Buffer.BlockCopy(raw, 0, pcm, 0, raw.Length);
+                // The first decoded block tells the owner that audio has started, muted or not,
+                // since only the tile that this shows can unmute it.
+                if (!shown) { shown = true; firstOutput?.Invoke(); }
                 lock (this)
                 {
                     // While muted, the decoded audio is still read and thrown away, so FFmpeg

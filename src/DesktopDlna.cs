@@ -354,15 +354,22 @@ internal sealed class DesktopDlna : IAsyncDisposable
                 // replies that arrive in response to them are not missed.
                 var receiveTask = socket.ReceiveMessageFromAsync(buffer, new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
                 foreach (var (index, address) in interfaces) await Send(socket, index, address, true);
-                var delay = TimeSpan.FromMinutes(4);
+                // The deadline is set once per socket, so datagrams arriving in between do not
+                // put it off.
+                var wait = Task.Delay(TimeSpan.FromMinutes(4), token);
                 while (!token.IsCancellationRequested)
                 {
-                    var wait = Task.Delay(delay, token);
                     var winner = await Task.WhenAny(receiveTask, wait);
-                    // When 4 minutes pass with no search, the loop exits and the socket is
-                    // rebuilt. This sends byebye, re-reads the interfaces, and announces alive
-                    // again.
+                    // When 4 minutes pass, the loop exits and the socket is rebuilt. This sends
+                    // byebye, re-reads the interfaces, and announces alive again.
                     if (winner == wait) break;
+                    // A reply sent to a searcher whose port has since closed makes a receive report
+                    // a reset, which says nothing about this socket, so receiving goes on.
+                    if (receiveTask.Exception?.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionReset })
+                    {
+                        receiveTask = socket.ReceiveMessageFromAsync(buffer, new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
+                        continue;
+                    }
                     var result = receiveTask.Result;
                     var line = Encoding.ASCII.GetString(buffer, 0, result.ReceivedBytes);
                     if (line.StartsWith("M-SEARCH", StringComparison.OrdinalIgnoreCase))
@@ -380,7 +387,6 @@ internal sealed class DesktopDlna : IAsyncDisposable
                         }
                     }
                     receiveTask = socket.ReceiveMessageFromAsync(buffer, new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
-                    delay = TimeSpan.FromMinutes(4);
                 }
             }
             catch (Exception) { }

@@ -160,8 +160,10 @@ sealed class FileFramePlayer : WindowsImage, IDisposable
         // When no stream was given, or it could not be opened, the decoder opens the URI itself.
         if (handle == 0)
             Marshal.ThrowExceptionForHR(FileFramesOpen(source.AbsoluteUri, out handle));
-        Trace.TraceInformation("File frame decoder uses {0}.",
-            FileFramesHardware(handle) != 0 ? "Direct3D" : "WIC");
+        // A library without the hardware query fails the open, but first closes what it opened.
+        try { Trace.TraceInformation("File frame decoder uses {0}.",
+            FileFramesHardware(handle) != 0 ? "Direct3D" : "WIC"); }
+        catch (EntryPointNotFoundException) { Dispose(); throw; }
         prepareTimer.Tick += Tick;
         prepareTimer.Start();
     }

@@ -137,13 +137,14 @@ internal static class FileVideo
                         ?Math.Clamp(delayMs/lastSpeed,1,25):25),decoder.Lifetime.Token).ConfigureAwait(false);
                 }
             }
+            bool wraps=false;
             try
             {
                 startClock=true;
                 for(;;)
                 {
                     var next=await decoder.Read().ConfigureAwait(false);
-                    if(next is null)break;
+                    if(next is null){wraps=cast.Loop;break;}
                     (byte[] pixels,double position)=next.Value;
                     try
                     {
@@ -157,14 +158,17 @@ internal static class FileVideo
             }
             finally
             {
-                if(nextLap!=null)await nextLap.DisposeAsync().ConfigureAwait(false);
+                // The prepared next lap is kept only for a looping file that reached its end.
+                if(nextLap!=null && (!wraps || seekSequence!=Volatile.Read(ref cast.SeekSequence))){await nextLap.DisposeAsync().ConfigureAwait(false);nextLap=null;}
             }
-            // A seek ended this decoder, so the loop reopens at the stored offset; otherwise the
-            // file ended and playback stops.
+            // A seek ended this decoder, so the loop reopens at the seek's position; a looping
+            // file wraps into its next lap at zero; otherwise the file ended and playback stops.
             if(seekSequence!=Volatile.Read(ref cast.SeekSequence))
             {
+                lock(cast){seekSequence=cast.SeekSequence;initialPositionMs=cast.SeekPosition;}
                 continue;
             }
+            if(wraps){initialPositionMs=0;continue;}
             break;
         }
     }

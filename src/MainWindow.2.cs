@@ -240,9 +240,10 @@ public partial class MainWindow : Window
         switch (kind)
         {
             case "request":
-                // A request is declined at once while a wall is being received or another web cast
-                // is already incoming, so at most one approval or session exists at a time.
-                if (node.ReceivingWall || webIncoming != null)
+                // A request is declined at once while a wall is being received, another web cast
+                // is already incoming or another request awaits approval, so at most one approval
+                // or session exists at a time.
+                if (node.ReceivingWall || webIncoming != null || webPending != "")
                     WebCommand("webCastDecision", id, false);
                 else
                 {

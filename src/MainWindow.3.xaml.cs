@@ -221,6 +221,7 @@ public partial class MainWindow {
         (int X,int Y) axis=Direction(button);
         hold.Tick+=(_,_)=>{
             if(wall==null)return;
+            if(!gesture){if(time.ElapsedMilliseconds<350)return;gesture=true;}
             // One step is 5 DIPs in device pixels, rounded and never less than 1. At a
             // PixelsPerDip of 1.25 that gives 6.
             double step=Math.Max(1,Math.Round(wallCanvas.PixelsPerDip*5));
@@ -229,14 +230,15 @@ public partial class MainWindow {
         button.PreviewMouseLeftButtonDown+=(_,e)=>{
             if(wall?.Selected==null)return;
             start=e.GetPosition(wallCanvas);prior=start;remainder=0;gesture=false;
-            time.Restart();button.CaptureMouse();e.Handled=true;
+            // The press is left to the button as well, so a quick tap still ends in its Click.
+            time.Restart();button.CaptureMouse();hold.Start();
         };
         button.PreviewMouseMove+=(_,e)=>{
             if(!button.IsMouseCaptured)return;
             Point current=e.GetPosition(wallCanvas);double distance=Math.Abs(current.X-start.X)+Math.Abs(current.Y-start.Y);
             // A press becomes a drag gesture after 350 ms or after more than 8 pixels of Manhattan
-            // distance. Only then does the 16 ms repeat timer start, so a quick tap stays a plain
-            // click.
+            // distance. Only then does the 16 ms repeat timer, running since the press, move
+            // anything, so a quick tap stays a plain click.
             if(!gesture&&(time.ElapsedMilliseconds>=350||distance>8)){gesture=true;hold.Start();}
             if(gesture&&wall!=null){
                 double scale=wallCanvas.PixelsPerDip,fine=Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)?.25:1;
@@ -255,10 +257,12 @@ public partial class MainWindow {
             prior=current;
         };
         button.PreviewMouseLeftButtonUp+=(_,e)=>{
-            // The Click that follows this mouse-up would nudge once more. The button is marked
-            // here so NudgeWall skips it, and the mark is dropped at Background priority in case
-            // no Click arrives.
-            button.ReleaseMouseCapture();hold.Stop();time.Stop();e.Handled=true;skipDirectionClick.Add(button);
+            hold.Stop();time.Stop();
+            // A tap goes on to the button's Click, which nudges once. After a press-and-hold that
+            // Click would nudge once more. The button is marked here so NudgeWall skips it, and
+            // the mark is dropped at Background priority in case no Click arrives.
+            if(!gesture)return;
+            button.ReleaseMouseCapture();e.Handled=true;skipDirectionClick.Add(button);
             Dispatcher.BeginInvoke(()=>skipDirectionClick.Remove(button),System.Windows.Threading.DispatcherPriority.Background);
         };
         button.LostMouseCapture+=(_,_)=>{hold.Stop();time.Stop();};

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
     {
         public string Name => Peer.Name;
         public Visibility CheckVisibility => Checked ? Visibility.Visible : Visibility.Collapsed;
-        public Visibility SettingsVisibility => Checked ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility SettingsVisibility => Settings ? Visibility.Visible : Visibility.Collapsed;
         public Thickness DetailMargin => new(Checked ? 31 : 0, 0, 25, 0);
         public string SelectName => T("selected") + " · " + Name;
         public string SettingsName => T("live_tools") + " · " + Name;

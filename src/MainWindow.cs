@@ -285,7 +285,8 @@ public partial class MainWindow
                 : extendMode ? L("扩展需要选择两台可用设备", "Select two available screens to extend")
                 : L("请选择一台可用设备", "Select an available screen");
         }
-        else if (kind == "live" && node?.SharedCapture is null && preparedCapture?.IsCompletedSuccessfully != true)
+        // With no preparation at all, Cast goes on to the consent prompt that starts one.
+        else if (kind == "live" && node?.SharedCapture is null && preparedCapture is { IsCompletedSuccessfully: false })
             message = L("正在准备屏幕采集", "Preparing screen capture");
         else return false;
         NudgeChoice(DockPlay);

@@ -188,9 +188,11 @@ public sealed class ReceiveLayoutPanel : Panel
     private void DrawDividers(Size size)
     {
         using var dc = dividers.RenderOpen();
-        if (FocusedTile != null || InternalChildren.Count == 0) return;
+        // Collapsed tiles take no cell in Cells, so they count for no divider either.
+        int count = InternalChildren.Cast<UIElement>().Count(c => c.Visibility != Visibility.Collapsed);
+        if (FocusedTile != null || count == 0) return;
         bool lead = Preset.StartsWith("main", StringComparison.Ordinal);
-        var (columns, rows) = GridSize(size, InternalChildren.Count, lead);
+        var (columns, rows) = GridSize(size, count, lead);
         var dpi = VisualTreeHelper.GetDpi(this);
         double line = 1 / dpi.DpiScaleX, x = lead ? size.Width / 2 : 0;
         // Dividers are clipped out of the arriving tile's area so the growing tile hides the lines

@@ -94,10 +94,12 @@ internal sealed class ReceiverAudio : IDisposable
                 decoder = Process.Start(start)!;
                 registration = playback.Stop.Token.Register(() => LiveCodec.Stop(decoder));
                 nint opened = DesktopAirPlay.muplex_sound_open_default_output(48_000, 2, 960);
-                // Stopped while the device was opening: the finally block closes nothing it does
-                // not own, and output stays untouched.
-                if (playback.Stop.Token.IsCancellationRequested) return;
-                output = opened;
+                // Stopped while the device was opening: the device is closed again and output
+                // stays untouched. Retire cancels under the same lock.
+                lock (gate) {
+                    if (playback.Stop.Token.IsCancellationRequested) { if (opened != 0) DesktopAirPlay.muplex_sound_close(opened); return; }
+                    output = opened;
+                }
                 if (feed) _ = Task.Run(async () => {
                     await foreach (var item in playback.Packets.Reader.ReadAllAsync(playback.Stop.Token)) {
                         // Each packet waits until its due time. Waits of more than 0.9 s are

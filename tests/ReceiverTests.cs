@@ -30,25 +30,32 @@ public class ReceiverTests
         await stream.WriteAsync((byte[])[.. length, .. head, .. payload]);
     }
 
+    /// <summary>A Google Cast control message, and the receiver's answer.</summary>
+    private static async Task<JsonNode> Ask(Stream stream, string ns, string dst, object body)
+    {
+        await Send(stream, [0], JsonSerializer.SerializeToUtf8Bytes(new { ns, dst, body }));
+        var head = new byte[5];
+        await stream.ReadExactlyAsync(head);
+        var reply = new byte[BinaryPrimitives.ReadUInt32BigEndian(head)];
+        await stream.ReadExactlyAsync(reply);
+        return JsonNode.Parse(reply)!;
+    }
+
+    /// <summary>Connects a Google Cast sender and launches the app, giving its transport.</summary>
+    private static async Task<(Stream Stream, string Transport)> Launch(TcpClient sender, string app)
+    {
+        await sender.ConnectAsync(IPAddress.Loopback, 8009);
+        var status = await Ask(sender.GetStream(), "urn:x-cast:com.google.cast.receiver", "receiver-0", new { type = "LAUNCH", appId = app, requestId = 1 });
+        return (sender.GetStream(), (string)status["status"]!["applications"]![0]!["transportId"]!);
+    }
+
     [Fact]
     public async Task AGoogleCastSenderLoadsAVideoPausesItAndLeaves()
     {
         await using var receiver = await Start();
         using var sender = new TcpClient();
-        await sender.ConnectAsync(IPAddress.Loopback, 8009);
-        var stream = sender.GetStream();
-        async Task<JsonNode> ask(string ns, string dst, object body)
-        {
-            await Send(stream, [0], JsonSerializer.SerializeToUtf8Bytes(new { ns, dst, body }));
-            var head = new byte[5];
-            await stream.ReadExactlyAsync(head);
-            var reply = new byte[BinaryPrimitives.ReadUInt32BigEndian(head)];
-            await stream.ReadExactlyAsync(reply);
-            return JsonNode.Parse(reply)!;
-        }
-
-        var status = await ask("urn:x-cast:com.google.cast.receiver", "receiver-0", new { type = "LAUNCH", appId = "CC1AD845", requestId = 1 });
-        var transport = (string)status["status"]!["applications"]![0]!["transportId"]!;
+        var (stream, transport) = await Launch(sender, "CC1AD845");
+        Task<JsonNode> ask(string ns, string dst, object body) => Ask(stream, ns, dst, body);
         var video = new Uri("http://127.0.0.1:9/clip.mp4");
         await ask(Media, transport, new { type = "LOAD", requestId = 2, currentTime = 12.5, media = new { contentId = video, contentType = "video/mp4" } });
         var cast = await receiver.Shown.Next();
@@ -62,6 +69,26 @@ public class ReceiverTests
 
         sender.Close();
         Assert.Same(cast, await receiver.Removed.Next());
+    }
+
+    [Fact]
+    public async Task AGoogleCastMirrorWithOnlySoundIsShownOnceItsFirstSoundIsDecoded()
+    {
+        await using var receiver = await Start();
+        using var sender = new TcpClient();
+        var (stream, transport) = await Launch(sender, "0F5096E8");
+        await Ask(stream, "local", transport, new { type = "OFFER" });
+
+        // Mono Opus silence, 20 ms a packet, at the pace a sender keeps: [u32 time][key][channels][packet].
+        var shown = receiver.Shown.Next();
+        for (uint time = 0; !shown.IsCompleted && time < 960 * 400; time += 960)
+        {
+            var frame = new byte[] { 0, 0, 0, 0, 0, 1, 0xf8, 0xff, 0xfe };
+            BinaryPrimitives.WriteUInt32BigEndian(frame, time);
+            await Send(stream, [1], frame);
+            await Task.Delay(20);
+        }
+        Assert.Equal("Google Cast", (await shown).Protocol);
     }
 
     [Fact]
