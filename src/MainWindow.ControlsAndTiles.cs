@@ -1,3 +1,8 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
 namespace TalriRel.Windows;
 
 public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
@@ -8,68 +13,57 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		{
 			return;
 		}
-		DisplayRow[] array = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(rows, (DisplayRow r) => selectedIds.Contains(r.Peer.Node)));
+		DisplayRow[] selected = rows.Where(r => selectedIds.Contains(r.Peer.Node)).ToArray();
 		// For live casts a capture counts as ready once its preparation finished successfully or a
 		// shared capture exists; for other kinds a chosen file is needed.
-		bool num = kind == "live" ? ((preparedCapture?.IsCompletedSuccessfully ?? false) || node?.SharedCapture != null) : (@file != null);
-		bool flag;
-		MediaDetails mediaDetails;
-		bool flag2;
+		bool sourceReady = kind == "live" ? ((preparedCapture?.IsCompletedSuccessfully ?? false) || node?.SharedCapture != null) : (@file != null);
+		bool canSend;
 		// Sending needs every selected row able to receive and at least one selected. Non-live
 		// media also needs known positive width and height, so a file whose details are still
 		// loading keeps the wall play button off.
-		if ((ready && !sending && !stopping && !OutgoingBlockedByTile) && num && array.Length != 0 && System.Linq.Enumerable.All(array, (DisplayRow r) => r.CanReceive))
+		if ((ready && !sending && !stopping && !OutgoingBlockedByTile) && sourceReady && selected.Length != 0 && selected.All(r => r.CanReceive))
 		{
-			if (!(kind == "live"))
+			if (kind != "live")
 			{
-				mediaDetails = details;
-				flag2 = ((mediaDetails != null) && mediaDetails.Width > 0 && mediaDetails.Height > 0);
+				canSend = details is { Width: > 0, Height: > 0 };
 			}
 			else
 			{
-				flag2 = true;
+				canSend = true;
 			}
 		}
 		else
 		{
-			flag2 = false;
+			canSend = false;
 		}
-		flag = flag2;
-		System.Windows.Controls.Button screenButton = ScreenButton;
-		bool flag5;
-		((System.Windows.UIElement)MultipleButton).IsEnabled = (flag5 = ((System.Windows.UIElement)MediaButton).IsEnabled = (ready && !stopping && !OutgoingBlockedByTile));
-		((System.Windows.UIElement)screenButton).IsEnabled = flag5;
-		((System.Windows.UIElement)PullButton).IsEnabled = (ready && !stopping);
-		((System.Windows.UIElement)QuickDevices).IsEnabled = (ready && !stopping);
-		((System.Windows.UIElement)DockPlay).IsEnabled = (!stopping && (sending || ready));
+		ScreenButton.IsEnabled = MultipleButton.IsEnabled = MediaButton.IsEnabled = (ready && !stopping && !OutgoingBlockedByTile);
+		PullButton.IsEnabled = (ready && !stopping);
+		QuickDevices.IsEnabled = (ready && !stopping);
+		DockPlay.IsEnabled = (!stopping && (sending || ready));
 		UpdateDockFace();
 		PlaceDockPreview();
-		((System.Windows.UIElement)WallPlayButton).IsEnabled = (flag && wall != null);
+		WallPlayButton.IsEnabled = (canSend && wall != null);
 	}
 
 	private void ShowAddress(object sender, System.Windows.RoutedEventArgs e)
 	{
 		System.Windows.Controls.ContextMenu contextMenu = ChoiceMenu(null, addForward: false);
-		System.Windows.Controls.MenuItem menuItem = new System.Windows.Controls.MenuItem();
-		menuItem.Header = L("按 IP 添加", "Add by IP");
-		System.Windows.Controls.MenuItem item = menuItem;
-		item.Click += delegate
+		MenuItem addByIp = new MenuItem { Header = L("按 IP 添加", "Add by IP") };
+		addByIp.Click += delegate
 		{
-			((System.Windows.UIElement)AddressEntry).Visibility = System.Windows.Visibility.Visible;
-			((System.Windows.UIElement)AddressText).Focus();
+			AddressEntry.Visibility = Visibility.Visible;
+			AddressText.Focus();
 		};
-		((System.Windows.Controls.ItemsControl)contextMenu).Items.Add(item);
-		System.Windows.Controls.MenuItem menuItem2 = new System.Windows.Controls.MenuItem();
-		menuItem2.Header = T("finding_devices");
-		System.Windows.Controls.MenuItem item2 = menuItem2;
-		item2.Click += async delegate
+		contextMenu.Items.Add(addByIp);
+		MenuItem refresh = new MenuItem { Header = T("finding_devices") };
+		refresh.Click += async delegate
 		{
 			if (node != null)
 			{
 				await node.Refresh();
 			}
 		};
-		((System.Windows.Controls.ItemsControl)contextMenu).Items.Add(item2);
+		contextMenu.Items.Add(refresh);
 		contextMenu.PlacementTarget = AddressButton;
 		contextMenu.IsOpen = true;
 	}
@@ -90,25 +84,25 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 
 	private async System.Threading.Tasks.Task AddAddress()
 	{
-		string text = AddressText.Text.Trim();
+		string address = AddressText.Text.Trim();
 		// Nothing happens before startup ends, while a connect is in flight (button off), or
 		// without a node.
-		if (!(ready && ((System.Windows.UIElement)ConnectButton).IsEnabled) || node == null)
+		if (!(ready && ConnectButton.IsEnabled) || node == null)
 		{
 			return;
 		}
-		if (!LanAddress.TryParse(text, out var host))
+		if (!LanAddress.TryParse(address, out var host))
 		{
 			Notice("not_connected");
 			return;
 		}
-		((System.Windows.UIElement)ConnectButton).IsEnabled = false;
+		ConnectButton.IsEnabled = false;
 		// The button is turned back on in finally, so a throwing AddDisplay cannot leave it off.
 		try
 		{
 			if (await node.AddDisplay(host))
 			{
-				((System.Windows.UIElement)AddressEntry).Visibility = System.Windows.Visibility.Collapsed;
+				AddressEntry.Visibility = Visibility.Collapsed;
 				RefreshUi();
 			}
 			else
@@ -118,7 +112,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		}
 		finally
 		{
-			((System.Windows.UIElement)ConnectButton).IsEnabled = true;
+			ConnectButton.IsEnabled = true;
 		}
 	}
 
@@ -129,19 +123,19 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 
 	private void BackPage()
 	{
-		if (((System.Windows.UIElement)LiveToolsHost).IsVisible)
+		if (LiveToolsHost.IsVisible)
 		{
 			CloseLivePanel();
 			return;
 		}
-		if (((System.Windows.UIElement)WebCastHost).IsVisible)
+		if (WebCastHost.IsVisible)
 		{
 			DeclineWebRequest();
 			return;
 		}
 		// Back does nothing while the number page is shown or a stop is in progress; open overlays
 		// close before any page changes.
-		if (((System.Windows.UIElement)NumberPage).Visibility == System.Windows.Visibility.Visible || stopping)
+		if (NumberPage.Visibility == Visibility.Visible || stopping)
 		{
 			return;
 		}
@@ -248,40 +242,38 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		brandTaps = 0;
 		// The readout counts sender displays whose state is exactly "Playing"; without a node it
 		// shows zero.
-		int value = (node == null) ? 0 : System.Linq.Enumerable.Count(node.SenderDisplays, (SenderDisplay s) => s.State == "Playing");
-		string[] value2 = new string[4]
+		int playing = (node == null) ? 0 : node.SenderDisplays.Count(s => s.State == "Playing");
+		string[] lines = new string[4]
 		{
 			TalriRelText.FullVersion,
 			$"{T("diagnostics_resolution")}  {screenWidth} × {screenHeight}",
-			T("diagnostics_playing_devices", value),
+			T("diagnostics_playing_devices", playing),
 			T("diagnostics_unknown")
 		};
-		System.Windows.MessageBox.Show(this, string.Join(System.Environment.NewLine, value2), T("advanced_diagnostics"));
+		MessageBox.Show(this, string.Join(Environment.NewLine, lines), T("advanced_diagnostics"));
 	}
 
 	private static void AssignTitleButtonName(System.Windows.Controls.Button button, string name)
 	{
-		((System.Windows.FrameworkElement)button).ToolTip = name;
-		System.Windows.Automation.AutomationProperties.SetName((System.Windows.DependencyObject)(object)button, name);
+		button.ToolTip = name;
+		System.Windows.Automation.AutomationProperties.SetName(button, name);
 	}
 
 	private void UpdateTitleControls()
 	{
 		UpdateWindowInsets();
-		bool flag = base.WindowState == System.Windows.WindowState.Maximized;
-		System.Windows.Shapes.Path titleResizeGlyph = TitleResizeGlyph;
-		System.Windows.Media.Geometry data = (flag ? RestoreGlyph : MaximizeGlyph);
-		titleResizeGlyph.Data = data;
+		bool maximized = WindowState == WindowState.Maximized;
+		TitleResizeGlyph.Data = maximized ? RestoreGlyph : MaximizeGlyph;
 		nint window = new System.Windows.Interop.WindowInteropHelper(this).Handle;
 		// Labels come from the system menu, so button names follow the OS language; without a
 		// handle the given fallback is used.
 		nint systemMenu = ((window != 0) ? GetSystemMenu(window, reset: false) : 0);
 		AssignTitleButtonName(TitleMinimize, CaptionLabel(systemMenu, 61472u, L("最小化", "Minimize")));
-		AssignTitleButtonName(TitleResize, flag ? CaptionLabel(systemMenu, 61728u, L("还原", "Restore")) : CaptionLabel(systemMenu, 61488u, L("最大化", "Maximize")));
+		AssignTitleButtonName(TitleResize, maximized ? CaptionLabel(systemMenu, 61728u, L("还原", "Restore")) : CaptionLabel(systemMenu, 61488u, L("最大化", "Maximize")));
 		AssignTitleButtonName(TitleClose, CaptionLabel(systemMenu, 61536u, L("关闭", "Close")));
 		// Maximizing leaves small-window mode and puts back the normal minimum size and topmost
 		// state.
-		if (flag && smallWindow)
+		if (maximized && smallWindow)
 		{
 			smallWindow = false;
 			base.Topmost = false;
@@ -317,10 +309,10 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		// Keeps only the text before a tab (the shortcut), drops a trailing "(&X)" accelerator,
 		// then strips remaining ampersands; for example "Close\tAlt+F4" gives "Close".
 		string text = stringBuilder.ToString().Split('\t')[0];
-		int num = text.LastIndexOf("(&", System.StringComparison.Ordinal);
-		if (num >= 0 && text.EndsWith(')'))
+		int accelerator = text.LastIndexOf("(&", StringComparison.Ordinal);
+		if (accelerator >= 0 && text.EndsWith(')'))
 		{
-			text = text[..num];
+			text = text[..accelerator];
 		}
 		text = text.Replace("&", "").Trim();
 		// An empty result falls back to the given label.
