@@ -367,16 +367,16 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		// Acts only for an opening still pending on the node that is not already held by either
 		// preview player; any other preview is retired first so only one preview owns
 		// SelectedVideoHost.
-		if (node?.IsPendingOpening(opening) == true && (selectedPlayer?.Opening != opening && selectedFrames?.Item1 != opening))
+		if (node?.IsPendingOpening(opening) == true && (selectedPlayer?.Opening != opening && selectedFrames?.Opening != opening))
 		{
-			SelectedPlayer selectedPlayer = this.selectedPlayer;
-			if (selectedPlayer != null)
+			SelectedPlayer previous = selectedPlayer;
+			if (previous != null)
 			{
-				RetireSelectedVideo(selectedPlayer.Opening);
+				RetireSelectedVideo(previous.Opening);
 			}
-			if (selectedFrames is (TalriRelNode.ReceivedOpening Item1, FileFramePlayer Item2) valueTuple)
+			if (selectedFrames is (TalriRelNode.ReceivedOpening previousOpening, FileFramePlayer _))
 			{
-				RetireSelectedVideo(valueTuple.Item1);
+				RetireSelectedVideo(previousOpening);
 			}
 			// The frame player is tried first; when it cannot open, a paused, muted MediaElement
 			// takes the preview instead.
@@ -402,15 +402,15 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 						}
 					});
 				};
-				((System.Windows.Controls.Decorator)SelectedVideoHost).Child = fileFramePlayer;
+				SelectedVideoHost.Child = fileFramePlayer;
 			}
 			else
 			{
 				System.Windows.Controls.MediaElement mediaElement = CreateFilePlayer();
-				SelectedPlayer selectedPlayer2 = this.selectedPlayer = new SelectedPlayer(opening, mediaElement);
-				mediaElement.MediaOpened += selectedPlayer2.Opened;
-				mediaElement.MediaFailed += selectedPlayer2.Unavailable;
-				((System.Windows.Controls.Decorator)SelectedVideoHost).Child = mediaElement;
+				SelectedPlayer player = selectedPlayer = new SelectedPlayer(opening, mediaElement);
+				mediaElement.MediaOpened += player.Opened;
+				mediaElement.MediaFailed += player.Unavailable;
+				SelectedVideoHost.Child = mediaElement;
 				mediaElement.Source = opening.PlayerUri;
 				mediaElement.Pause();
 			}
@@ -419,42 +419,42 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 
 	private void RetireSelectedVideo(TalriRelNode.ReceivedOpening opening)
 	{
-		if (selectedFrames is (TalriRelNode.ReceivedOpening Item1, FileFramePlayer Item2) valueTuple && valueTuple.Item1 == opening)
+		if (selectedFrames is (TalriRelNode.ReceivedOpening framesOpening, FileFramePlayer frames) && framesOpening == opening)
 		{
 			selectedFrames = null;
-			valueTuple.Item2.Dispose();
-			((System.Windows.Controls.Decorator)SelectedVideoHost).Child = null;
+			frames.Dispose();
+			SelectedVideoHost.Child = null;
 		}
-		SelectedPlayer selectedPlayer = this.selectedPlayer;
-		if (selectedPlayer != null && selectedPlayer.Opening == opening)
+		SelectedPlayer player = selectedPlayer;
+		if (player != null && player.Opening == opening)
 		{
-			this.selectedPlayer = null;
-			selectedPlayer.Detach();
-			selectedPlayer.Player.Close();
-			((System.Windows.Controls.Decorator)SelectedVideoHost).Child = null;
+			selectedPlayer = null;
+			player.Detach();
+			player.Player.Close();
+			SelectedVideoHost.Child = null;
 		}
 	}
 
 	private SelectedPlayer TakeSelectedPlayer(Incoming cast)
 	{
-		SelectedPlayer selectedPlayer = this.selectedPlayer;
+		SelectedPlayer player = selectedPlayer;
 		// The preview is reused only when it belongs to the opening this cast chose; a failed
 		// preview is disposed rather than handed over.
-		if (selectedPlayer == null || selectedPlayer.Opening != cast.SelectedOpening)
+		if (player == null || player.Opening != cast.SelectedOpening)
 		{
 			return null;
 		}
-		if (selectedPlayer.Failed)
+		if (player.Failed)
 		{
-			RetireSelectedVideo(selectedPlayer.Opening);
+			RetireSelectedVideo(player.Opening);
 			return null;
 		}
 		// Detaching and clearing the host child before returning lets the same MediaElement be
 		// placed in the tile, as an element can have only one parent.
-		this.selectedPlayer = null;
-		selectedPlayer.Detach();
-		((System.Windows.Controls.Decorator)SelectedVideoHost).Child = null;
-		return selectedPlayer;
+		selectedPlayer = null;
+		player.Detach();
+		SelectedVideoHost.Child = null;
+		return player;
 	}
 
 	private void ShowIncoming(Incoming cast)
@@ -468,7 +468,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		{
 			Background = System.Windows.Media.Brushes.Black
 		};
-		((System.Windows.UIElement)canvas).ClipToBounds = true;
+		canvas.ClipToBounds = true;
 		ReceivedTile tile = new ReceivedTile(cast, canvas);
 		tile.NativeFirstPicture = delegate
 		{
@@ -478,15 +478,15 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		// first picture.
 		if (cast.Kind == "video" && !cast.Play)
 		{
-			((System.Windows.UIElement)tile.Media).Opacity = 0.0;
+			tile.Media.Opacity = 0.0;
 		}
 		if (cast.Kind == "live")
 		{
-			((System.Windows.UIElement)canvas).IsVisibleChanged += delegate
+			canvas.IsVisibleChanged += delegate
 			{
 				// Hiding a live tile ends its observation, so frames are not counted for a tile
 				// nobody sees.
-				if (!((System.Windows.UIElement)canvas).IsVisible)
+				if (!canvas.IsVisible)
 				{
 					ClearLiveObservation(cast);
 				}
@@ -496,7 +496,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		tiles.Add(cast, tile);
 		MediaTiles.Children.Add(canvas);
 		EnterReceiver(cast);
-		((System.Windows.FrameworkElement)tile.Media).SizeChanged += delegate
+		tile.Media.SizeChanged += delegate
 		{
 			Place(tile);
 			tile.FileFrames?.PrepareDisplay();
@@ -543,7 +543,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 					}
 					tile.LiveUpdatePending = true;
 				}
-				((System.Windows.Threading.DispatcherObject)this).Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, (System.Delegate)new System.Action(delegate
+				Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new Action(delegate
 				{
 					try
 					{
@@ -557,7 +557,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 						}
 						// The bitmap is rebuilt only when the incoming frame size changes;
 						// otherwise the same WriteableBitmap is written in place.
-						if (!(picture.Source is System.Windows.Media.Imaging.WriteableBitmap writeableBitmap) || ((System.Windows.Media.Imaging.BitmapSource)writeableBitmap).PixelWidth != width || ((System.Windows.Media.Imaging.BitmapSource)writeableBitmap).PixelHeight != height)
+						if (!(picture.Source is WriteableBitmap shown) || shown.PixelWidth != width || shown.PixelHeight != height)
 						{
 							picture.Source = new System.Windows.Media.Imaging.WriteableBitmap(width, height, 96.0, 96.0, System.Windows.Media.PixelFormats.Bgra32, null);
 						}
@@ -592,17 +592,17 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		else
 		{
 			tile.DecoderAudio = new ReceiverAudio();
-			System.Windows.Media.Imaging.WriteableBitmap writeableBitmap2 = new System.Windows.Media.Imaging.WriteableBitmap(960, 540, 96.0, 96.0, System.Windows.Media.PixelFormats.Bgra32, null);
+			WriteableBitmap bitmap = new WriteableBitmap(960, 540, 96.0, 96.0, PixelFormats.Bgra32, null);
 			SetPicture(tile, new System.Windows.Controls.Image
 			{
-				Source = writeableBitmap2,
+				Source = bitmap,
 				Stretch = System.Windows.Media.Stretch.Uniform
 			});
 			if (cast.PrivateOpening != null || cast.NextPrivateOpening != null)
 			{
-				ShowPrivateLiveOpening(tile, writeableBitmap2);
+				ShowPrivateLiveOpening(tile, bitmap);
 			}
-			tile.LiveTask = ReceiveLive(tile, writeableBitmap2);
+			tile.LiveTask = ReceiveLive(tile, bitmap);
 		}
 	}
 
@@ -613,17 +613,17 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		FileFramePlayer frames = null;
 		// A prepared frame player from the preview is handed over only when it matches this cast's
 		// opening; a failed one is disposed so the cast falls back below.
-		if (selectedFrames is (TalriRelNode.ReceivedOpening Item1, FileFramePlayer Item2) valueTuple && valueTuple.Item1 == cast.SelectedOpening)
+		if (selectedFrames is (TalriRelNode.ReceivedOpening previewOpening, FileFramePlayer preview) && previewOpening == cast.SelectedOpening)
 		{
 			selectedFrames = null;
-			((System.Windows.Controls.Decorator)SelectedVideoHost).Child = null;
-			if (valueTuple.Item2.Failed)
+			SelectedVideoHost.Child = null;
+			if (preview.Failed)
 			{
-				valueTuple.Item2.Dispose();
+				preview.Dispose();
 			}
 			else
 			{
-				frames = valueTuple.Item2;
+				frames = preview;
 			}
 		}
 		// Opens a new frame player only for grouped files without a protocol when no preview was
@@ -668,13 +668,13 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 				FirstPicture(tile);
 			});
 		};
-		frames.Presented += delegate(long num, long num2, bool flag)
+		frames.Presented += delegate(long position, long at, bool newLap)
 		{
 			// Presented can fire off the UI thread; checking that this player still owns the tile
 			// stops a replaced player from reporting position.
-			if ((object)frames == tile.FileFrames && !tile.Work.IsCancellationRequested)
+			if (frames == tile.FileFrames && !tile.Work.IsCancellationRequested)
 			{
-				cast.PresentFileFrame(num, num2, tile.AppliedSeek, tile.AppliedPlaybackRevision, flag);
+				cast.PresentFileFrame(position, at, tile.AppliedSeek, tile.AppliedPlaybackRevision, newLap);
 			}
 		};
 		frames.Ended += delegate
@@ -715,9 +715,9 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			// continues from where the frame player stopped.
 			if (cast.Moving && cast.Play && cast.Duration > 0 && cast.Position > 0)
 			{
-				long num = TalriRelNode.MonotonicNs();
-				long num2 = cast.Position;
-				cast.SeekFile(num2, announcedReplay: false, num, num2, joining: false);
+				long now = TalriRelNode.MonotonicNs();
+				long position = cast.Position;
+				cast.SeekFile(position, announcedReplay: false, now, position, joining: false);
 			}
 			cast.Prepared = false;
 			cast.SetFileMoving(moving: false);
@@ -781,9 +781,9 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 					// What the system player cannot open is decoded through FFmpeg instead.
 					tile.Video = null;
 					mediaElement.Close();
-					System.Windows.Media.Imaging.WriteableBitmap frames = new System.Windows.Media.Imaging.WriteableBitmap(960, 540, 96.0, 96.0, System.Windows.Media.PixelFormats.Bgra32, null);
-					SetPicture(tile, new System.Windows.Controls.Image { Source = frames, Stretch = System.Windows.Media.Stretch.Uniform });
-					tile.LiveTask = ReceiveCompatibleVideo(tile, frames);
+					WriteableBitmap bitmap = new WriteableBitmap(960, 540, 96.0, 96.0, PixelFormats.Bgra32, null);
+					SetPicture(tile, new Image { Source = bitmap, Stretch = Stretch.Uniform });
+					tile.LiveTask = ReceiveCompatibleVideo(tile, bitmap);
 				}
 				else if (tile.Video == mediaElement)
 				{
@@ -817,7 +817,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			}
 			SetPicture(tile, new System.Windows.Controls.Image
 			{
-				Source = (System.Windows.Media.ImageSource)(object)bitmap,
+				Source = bitmap,
 				Stretch = System.Windows.Media.Stretch.Uniform
 			});
 			FirstPicture(tile);
@@ -862,12 +862,12 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		// PrivateShowNs is a monotonic deadline in nanoseconds; the wait converts the remaining
 		// gap to 100 ns ticks, so 5,000,000 ns left becomes 50,000 ticks, a 5 ms delay. A deadline
 		// already passed shows the frame at once.
-		long num = tile.Cast.PrivateShowNs - TalriRelNode.MonotonicNs();
+		long remainingNs = tile.Cast.PrivateShowNs - TalriRelNode.MonotonicNs();
 		try
 		{
-			if (num > 0)
+			if (remainingNs > 0)
 			{
-				await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromTicks(num / 100), tile.Work.Token);
+				await Task.Delay(TimeSpan.FromTicks(remainingNs / 100), tile.Work.Token);
 			}
 		}
 		catch (System.OperationCanceledException)
