@@ -264,10 +264,10 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		UpdateWindowInsets();
 		bool maximized = WindowState == WindowState.Maximized;
 		TitleResizeGlyph.Data = maximized ? RestoreGlyph : MaximizeGlyph;
-		nint window = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+		nint handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
 		// Labels come from the system menu, so button names follow the OS language; without a
 		// handle the given fallback is used.
-		nint systemMenu = ((window != 0) ? GetSystemMenu(window, reset: false) : 0);
+		nint systemMenu = ((handle != 0) ? GetSystemMenu(handle, reset: false) : 0);
 		AssignTitleButtonName(TitleMinimize, CaptionLabel(systemMenu, 61472u, L("最小化", "Minimize")));
 		AssignTitleButtonName(TitleResize, maximized ? CaptionLabel(systemMenu, 61728u, L("还原", "Restore")) : CaptionLabel(systemMenu, 61488u, L("最大化", "Maximize")));
 		AssignTitleButtonName(TitleClose, CaptionLabel(systemMenu, 61536u, L("关闭", "Close")));
