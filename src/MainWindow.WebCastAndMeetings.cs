@@ -214,9 +214,9 @@ public partial class MainWindow : Window
 
     private void OnWebMessage(JsonNode packet)
     {
-        string kind = (string?)packet["event"] ?? "";
+        string eventName = (string?)packet["event"] ?? "";
         string id = (string?)packet["id"] ?? "";
-        if (kind == "registered")
+        if (eventName == "registered")
         {
             string code = (string?)packet["code"] ?? "";
             // Accepted codes are 3 or 4 ASCII letters or digits, or exactly 6 ASCII digits;
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
             }
             return;
         }
-        if (kind == "disconnected")
+        if (eventName == "disconnected")
         {
             webCode = "";
             UpdateWebCode();
@@ -237,7 +237,7 @@ public partial class MainWindow : Window
         }
         // Everything after registration needs an id of 1 to 80 characters and a live node.
         if (id.Length is 0 or > 80 || node == null) return;
-        switch (kind)
+        switch (eventName)
         {
             case "request":
                 // A request is declined at once while a wall is being received, another web cast
@@ -270,9 +270,9 @@ public partial class MainWindow : Window
                 }
                 break;
             case "playing" when id == webSession && webIncoming != null &&
-                    tiles.TryGetValue(webIncoming, out MainWindow.ReceivedTile? receivedTile):
+                    tiles.TryGetValue(webIncoming, out ReceivedTile? receivedTile):
                 FirstPicture(receivedTile);
-                webIncoming!.Prepared = webIncoming.Moving = true;
+                webIncoming.Prepared = webIncoming.Moving = true;
                 Interlocked.Increment(ref webIncoming.LiveFrames);
                 break;
             case "idle":
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
 
     private void OpenDeviceSettings(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { DataContext: DisplayRow row } || node == null) return;
+        if (sender is not Button { DataContext: DisplayRow row } button || node == null) return;
         // A display with an ongoing meeting opens that meeting instead of the information menu.
         MeetingLink? existing = node.Meetings(true).FirstOrDefault(link =>
             link.Address.Equals(row.Peer.Address));
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
             _ = StartMeeting(existing);
             return;
         }
-        ContextMenu menu = new() { PlacementTarget = (Button)sender };
+        ContextMenu menu = new() { PlacementTarget = button };
         menu.Items.Add(new MenuItem { Header = row.Name, IsEnabled = false });
         menu.Items.Add(new MenuItem
         {
@@ -541,11 +541,11 @@ public partial class MainWindow : Window
         LiveToolsHost.Visibility = Visibility.Collapsed;
     }
 
-    private static async Task LeaveMeeting(TalriRelNode n, MeetingLink l, string key)
+    private static async Task LeaveMeeting(TalriRelNode node, MeetingLink link, string key)
     {
         try
         {
-            await n.MeetingSend(l, key, new JsonObject { ["op"] = "close" });
+            await node.MeetingSend(link, key, new JsonObject { ["op"] = "close" });
         }
         catch (Exception) { }
     }
@@ -625,12 +625,12 @@ public partial class MainWindow : Window
             // catch block will not dispose a source that is now in use.
             live = null;
             if (kind == "video" && file != null) StartPreview(0);
-            int count = await starting;
+            int accepted = await starting;
             if (epoch != startEpoch || !sending) return;
             replyPending = false;
             // The numbering is used up only when at least one display accepted, so after a failed
             // start the same numbers are still available for the next attempt.
-            if (count > 0 && exactNumbers != null)
+            if (accepted > 0 && exactNumbers != null)
             {
                 numbering = null;
                 node.CloseNumbers(exactNumbers);
