@@ -55,8 +55,7 @@ public partial class MainWindow
                 ?? active.FirstOrDefault(d => d.State == "Playing" && d.PositionMs >= 0)?.PositionMs;
             if (position is >= 0 && Math.Abs(position.Value - previewPosition) > 500 && previewWork is not null)
             {
-                long time = position.Value;
-                _ = RestartPreview(time);
+                _ = RestartPreview(position.Value);
             }
         }
         // The issue list is rebuilt only when the set of left or failed displays changes. For
@@ -186,12 +185,12 @@ public partial class MainWindow
         // stale capture, details or numbering.
         var oldNumbers = numbering; numbering = null;
         // Leaving playback invalidates the concurrent media and detail reader.
-        var oldToken = localPreparation; localPreparation = null;
+        var oldPreparation = localPreparation; localPreparation = null;
         var oldCapture = preparedCapture; preparedCapture = null;
         var oldDetails = preparedDetails; preparedDetails = null;
         // Cancelling first lets a pending capture or details task end early. The token source is
         // disposed only after both tasks have been awaited.
-        oldToken?.Cancel();
+        oldPreparation?.Cancel();
         if (oldCapture is not null)
         {
             // The capture task is awaited first and its result is then disposed. A capture that
@@ -204,7 +203,7 @@ public partial class MainWindow
             try { await oldDetails; }
             catch (Exception ex) { Trace.TraceInformation(ex.Message); }
         }
-        oldToken?.Dispose();
+        oldPreparation?.Dispose();
         if (node is not null) await node.CloseNumbers(oldNumbers);
     }
 
@@ -270,11 +269,11 @@ public partial class MainWindow
     {
         // The fields are cleared before the first await, so a StartPreview that runs during the
         // wait sees no preview and can start a fresh one without reusing this cancellation source.
-        var scope = previewWork;
+        var cancellation = previewWork;
         previewWork = null;
         var decoder = previewTask;
         previewTask = null;
-        scope?.Cancel();
+        cancellation?.Cancel();
         previewBitmap = null;
         // The decoder task is awaited before the token source is disposed, so the frame callback
         // never checks a disposed source.
@@ -284,7 +283,7 @@ public partial class MainWindow
             // A superseded preview is not an error during an intentional seek,
             // play/pause or close.
         }
-        finally { scope?.Dispose(); }
+        finally { cancellation?.Dispose(); }
     }
 
     void FirstPicture(ReceivedTile tile)
@@ -376,8 +375,7 @@ public partial class MainWindow
         var stack = new StackPanel { Orientation = Orientation.Horizontal };
         if (tile.Cast.Kind is "live" or "video")
         {
-            var speaker = CreateAnimatedSoundButton(tile);
-            stack.Children.Add(speaker);
+            stack.Children.Add(CreateAnimatedSoundButton(tile));
         }
         var stop = new Button { Style = (Style)FindResource("Caption"), Content = "×",
             ToolTip = T("end_playback"), Margin = new Thickness(4, 0, 0, 0) };
