@@ -135,10 +135,9 @@ public partial class MainWindow
     private void PositionDockPreview()
     {
         if (!DockPreviewLayer.IsVisible || DockPreviewLayer.ActualWidth <= 0) return;
-        var primaryVisible = MediaButton.IsVisible;
         // The preview centers over Play when no modes are inline, over the media button if it
         // shows, and otherwise over the overflow button.
-        var owner = inlineModes == 0 ? DockPlay : primaryVisible ? MediaButton : MoreModes;
+        var owner = inlineModes == 0 ? DockPlay : MediaButton.IsVisible ? MediaButton : MoreModes;
         if (!owner.IsVisible) return;
         var center = owner.TranslatePoint(new(owner.ActualWidth / 2, 0), DockPreviewLayer).X;
         // The clamp keeps the preview inside the layer. Max(0, …) stops the upper bound falling
@@ -239,7 +238,7 @@ public partial class MainWindow
         // Selection is checked against the current rows, so ids of devices that have gone are
         // ignored.
         var selected = rows.Where(r => selectedIds.Contains(r.Peer.Node)).ToArray();
-        string? message;
+        string message;
         // The checks run in priority order. The first unmet need is the only one reported, and
         // Cast is consumed.
         if (kind.Length == 0)
@@ -290,7 +289,7 @@ public partial class MainWindow
             message = L("正在准备屏幕采集", "Preparing screen capture");
         else return false;
         NudgeChoice(DockPlay);
-        ShowFeedback(CastHint, CastHint, message!, repeat: true);
+        ShowFeedback(CastHint, CastHint, message, repeat: true);
         return true;
     }
     private void BounceStop()
