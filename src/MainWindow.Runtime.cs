@@ -43,7 +43,7 @@ public partial class MainWindow
             // Interface enumeration runs off the UI thread. The ordering picks IPv4 before IPv6,
             // non-link-local before link-local, then an interface with a gateway; when nothing
             // qualifies, the default tuple has null Link and Address.
-            var link = await Task.Run(() =>
+            var chosen = await Task.Run(() =>
                 LanAddress.Interfaces()
                     .SelectMany(link =>
                     {
@@ -60,15 +60,15 @@ public partial class MainWindow
             // The window may have started closing, or a newer refresh may have begun, while the
             // lookup ran.
             if (closing || refresh != networkRefresh) return;
-            NetworkIp.Text = link.Address is null ? "—" : LanAddress.Wire(link.Address);
-            var wired = link.Link?.NetworkInterfaceType is
+            NetworkIp.Text = chosen.Address is null ? "—" : LanAddress.Wire(chosen.Address);
+            var wired = chosen.Link?.NetworkInterfaceType is
                 NetworkInterfaceType.Ethernet or NetworkInterfaceType.FastEthernetT
                 or NetworkInterfaceType.FastEthernetFx or NetworkInterfaceType.GigabitEthernet;
             // The adapter name is the fallback label; a readable SSID replaces it only for Wi-Fi
             // adapters whose Id parses as a Guid.
-            var networkName = link.Link?.Name ?? T("local_network");
-            if (link.Link?.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 &&
-                Guid.TryParse(link.Link.Id, out var adapter))
+            var networkName = chosen.Link?.Name ?? T("local_network");
+            if (chosen.Link?.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 &&
+                Guid.TryParse(chosen.Link.Id, out var adapter))
             {
                 var ssid = await Task.Run(() => WifiConnectionName.Read(adapter));
                 // The same generation check is repeated because the SSID read is a second await.
@@ -78,7 +78,7 @@ public partial class MainWindow
             NetworkLabel.Text = networkName;
             NetworkGlyph.Data = Geometry.Parse(wired
                 ? "M2,3 H20 V15 H2 Z M6,3 V7 M10,3 V7 M14,3 V7 M6,18 H16"
-                : link.Link?.NetworkInterfaceType == NetworkInterfaceType.Wireless80211
+                : chosen.Link?.NetworkInterfaceType == NetworkInterfaceType.Wireless80211
                     ? "M1,7 Q11,-2 21,7 M5,11 Q11,5 17,11 M9,15 Q11,12 13,15 M11,18 L11,19"
                     : "M7,1 H15 V6 H7 Z M11,6 V11 M4,11 H18 M4,11 V15 M18,11 V15 M1,15 H7 V19 H1 Z M15,15 H21 V19 H15 Z");
         }
@@ -194,14 +194,14 @@ public partial class MainWindow
             {
                 // A peer that has vanished is dropped, unless the user selected it; a selected
                 // peer stays as a checked "not_connected" row, so the selection stays visible.
-                if (!byNode.Remove(rows[i].Peer.Node, out var peer))
+                if (!byNode.Remove(rows[i].Peer.Node, out var row))
                 {
                     if (!selectedIds.Contains(rows[i].Peer.Node))
                     {
                         rows.RemoveAt(i);
                         continue;
                     }
-                    peer = rows[i] with
+                    row = rows[i] with
                     {
                         Availability = "not_connected",
                         Checked = true,
@@ -211,12 +211,12 @@ public partial class MainWindow
                 }
                 // Replacement happens only when a displayed field changed, which avoids redundant
                 // item-changed notifications.
-                if (!Equals(RowKey(rows[i]), RowKey(peer))) rows[i] = peer;
+                if (!Equals(RowKey(rows[i]), RowKey(row))) rows[i] = row;
             }
             // Entries still left in byNode are new peers; iterating current rather than the
             // dictionary appends them in peer order.
-            foreach (var peer in current)
-                if (byNode.ContainsKey(peer.Peer.Node)) rows.Add(peer);
+            foreach (var row in current)
+                if (byNode.ContainsKey(row.Peer.Node)) rows.Add(row);
             if (!ReferenceEquals(QuickDevices.ItemsSource, rows)) QuickDevices.ItemsSource = rows;
             Waiting.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
@@ -268,7 +268,7 @@ public partial class MainWindow
                 ? !peer.WallBusy : peer.UnavailableReason(mode).Length == 0)
             && !node.PlayingOnWall(peer.Node));
     }
-    private void SelectScreen(object s, RoutedEventArgs e)
+    private void SelectScreen(object sender, RoutedEventArgs e)
     {
         if (kind == "live") return;
         if (!LiveCodec.Available) { Notice("capture_start_error"); return; }
@@ -280,11 +280,11 @@ public partial class MainWindow
             Choose("live", null);
     }
 
-    private void SelectVideo(object s, RoutedEventArgs e) => SelectFile(
+    private void SelectVideo(object sender, RoutedEventArgs e) => SelectFile(
         "video",
         T("video") + "|*.mp4;*.m4v;*.mov;*.avi;*.mkv;*.webm;*.wmv;*.mpeg;*.mpg;*.flv;*.ts;*.m2ts|*.*|*.*");
 
-    private void SelectImage(object s, RoutedEventArgs e) => SelectFile(
+    private void SelectImage(object sender, RoutedEventArgs e) => SelectFile(
         "image",
         T("image") + "|" + MediaDetails.ImagePickerPattern + "|*.*|*.*");
 
@@ -345,7 +345,7 @@ public partial class MainWindow
         ReleaseLocalSources();
         ShowPage("HOME");
     }
-    private void SelectIncoming(object s, RoutedEventArgs e)
+    private void SelectIncoming(object sender, RoutedEventArgs e)
     {
         if (!ready || sending || stopping) return;
         if (page == "RECEIVING")
