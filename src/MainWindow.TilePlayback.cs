@@ -199,18 +199,18 @@ namespace TalriRel.Windows
             bool swap = wall.Rotation is 90 or 270;
             double dw = swap ? wall.Screen.H : wall.Screen.W;
             double dh = swap ? wall.Screen.W : wall.Screen.H;
-            double s = Math.Min(width / dw, height / dh);
-            var bounds = new Rect((width - dw * s) / 2, (height - dh * s) / 2, dw * s, dh * s);
+            double scale = Math.Min(width / dw, height / dh);
+            var bounds = new Rect((width - dw * scale) / 2, (height - dh * scale) / 2, dw * scale, dh * scale);
             if (element is Image image) image.Stretch = Stretch.Fill;
             if (element is MediaElement media) media.Stretch = Stretch.Fill;
             // The element is first stretched to the viewport and then scaled to the content size,
             // offset from the screen's origin, rotated, shifted back into positive space, fitted
-            // by s and centred. The order of these steps matters.
+            // by scale and centred. The order of these steps matters.
             var matrix = new Matrix(wall.Content.W / width, 0, 0, wall.Content.H / height,
                 wall.Content.X - wall.Screen.X, wall.Content.Y - wall.Screen.Y);
             matrix.Rotate(-wall.Rotation);
             matrix.Translate(wall.Rotation is 180 or 270 ? dw : 0, wall.Rotation is 90 or 180 ? dh : 0);
-            matrix.Scale(s, s);
+            matrix.Scale(scale, scale);
             matrix.Translate(bounds.X, bounds.Y);
             viewport.Clip = new RectangleGeometry(bounds);
             if (element is FileFramePlayer player)
@@ -329,7 +329,7 @@ namespace TalriRel.Windows
                     {
                         if (cast.SeekSequence != seek || cast.EffectivePlaybackRevision != revision)
                             return;
-                        if (cast.FileStart is { Revision: var r } start && r == revision)
+                        if (cast.FileStart is { Revision: var startRevision } start && startRevision == revision)
                             position = TalriRelNode.FilePositionAt(start.Position, start.At,
                                 TalriRelNode.MonotonicNs(), cast.Duration, cast.Loop);
                     }
