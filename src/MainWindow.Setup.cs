@@ -66,24 +66,24 @@ public partial class MainWindow {
         overshoot.KeyFrames.Add(new LinearDoubleKeyFrame(1.1,KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(95))));
         overshoot.KeyFrames.Add(new LinearDoubleKeyFrame(1,KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(220))));
         speakerScale.BeginAnimation(ScaleTransform.ScaleXProperty,overshoot); speakerScale.BeginAnimation(ScaleTransform.ScaleYProperty,overshoot);
-        CubicEase e=new(); e.EasingMode=EasingMode.EaseOut;
-        var d=new Duration(TimeSpan.FromMilliseconds(220)); var slow=new Duration(TimeSpan.FromMilliseconds(240));
-        wave1.BeginAnimation(UIElement.OpacityProperty,new DoubleAnimation(muted?0:1,d){EasingFunction=e});
-        wave1Scale.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(muted?.3:1,d){EasingFunction=e});
-        wave1Scale.BeginAnimation(ScaleTransform.ScaleYProperty,new DoubleAnimation(muted?.3:1,d){EasingFunction=e});
+        CubicEase ease=new(); ease.EasingMode=EasingMode.EaseOut;
+        var duration=new Duration(TimeSpan.FromMilliseconds(220)); var slow=new Duration(TimeSpan.FromMilliseconds(240));
+        wave1.BeginAnimation(UIElement.OpacityProperty,new DoubleAnimation(muted?0:1,duration){EasingFunction=ease});
+        wave1Scale.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(muted?.3:1,duration){EasingFunction=ease});
+        wave1Scale.BeginAnimation(ScaleTransform.ScaleYProperty,new DoubleAnimation(muted?.3:1,duration){EasingFunction=ease});
         // The second wave starts 40 ms later when unmuting, so the waves appear one after the
         // other; when muting they fade together.
         var delay=muted?TimeSpan.Zero:TimeSpan.FromMilliseconds(40);
-        wave2.BeginAnimation(UIElement.OpacityProperty,new DoubleAnimation(muted?0:.92,slow){BeginTime=delay,EasingFunction=e});
-        wave2Scale.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(muted?.3:1,slow){BeginTime=delay,EasingFunction=e});
-        wave2Scale.BeginAnimation(ScaleTransform.ScaleYProperty,new DoubleAnimation(muted?.3:1,slow){BeginTime=delay,EasingFunction=e});
-        slash.BeginAnimation(Shape.StrokeDashOffsetProperty,new DoubleAnimation(muted?0:slashLength,d){EasingFunction=e});
-        slash.BeginAnimation(UIElement.OpacityProperty,new DoubleAnimation(muted?1:0,d){EasingFunction=e});
+        wave2.BeginAnimation(UIElement.OpacityProperty,new DoubleAnimation(muted?0:.92,slow){BeginTime=delay,EasingFunction=ease});
+        wave2Scale.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(muted?.3:1,slow){BeginTime=delay,EasingFunction=ease});
+        wave2Scale.BeginAnimation(ScaleTransform.ScaleYProperty,new DoubleAnimation(muted?.3:1,slow){BeginTime=delay,EasingFunction=ease});
+        slash.BeginAnimation(Shape.StrokeDashOffsetProperty,new DoubleAnimation(muted?0:slashLength,duration){EasingFunction=ease});
+        slash.BeginAnimation(UIElement.OpacityProperty,new DoubleAnimation(muted?1:0,duration){EasingFunction=ease});
     }
 
-    static bool IsInsideButton(DependencyObject? value,DependencyObject boundary){
+    static bool IsInsideButton(DependencyObject? element,DependencyObject boundary){
         // The walk stops at the boundary element, so a Button above it does not count.
-        for(var current=value;current!=null&&current!=boundary;current=current is Visual?VisualTreeHelper.GetParent(current):LogicalTreeHelper.GetParent(current))
+        for(var current=element;current!=null&&current!=boundary;current=current is Visual?VisualTreeHelper.GetParent(current):LogicalTreeHelper.GetParent(current))
             if(current is Button) return true;
         return false;
     }
@@ -278,11 +278,11 @@ public partial class MainWindow {
 
     public MainWindow() {
         InitializeComponent();
-        var presentation=DesktopWindowSize.Primary();
-        screenWidth=presentation.DisplayWidth;screenHeight=presentation.DisplayHeight;
-        MinWidth=Math.Min(MinWidth,presentation.Size.Width);
-        MinHeight=Math.Min(MinHeight,presentation.Size.Height);
-        Width=presentation.Size.Width;Height=presentation.Size.Height;
+        var primary=DesktopWindowSize.Primary();
+        screenWidth=primary.DisplayWidth;screenHeight=primary.DisplayHeight;
+        MinWidth=Math.Min(MinWidth,primary.Size.Width);
+        MinHeight=Math.Min(MinHeight,primary.Size.Height);
+        Width=primary.Size.Width;Height=primary.Size.Height;
         HomeActions.SizeChanged+=(_,_)=>FitDockModes();
         MeetingBody.SizeChanged+=(_,_)=>UpdateMeetingLayout();
         SizeChanged+=(_,_)=>{
