@@ -97,18 +97,18 @@ internal sealed class DesktopMirrorStream : IDisposable
 [System.Runtime.Versioning.SupportedOSPlatform("windows10.0.18362")]
 internal sealed class DesktopMiracast : IAsyncDisposable
 {
-    TalriRelNode ann;
+    TalriRelNode node;
     MiracastReceiver receiver;
     MiracastView view;
     MiracastReceiverSession session;
-    readonly System.Collections.Concurrent.ConcurrentDictionary<MiracastReceiverConnection, Connection> sessions = new();
+    readonly System.Collections.Concurrent.ConcurrentDictionary<MiracastReceiverConnection, Connection> connections = new();
     readonly CancellationTokenSource lifetime = new();
     Task worker;
     public volatile string State;
 
     public DesktopMiracast(TalriRelNode node)
     {
-        ann = node;
+        this.node = node;
         State = "STARTING";
     }
 
@@ -144,7 +144,7 @@ internal sealed class DesktopMiracast : IAsyncDisposable
             return;
         }
         var settings = await receiver.GetCurrentSettingsAsync();
-        if (!string.Equals(settings.FriendlyName, ann.Name, StringComparison.Ordinal)
+        if (!string.Equals(settings.FriendlyName, node.Name, StringComparison.Ordinal)
             || settings.AuthorizationMethod != MiracastReceiverAuthorizationMethod.None
             || settings.RequireAuthorizationFromKnownTransmitters)
         {
@@ -153,7 +153,7 @@ internal sealed class DesktopMiracast : IAsyncDisposable
             if (status.ListeningStatus is not (MiracastReceiverListeningStatus.ConnectionPending
                 or MiracastReceiverListeningStatus.Connected))
             {
-                settings.FriendlyName = ann.Name;
+                settings.FriendlyName = node.Name;
                 settings.AuthorizationMethod = MiracastReceiverAuthorizationMethod.None;
                 settings.RequireAuthorizationFromKnownTransmitters = false;
                 var applied = await receiver.DisconnectAllAndApplySettingsAsync(settings);
@@ -211,9 +211,9 @@ internal sealed class DesktopMiracast : IAsyncDisposable
             var stream = new Connection(incoming, frames);
             // Stop drops the connection from the table before closing it, so a later Disconnected
             // event finds nothing and skips CloseIncoming.
-            frames.Stop = () => { sessions.TryRemove(incoming, out _); stream.Close(); };
+            frames.Stop = () => { connections.TryRemove(incoming, out _); stream.Close(); };
             frames.Volume = muted => { if (stream.Player != null) stream.Player.IsMuted = muted; };
-            stream.Cast = ann.OpenExternal("Miracast", System.Net.IPAddress.None, "live", null, frames, true);
+            stream.Cast = node.OpenExternal("Miracast", System.Net.IPAddress.None, "live", null, frames, true);
             // When the node refuses the stream, the sender is rejected and never entered in the
             // table, so its media source is ignored.
             if (stream.Cast == null)
@@ -221,8 +221,8 @@ internal sealed class DesktopMiracast : IAsyncDisposable
                 incoming.Disconnect(MiracastReceiverDisconnectReason.ConnectionNotAccepted); return;
             }
             // Set only once OpenExternal has returned the stream to present.
-            frames.FirstFrame = () => ann.PresentExternal(stream.Cast);
-            sessions[incoming] = stream;
+            frames.FirstFrame = () => node.PresentExternal(stream.Cast);
+            connections[incoming] = stream;
         }
         finally { deferral.Complete(); }
     }
@@ -232,14 +232,14 @@ internal sealed class DesktopMiracast : IAsyncDisposable
         var deferral = args.GetDeferral();
         // A media source for a connection missing from the table, because it was rejected or
         // already stopped, is not played.
-        try { if (sessions.TryGetValue(args.Connection, out var stream)) stream.Play(args.MediaSource); }
+        try { if (connections.TryGetValue(args.Connection, out var stream)) stream.Play(args.MediaSource); }
         finally { deferral.Complete(); }
     }
 
     void Disconnected(MiracastReceiverSession sender, MiracastReceiverDisconnectedEventArgs args)
     {
-        if (sessions.TryRemove(args.Connection, out var stream) && stream.Cast != null)
-            ann.CloseIncoming(stream.Cast);
+        if (connections.TryRemove(args.Connection, out var stream) && stream.Cast != null)
+            node.CloseIncoming(stream.Cast);
     }
 
     public async ValueTask DisposeAsync()
@@ -248,8 +248,8 @@ internal sealed class DesktopMiracast : IAsyncDisposable
         // The loop is stopped before streams are closed and the session disposed, so Listen cannot
         // install a new session during teardown.
         if (worker != null) await worker.ConfigureAwait(false);
-        foreach (var stream in sessions)
-            if (stream.Value.Cast != null) await ann.CloseIncoming(stream.Value.Cast);
+        foreach (var stream in connections)
+            if (stream.Value.Cast != null) await node.CloseIncoming(stream.Value.Cast);
         session?.Dispose();
         // The view was made on the dispatcher, so it is disposed there too, and skipped once that
         // dispatcher is shutting down.
