@@ -35,9 +35,9 @@ internal sealed class DesktopAirPlay : IAsyncDisposable
         /// <summary>
         /// The display's callback passes true to mean muted; muting also releases the sound output.
         /// </summary>
-        public Peer(ulong id) => Display.Volume = enabled =>
+        public Peer(ulong id) => Display.MuteChanged = mute =>
         {
-            lock (this) { muted = enabled; if (enabled) CloseSound(); }
+            lock (this) { muted = mute; if (mute) CloseSound(); }
         };
 
         public void SetVolume(float db)

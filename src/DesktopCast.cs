@@ -162,7 +162,7 @@ internal sealed class DesktopCast : IAsyncDisposable
 				c.Mirror = peer; c.Cast = cast;
 				c.Audio = new CastMirrorAudio(() => peer.Display.AudioReady());
 				peer.Display.FirstFrame = () => node.PresentExternal(cast);
-				peer.Display.Volume = muted =>
+				peer.Display.MuteChanged = muted =>
 					c.Audio?.Volume(muted, c.RemoteMuted ? 0 : c.Level);
 				peer.Display.Stop = () =>
 				{

@@ -18,7 +18,7 @@ using WinRT;
 internal sealed class DesktopMirrorStream : IDisposable
 {
     public Action<int, int, byte[]> Viewer;
-    public Action<bool> Volume;
+    public Action<bool> MuteChanged;
     public Action Stop;
     public Action FirstFrame;
     (int Width, int Height, byte[] Bytes)? first;
@@ -77,12 +77,12 @@ internal sealed class DesktopMirrorStream : IDisposable
             Viewer?.Invoke(frame.Width, frame.Height, frame.Bytes);
     }
 
-    public void Mute(bool muted) => Volume?.Invoke(muted);
+    public void Mute(bool muted) => MuteChanged?.Invoke(muted);
 
     public void Dispose()
     {
         Viewer = null;
-        Volume = null;
+        MuteChanged = null;
         FirstFrame = null;
         // Exchange makes Stop run at most once, even if Dispose is called again or from two
         // threads.
@@ -212,7 +212,7 @@ internal sealed class DesktopMiracast : IAsyncDisposable
             // Stop drops the connection from the table before closing it, so a later Disconnected
             // event finds nothing and skips CloseIncoming.
             frames.Stop = () => { connections.TryRemove(incoming, out _); stream.Close(); };
-            frames.Volume = muted => { if (stream.Player != null) stream.Player.IsMuted = muted; };
+            frames.MuteChanged = muted => { if (stream.Player != null) stream.Player.IsMuted = muted; };
             stream.Cast = node.OpenExternal("Miracast", System.Net.IPAddress.None, "live", null, frames, true);
             // When the node refuses the stream, the sender is rejected and never entered in the
             // table, so its media source is ignored.
