@@ -134,14 +134,14 @@ internal sealed class DesktopAirPlay : IAsyncDisposable
             finally { process?.Dispose(); }
         }
 
-        public void Audio(byte[] data, int ct)
+        public void Audio(byte[] data, int type)
         {
             lock (this)
             {
                 if (closed) return;
                 // A change of codec type replaces the decoder. Flush also closes the sound output,
                 // which reopens on the next write.
-                if (decoder == 0 || codecType != ct) { Flush(); decoder = velsaren_audio_open(ct); codecType = ct; }
+                if (decoder == 0 || codecType != type) { Flush(); decoder = velsaren_audio_open(type); codecType = type; }
                 if (decoder == 0) return;
                 int count = velsaren_audio_decode(decoder, data, data.Length, pcm, pcm.Length);
                 if (count <= 0) return;
