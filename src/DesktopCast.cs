@@ -140,9 +140,9 @@ internal sealed class DesktopCast : IAsyncDisposable
 		catch (Exception e) { Trace.TraceWarning("Cast control: {0}", e.Message); return 0; }
 	}
 
-	private JsonObject? Dispatch(Client c, ulong id, string ns, string dst, JsonObject b)
+	private JsonObject? Dispatch(Client c, ulong id, string ns, string dst, JsonObject body)
 	{
-		string type = Str(b, "type"); JsonNode? req = b["requestId"];
+		string type = Str(body, "type"); JsonNode? req = body["requestId"];
 		JsonObject fail(string kind, string reason)
 		{
 			var r = Reply(kind, req); r["reason"] = reason; return r;
@@ -179,7 +179,7 @@ internal sealed class DesktopCast : IAsyncDisposable
 			if (type == "GET_APP_AVAILABILITY")
 			{
 				var values = new JsonObject();
-				if (b["appId"] is JsonArray apps) foreach (JsonNode? element in apps)
+				if (body["appId"] is JsonArray apps) foreach (JsonNode? element in apps)
 					if (element?.GetValue<string>() is { } app)
 						values[app] = app == MediaApp || app == MirrorApp ? "APP_AVAILABLE" : "APP_UNAVAILABLE";
 				JsonObject availability = Reply(type, req); availability["availability"] = values;
@@ -187,7 +187,7 @@ internal sealed class DesktopCast : IAsyncDisposable
 			}
 			if (type == "LAUNCH")
 			{
-				string app = Str(b, "appId");
+				string app = Str(body, "appId");
 				if (app != MediaApp && app != MirrorApp) return fail("LAUNCH_ERROR", "NOT_FOUND");
 				// A repeat LAUNCH of the app already running keeps its session and transport;
 				// switching apps closes the open stream and starts a new generation of ids.
@@ -195,9 +195,9 @@ internal sealed class DesktopCast : IAsyncDisposable
 			}
 			// STOP with no sessionId stops whatever is running; with a sessionId it only stops a
 			// matching session.
-			if (type == "STOP" && (b["sessionId"] == null || Str(b, "sessionId") == c.Session))
+			if (type == "STOP" && (body["sessionId"] == null || Str(body, "sessionId") == c.Session))
 			{ Close(c); c.App = c.Session = c.Transport = ""; }
-			if (type == "SET_VOLUME") SetVolume(c, b["volume"]);
+			if (type == "SET_VOLUME") SetVolume(c, body["volume"]);
 			// The revision counter only goes up on a change, and the native side reads it through
 			// the Revision callback; GET_STATUS leaves it alone.
 			if (type != "GET_STATUS") Interlocked.Increment(ref revision);
@@ -221,7 +221,7 @@ internal sealed class DesktopCast : IAsyncDisposable
 		if (ns != Media || c.App != MediaApp || dst != c.Transport) return null;
 		if (type == "LOAD")
 		{
-			JsonNode? media = b["media"];
+			JsonNode? media = body["media"];
 			if (!Uri.TryCreate(Str(media, "contentId"), UriKind.Absolute, out Uri? uri) ||
 				uri.Scheme is not ("http" or "https")) return fail("LOAD_FAILED", "INVALID_REQUEST");
 			Close(c);
@@ -230,25 +230,25 @@ internal sealed class DesktopCast : IAsyncDisposable
 			if (c.Cast == null) return fail("LOAD_FAILED", "BUSY");
 			// MediaId goes up on each LOAD, so commands that still carry the previous
 			// mediaSessionId are turned away as INVALID_MEDIA_SESSION_ID.
-			c.Item = media?.DeepClone(); c.MediaId++; SetVolume(c, b["volume"]);
+			c.Item = media?.DeepClone(); c.MediaId++; SetVolume(c, body["volume"]);
 			// currentTime is in seconds and DesiredPosition is in milliseconds, so 12.5 becomes
 			// 12500.
-			c.Cast.DesiredPosition = (long)((b["currentTime"]?.GetValue<double>() ?? 0) * 1000);
-			node.ExternalControl(c.Cast, b["autoplay"]?.GetValue<bool>() ?? true ? "play" : "pause");
+			c.Cast.DesiredPosition = (long)((body["currentTime"]?.GetValue<double>() ?? 0) * 1000);
+			node.ExternalControl(c.Cast, body["autoplay"]?.GetValue<bool>() ?? true ? "play" : "pause");
 		}
 		else if (type != "GET_STATUS")
 		{
 			// A command with no mediaSessionId is taken to mean the current media.
-			if (c.Cast == null || (b["mediaSessionId"]?.GetValue<int>() ?? c.MediaId) != c.MediaId)
+			if (c.Cast == null || (body["mediaSessionId"]?.GetValue<int>() ?? c.MediaId) != c.MediaId)
 				return fail("INVALID_REQUEST", "INVALID_MEDIA_SESSION_ID");
 			switch (type)
 			{
 				case "PLAY": case "PAUSE":
 					node.ExternalControl(c.Cast, type.ToLowerInvariant()); break;
 				case "SEEK":
-					c.Cast.DesiredPosition = (long)((b["currentTime"]?.GetValue<double>() ?? 0) * 1000);
+					c.Cast.DesiredPosition = (long)((body["currentTime"]?.GetValue<double>() ?? 0) * 1000);
 					node.ExternalControl(c.Cast, "seek"); break;
-				case "SET_VOLUME": SetVolume(c, b["volume"]); break;
+				case "SET_VOLUME": SetVolume(c, body["volume"]); break;
 				case "STOP": Close(c); break;
 				default: return fail("INVALID_REQUEST", "INVALID_COMMAND");
 			}
