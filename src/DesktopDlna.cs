@@ -34,7 +34,7 @@ internal sealed class DesktopDlna : IAsyncDisposable
     private readonly string uuid;
     private readonly ConcurrentDictionary<(IPAddress Owner, int Id), Route> routes = new();
     private readonly SemaphoreSlim commands = new(1, 1);
-    private int next;
+    private int lastConnectionId;
     private readonly CancellationTokenSource shutdown = new();
     private readonly List<Task> listeners = [];
     private readonly HttpClient notifications = new(new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(4) };
@@ -156,7 +156,7 @@ internal sealed class DesktopDlna : IAsyncDisposable
             // Connection IDs come from a process-wide counter starting at 1, so 0 stays reserved
             // for the implicit instance. The same number is returned as the connection,
             // AVTransport and RenderingControl ID.
-            var created = Interlocked.Increment(ref next); routes[new(peer, created)] = new();
+            var created = Interlocked.Increment(ref lastConnectionId); routes[new(peer, created)] = new();
             return [new("ConnectionID", created), new("AVTransportID", created), new("RcsID", created)];
         }
         // A non-numeric or out-of-range ID throws FormatException or OverflowException, which
@@ -235,7 +235,7 @@ internal sealed class DesktopDlna : IAsyncDisposable
                 return [];
             case ("RenderingControl", "SetMute"):
                 route.Muted = Arg("DesiredMute") is "1" or "true";
-                if (route.Cast is { } muted) { muted.StreamMuted = route.Muted; node.ExternalControl(muted, "volume"); }
+                if (route.Cast is { } muting) { muting.StreamMuted = route.Muted; node.ExternalControl(muting, "volume"); }
                 return [];
             case ("RenderingControl", "GetVolume"):
                 return [new("CurrentVolume", route.Volume)];
@@ -283,11 +283,11 @@ internal sealed class DesktopDlna : IAsyncDisposable
     private string Usn(string target) => target == uuid ? uuid : uuid + "::" + target;
     private static IEnumerable<(int Id, IPAddress Addr)> Links(AddressFamily family)
     {
-        foreach (var e in NetworkInterface.GetAllNetworkInterfaces())
+        foreach (var link in NetworkInterface.GetAllNetworkInterfaces())
         {
-            if (e.OperationalStatus != OperationalStatus.Up || !e.SupportsMulticast || e.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+            if (link.OperationalStatus != OperationalStatus.Up || !link.SupportsMulticast || link.NetworkInterfaceType == NetworkInterfaceType.Loopback)
                 continue;
-            var props = e.GetIPProperties();
+            var props = link.GetIPProperties();
             foreach (var addr in props.UnicastAddresses.Select(u => u.Address).Where(a => a.AddressFamily == family && LanAddress.IsUnicast(a)))
             {
                 // The interface index is used as a key. An interface without IPv4 or IPv6
@@ -338,7 +338,7 @@ internal sealed class DesktopDlna : IAsyncDisposable
             var interfaces = new Dictionary<int, IPAddress>();
             foreach (var (index, address) in Links(family))
                 interfaces.TryAdd(index, address);
-            using var socket = family == AddressFamily.InterNetwork ? new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) : new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
+            using var socket = new Socket(family, SocketType.Dgram, ProtocolType.Udp);
             // The IPv6 socket must not also receive IPv4 traffic, because a separate IPv4 listener
             // already binds port 1900.
             if (v6) socket.DualMode = false;
@@ -371,12 +371,11 @@ internal sealed class DesktopDlna : IAsyncDisposable
                         continue;
                     }
                     var result = receiveTask.Result;
-                    var line = Encoding.ASCII.GetString(buffer, 0, result.ReceivedBytes);
-                    if (line.StartsWith("M-SEARCH", StringComparison.OrdinalIgnoreCase))
+                    var message = Encoding.ASCII.GetString(buffer, 0, result.ReceivedBytes);
+                    if (message.StartsWith("M-SEARCH", StringComparison.OrdinalIgnoreCase))
                     {
-                        var wanted = line.Split("\r\n").FirstOrDefault(s => s.StartsWith("ST:", StringComparison.OrdinalIgnoreCase))?[3..].Trim();
-                        var targets = Targets;
-                        foreach (var target in targets.Where(t => wanted == "ssdp:all" || string.Equals(wanted, t, StringComparison.OrdinalIgnoreCase)))
+                        var wanted = message.Split("\r\n").FirstOrDefault(s => s.StartsWith("ST:", StringComparison.OrdinalIgnoreCase))?[3..].Trim();
+                        foreach (var target in Targets.Where(t => wanted == "ssdp:all" || string.Equals(wanted, t, StringComparison.OrdinalIgnoreCase)))
                         {
                             // Replies advertise the address of the interface the search arrived
                             // on, falling back to any known interface. With no interfaces, nothing
@@ -416,8 +415,8 @@ internal sealed class DesktopDlna : IAsyncDisposable
             // A new subscription needs an http callback whose host is a literal IP equal to the
             // subscriber's own address, so events go back only to the requesting peer.
             if (headers["NT"] != "upnp:event" || !Uri.TryCreate(callback, UriKind.Absolute, out var target)
-                || target.Scheme != "http" || !IPAddress.TryParse(target.DnsSafeHost, out var peer2)
-                || !Equals(LanAddress.Normalize(peer2), peer)) return Results.StatusCode(412);
+                || target.Scheme != "http" || !IPAddress.TryParse(target.DnsSafeHost, out var callbackAddress)
+                || !Equals(LanAddress.Normalize(callbackAddress), peer)) return Results.StatusCode(412);
             id = "uuid:" + Guid.NewGuid();
             retained = new Subscription(peer, service, target); subs[id] = retained;
         }
@@ -454,25 +453,25 @@ internal sealed class DesktopDlna : IAsyncDisposable
             {
                 var instance = sub.Service == "RenderingControl" ? "RCS" : "AVT";
                 XNamespace mns = "urn:schemas-upnp-org:metadata-1-0/" + instance + "/";
-                var e = new XElement(mns + "Event");
+                var lastChange = new XElement(mns + "Event");
                 // Each controller sees only the instances it created, keyed by its own IP address.
                 // Instance 0 is always reported, with default values if this peer has never set
                 // anything on it.
                 var pairs = routes.Where(kv => Equals(kv.Key.Owner, sub.Owner)).Select(kv => (kv.Key.Id, Route: kv.Value)).ToList();
                 if (!pairs.Any(p => p.Id == 0)) pairs.Add((0, new Route()));
-                foreach (var (id2, route) in pairs)
+                foreach (var (instanceId, route) in pairs)
                 {
-                    var i = new XElement(mns + "InstanceID", new XAttribute("val", id2)); e.Add(i);
-                    if (sub.Service == "RenderingControl") i.Add(
+                    var entry = new XElement(mns + "InstanceID", new XAttribute("val", instanceId)); lastChange.Add(entry);
+                    if (sub.Service == "RenderingControl") entry.Add(
                         new XElement(mns + "Volume", new XAttribute("channel", "Master"), new XAttribute("val", route.Volume)),
                         new XElement(mns + "Mute", new XAttribute("channel", "Master"), new XAttribute("val", route.Muted ? 1 : 0)));
-                    else i.Add(
+                    else entry.Add(
                         new XElement(mns + "TransportState", new XAttribute("val", route.State)),
                         new XElement(mns + "AVTransportURI", new XAttribute("val", route.Uri?.ToString() ?? "")));
                 }
                 // LastChange carries the inner event document as escaped text, not as child
                 // elements, and it is written unformatted so the dedupe comparison stays stable.
-                props.Add(new XElement(ns + "property", new XElement("LastChange", e.ToString(SaveOptions.DisableFormatting))));
+                props.Add(new XElement(ns + "property", new XElement("LastChange", lastChange.ToString(SaveOptions.DisableFormatting))));
             }
             var body = XmlDeclaration + props.ToString(SaveOptions.DisableFormatting);
             lock (sub)
