@@ -208,21 +208,21 @@ internal sealed class DesktopMiracast : IAsyncDisposable
         {
             var incoming = args.Connection;
             var frames = new DesktopMirrorStream();
-            var stream = new Connection(incoming, frames);
+            var connection = new Connection(incoming, frames);
             // Stop drops the connection from the table before closing it, so a later Disconnected
             // event finds nothing and skips CloseIncoming.
-            frames.Stop = () => { connections.TryRemove(incoming, out _); stream.Close(); };
-            frames.MuteChanged = muted => { if (stream.Player != null) stream.Player.IsMuted = muted; };
-            stream.Cast = node.OpenExternal("Miracast", System.Net.IPAddress.None, "live", null, frames, true);
+            frames.Stop = () => { connections.TryRemove(incoming, out _); connection.Close(); };
+            frames.MuteChanged = muted => { if (connection.Player != null) connection.Player.IsMuted = muted; };
+            connection.Cast = node.OpenExternal("Miracast", System.Net.IPAddress.None, "live", null, frames, true);
             // When the node refuses the stream, the sender is rejected and never entered in the
             // table, so its media source is ignored.
-            if (stream.Cast == null)
+            if (connection.Cast == null)
             {
                 incoming.Disconnect(MiracastReceiverDisconnectReason.ConnectionNotAccepted); return;
             }
             // Set only once OpenExternal has returned the stream to present.
-            frames.FirstFrame = () => node.PresentExternal(stream.Cast);
-            connections[incoming] = stream;
+            frames.FirstFrame = () => node.PresentExternal(connection.Cast);
+            connections[incoming] = connection;
         }
         finally { deferral.Complete(); }
     }
@@ -232,14 +232,14 @@ internal sealed class DesktopMiracast : IAsyncDisposable
         var deferral = args.GetDeferral();
         // A media source for a connection missing from the table, because it was rejected or
         // already stopped, is not played.
-        try { if (connections.TryGetValue(args.Connection, out var stream)) stream.Play(args.MediaSource); }
+        try { if (connections.TryGetValue(args.Connection, out var connection)) connection.Play(args.MediaSource); }
         finally { deferral.Complete(); }
     }
 
     void Disconnected(MiracastReceiverSession sender, MiracastReceiverDisconnectedEventArgs args)
     {
-        if (connections.TryRemove(args.Connection, out var stream) && stream.Cast != null)
-            node.CloseIncoming(stream.Cast);
+        if (connections.TryRemove(args.Connection, out var connection) && connection.Cast != null)
+            node.CloseIncoming(connection.Cast);
     }
 
     public async ValueTask DisposeAsync()
@@ -248,8 +248,8 @@ internal sealed class DesktopMiracast : IAsyncDisposable
         // The loop is stopped before streams are closed and the session disposed, so Listen cannot
         // install a new session during teardown.
         if (worker != null) await worker.ConfigureAwait(false);
-        foreach (var stream in connections)
-            if (stream.Value.Cast != null) await node.CloseIncoming(stream.Value.Cast);
+        foreach (var connection in connections)
+            if (connection.Value.Cast != null) await node.CloseIncoming(connection.Value.Cast);
         session?.Dispose();
         // The view was made on the dispatcher, so it is disposed there too, and skipped once that
         // dispatcher is shutting down.
