@@ -21,7 +21,7 @@ internal sealed class DesktopMirrorStream : IDisposable
     public Action<bool> MuteChanged;
     public Action Stop;
     public Action FirstFrame;
-    (int Width, int Height, byte[] Bytes)? first;
+    (int Width, int Height, byte[] Bytes)? parkedFrame;
     bool seen;
 
     public void Frame(int w, int h, byte[] bytes)
@@ -37,7 +37,7 @@ internal sealed class DesktopMirrorStream : IDisposable
             // A frame is parked only while no viewer is attached; once one is, frames go straight
             // to it and nothing is parked.
             if (Viewer == null)
-                first = (w, h, bytes);
+                parkedFrame = (w, h, bytes);
         }
         if (initial)
             FirstFrame?.Invoke();
@@ -70,8 +70,8 @@ internal sealed class DesktopMirrorStream : IDisposable
         {
             // Taking and clearing the slot together means the parked frame is replayed at most
             // once.
-            parked = first;
-            first = null;
+            parked = parkedFrame;
+            parkedFrame = null;
         }
         if (parked is { } frame)
             Viewer?.Invoke(frame.Width, frame.Height, frame.Bytes);
