@@ -31,15 +31,14 @@ internal static class FileVideo
         long lastTick=0;
         for(;;)
         {
-            await using var decoderBody=nextLap!=null
+            await using var decoder=nextLap!=null
                 ?nextLap:new Decoder(cast,initialPositionMs,token);
-            var decoder=decoderBody;
             nextLap=null;token.ThrowIfCancellationRequested();
             long openingRevision=0;bool triedOpening=false;
             long postedAt=0;double lastPosition=0;
             long offset=initialPositionMs;
             long frames=0;
-            async ValueTask renderNextLap(bool nearEnd)
+            async ValueTask prepareNextLap(bool nearEnd)
             {
                 // A seek has superseded this lap; any pre-opened decoder would start at the wrong
                 // place, so nothing is prepared.
@@ -115,12 +114,12 @@ internal static class FileVideo
                     // While paused, media time is kept between the last shown frame and just below
                     // the next one, so the next frame is never shown until play resumes.
                     if(!wasPlaying && frames>0 && target>lastPosition)mediaTime=Math.Clamp(mediaTime,lastPosition,Math.BitDecrement(target));
-                    long previousDuration=Interlocked.Read(ref cast.Duration);
+                    long duration=Interlocked.Read(ref cast.Duration);
                     // Near the end of a looping file, the next lap is opened early, with a lead of
                     // twice this decoder's startup time scaled by speed, so its first frame is
                     // ready when the lap wraps.
-                    bool decoderMayOpen=wasPlaying && cast.Loop && previousDuration>0 && previousDuration-mediaTime<=2*decoder.FirstFrameMs*lastSpeed;
-                    if(frames>0)await renderNextLap(decoderMayOpen).ConfigureAwait(false);
+                    bool nearEnd=wasPlaying && cast.Loop && duration>0 && duration-mediaTime<=2*decoder.FirstFrameMs*lastSpeed;
+                    if(frames>0)await prepareNextLap(nearEnd).ConfigureAwait(false);
                     double delayMs=target-mediaTime;
                     if(wasPlaying && delayMs<=0)break;
                     if(frames>0)
@@ -223,11 +222,11 @@ internal static class FileVideo
             bool owned=true;
             try
             {
-                var (pts,time)=await timestamps.Reader.ReadAsync(Lifetime.Token).ConfigureAwait(false);
+                var (number,time)=await timestamps.Reader.ReadAsync(Lifetime.Token).ConfigureAwait(false);
                 // Frames and timestamps arrive on separate pipes, so their indices must match one
                 // for one or the pairing is lost.
-                if(pts!=index++)throw new IOException("Decoded pixels have no matching file timestamp.");
-                if(pts==0)FirstFrameMs=Stopwatch.GetElapsedTime(opened).TotalMilliseconds;
+                if(number!=index++)throw new IOException("Decoded pixels have no matching file timestamp.");
+                if(number==0)FirstFrameMs=Stopwatch.GetElapsedTime(opened).TotalMilliseconds;
                 owned=false;
                 return (pixels,time);
             }
@@ -276,30 +275,30 @@ internal sealed class TimedAvcInput
             header.AddRange(UInt(0x4287,4));
             header.AddRange(UInt(0x4285,2));
             byte[]prefix=Element(ebml,[.. header]);
-            byte[]title=[.. UInt(0x2AD7B1,1000000),.. Text(0x4D80,"Muplex"),.. Text(0x5741,"Muplex")];
-            byte[]info=Element(segmentInfo,title);
-            byte[]pixels=[.. UInt(0xB0,Math.Max(1,width)),.. UInt(0xBA,Math.Max(1,height))];
+            byte[]infoBody=[.. UInt(0x2AD7B1,1000000),.. Text(0x4D80,"Muplex"),.. Text(0x5741,"Muplex")];
+            byte[]info=Element(segmentInfo,infoBody);
+            byte[]video=[.. UInt(0xB0,Math.Max(1,width)),.. UInt(0xBA,Math.Max(1,height))];
             byte[]track=Element(tracks,Element(0xAE,[.. UInt(0xD7,1),.. UInt(0x73C5,1),.. UInt(0x83,1),
-                .. Text(0x86,"V_MPEG4/ISO/AVC"),.. Element(0xE0,pixels)]));
+                .. Text(0x86,"V_MPEG4/ISO/AVC"),.. Element(0xE0,video)]));
             // The Segment header uses a one-byte size of all ones, meaning unknown length, so the
             // stream can be written live without ever patching a size back in.
             byte[]open=[.. prefix,0x18,0x53,0x80,0x67,0xFF,.. info,.. track];
             await stream.WriteAsync(open,token).ConfigureAwait(false);opened=true;
         }
-        bool parameterSets=(frame.Flags&1)!=0;
+        bool keyframe=(frame.Flags&1)!=0;
         byte[]timestamp=UInt(0xE7,Math.Max(0L,frame.PtsUs/1000));
         // Keyframes carry the stored parameter sets ahead of the frame bytes, so the declared size
         // must count them even though they are written as a separate call.
-        int simpleSize=frame.Bytes.Length+(parameterSets?this.parameterSets.Length:0);
+        int payloadSize=frame.Bytes.Length+(keyframe?parameterSets.Length:0);
         // The block body is four bytes longer than the payload: track number 1 as 0x81, a two-byte
         // relative timecode of zero, and a flags byte whose 0x80 bit marks a keyframe.
-        byte[]flags=[..Header(0xA3,simpleSize+4),0x81,0,0,parameterSets?(byte)0x80:(byte)0];
+        byte[]blockHeader=[..Header(0xA3,payloadSize+4),0x81,0,0,keyframe?(byte)0x80:(byte)0];
         // Each frame gets its own Cluster whose timecode holds the whole timestamp in
         // milliseconds, which is why the block's relative timecode can stay zero.
-        byte[]cluster=[..Header(0x1F43B675,timestamp.Length+flags.Length+simpleSize),.. timestamp,.. flags];
+        byte[]cluster=[..Header(0x1F43B675,timestamp.Length+blockHeader.Length+payloadSize),.. timestamp,.. blockHeader];
         await stream.WriteAsync(cluster,token).ConfigureAwait(false);
-        if(parameterSets&&this.parameterSets.Length>0)
-            await stream.WriteAsync(this.parameterSets,token).ConfigureAwait(false);
+        if(keyframe&&parameterSets.Length>0)
+            await stream.WriteAsync(parameterSets,token).ConfigureAwait(false);
         await stream.WriteAsync(frame.Bytes,token).ConfigureAwait(false);
     }
 
