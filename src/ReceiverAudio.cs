@@ -111,15 +111,15 @@ internal sealed class ReceiverAudio : IDisposable
                 });
                 // One read is 960 stereo frames of 4 bytes, which is 1920 samples, or 20 ms at 48
                 // kHz.
-                const int byteFrames = 960 * 2 * sizeof(int), opusFrames = 1920;
-                var buffer = new byte[byteFrames];
-                var samples = new short[opusFrames];
+                const int bytesPerRead = 960 * 2 * sizeof(float), samplesPerRead = 1920;
+                var buffer = new byte[bytesPerRead];
+                var samples = new short[samplesPerRead];
                 while (!playback.Stop.IsCancellationRequested) {
-                    await decoder.StandardOutput.BaseStream.ReadExactlyAsync(buffer, 0, byteFrames, playback.Stop.Token);
+                    await decoder.StandardOutput.BaseStream.ReadExactlyAsync(buffer, 0, bytesPerRead, playback.Stop.Token);
                     // Only the current playback writes, so a retired decoder still draining output
                     // cannot reach the device.
                     lock (gate) if (ReferenceEquals(current, playback) && !disposed) {
-                        for (int index = 0;index<opusFrames;index++) {
+                        for (int index = 0;index<samplesPerRead;index++) {
                             // Samples scaled to 16-bit by gain, clamped and rounded half away from
                             // zero.
                             float value=BitConverter.ToSingle(buffer,index*sizeof(float))*32768*gain;
@@ -127,7 +127,7 @@ internal sealed class ReceiverAudio : IDisposable
                             if (value<-32768) {samples[index]=-32768; continue;}
                             samples[index]=(short)(value>=0 ? value+.5f : value-.5f);
                         }
-                        DesktopAirPlay.muplex_sound_write(output,samples,opusFrames);
+                        DesktopAirPlay.muplex_sound_write(output,samples,samplesPerRead);
                     }
                 }
             } catch (OperationCanceledException) {} catch (Exception ex) {
