@@ -173,10 +173,10 @@ sealed class FileFramePlayer : WindowsImage, IDisposable
         if (handle == 0) return;
         try
         {
-            int prepare = FileFramesState(
+            int state = FileFramesState(
                 handle, out double duration, out uint width, out uint height,
                 out int ended);
-            Marshal.ThrowExceptionForHR(prepare);
+            Marshal.ThrowExceptionForHR(state);
             // Until a first picture arrives, more than four seconds since opening counts as a
             // failure, so another player can take over.
             if (!Ready && Stopwatch.GetElapsedTime(opened) > TimeSpan.FromSeconds(4))
@@ -185,7 +185,7 @@ sealed class FileFramePlayer : WindowsImage, IDisposable
             }
             // Only a zero result with a known size and a positive finite duration means a frame
             // can be read. Other success codes just wait for a later tick.
-            if (prepare == 0 && width > 0 && height > 0 &&
+            if (state == 0 && width > 0 && height > 0 &&
                 double.IsFinite(duration) && duration > 0)
             {
                 DurationMs = checked((long)Math.Round(duration * 1000));
@@ -286,8 +286,8 @@ sealed class FileFramePlayer : WindowsImage, IDisposable
             else if (!Ready)
             {
                 // Not laid out yet: bound the first picture by the monitor's pixels.
-                var (wx, wy) = DesktopWindowSize.MonitorPixels(source.Handle);
-                (width, height) = FilePosterSize(width, height, wx, wy);
+                var (monitorWidth, monitorHeight) = DesktopWindowSize.MonitorPixels(source.Handle);
+                (width, height) = FilePosterSize(width, height, monitorWidth, monitorHeight);
             }
         }
         if (region is Rect selected)
