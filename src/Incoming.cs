@@ -49,7 +49,7 @@ sealed class Incoming(long id, string kind, Uri uri, WallTile? wall, bool loop, 
         lock (this) { if (ReferenceEquals(connectedRoute, work)) connectedRoute = null; }
     }
 
-    /* Observed network truth; Site 139 keeps the endpoint itself outside records. */
+    /* Observed network truth; keeps the endpoint itself outside records. */
     public System.Net.IPAddress Source { get; } = source;
     public int Port { get; } = port;
     public string? Code { get; } = code;
@@ -275,15 +275,15 @@ sealed class Incoming(long id, string kind, Uri uri, WallTile? wall, bool loop, 
                its complete decoder and show the first wrapped picture instead of discarding it. */
             pictureCount = 0;
             cursor = 0;
-            /* The browser's current lap is ordered by the Site 156 epoch; a seek sample elsewhere invalidates it. */
+            /* The browser's current lap is ordered by the epoch; a seek sample elsewhere invalidates it. */
             if (FileStart is { } seek && seek.Revision == EffectivePlaybackRevision && Duration > 0
                 && SampledAt > 0 && now >= SampledAt && now >= seek.At)
             {
-                var elapsed = TalriRelNode.FilePositionAt(seek.Position, seek.At, now, Duration, true);
+                var lapPosition = TalriRelNode.FilePositionAt(seek.Position, seek.At, now, Duration, true);
                 // The elapsed lap position is trusted only in the first half of the file, and
                 // never beyond the time since the last sample; otherwise the cursor stays at 0.
-                if (elapsed <= Duration / 2)
-                    cursor = System.Math.Min(elapsed, (now - SampledAt) / 1_000_000);
+                if (lapPosition <= Duration / 2)
+                    cursor = System.Math.Min(lapPosition, (now - SampledAt) / 1_000_000);
             }
             NativeLoop = new(now, cursor, EffectivePlaybackRevision, SeekSequence);
             // Clearing SampledAt marks the loop as waiting for its first sample, which
@@ -303,12 +303,12 @@ sealed class Incoming(long id, string kind, Uri uri, WallTile? wall, bool loop, 
             if (SampledAt == 0 && NativeLoop is { } loop && loop.Revision == revision && loop.Seek == SeekSequence)
             {
                 beforeWrap = true;
-                var wall = System.Math.Max(0L, at - loop.At) / 1_000_000.0;
-                var nominal = FileFrameRate > 0 ? 1000.0 / FileFrameRate : 1;
+                var elapsedMs = System.Math.Max(0L, at - loop.At) / 1_000_000.0;
+                var frameMs = FileFrameRate > 0 ? 1000.0 / FileFrameRate : 1;
                 // Before the wrap, a sample is accepted only if it advances no more than 1.5 times
                 // the wall time plus one frame. For example at 25 fps with 100 ms elapsed from
                 // loop position 0, positions 1 through 190 ms pass, while 0 or 300 are dropped.
-                if (buffering || position <= loop.Position || position > loop.Position + wall * 1.5 + nominal) return;
+                if (buffering || position <= loop.Position || position > loop.Position + elapsedMs * 1.5 + frameMs) return;
             }
             var positionMoved = Moving || Play && !Completed && (beforeWrap || position > Position);
             System.Threading.Interlocked.Exchange(ref Position, position);
