@@ -246,13 +246,13 @@ internal static class FileVideo
         // missing timestamps.
         if(line is null){writer.TryComplete();return;}
         if(!line.StartsWith("muplex-file ",StringComparison.Ordinal))return;
-        var p=line.Split([' ','/'],StringSplitOptions.RemoveEmptyEntries);
-        if(p.Length!=5 || !long.TryParse(p[1],CultureInfo.InvariantCulture,out var idx)
-           ||!long.TryParse(p[2],CultureInfo.InvariantCulture,out long pts)
-           ||!int.TryParse(p[3],CultureInfo.InvariantCulture,out var num) || num<=0
-           ||!int.TryParse(p[4],CultureInfo.InvariantCulture,out var den) || den<=0)
+        var parts=line.Split([' ','/'],StringSplitOptions.RemoveEmptyEntries);
+        if(parts.Length!=5 || !long.TryParse(parts[1],CultureInfo.InvariantCulture,out var number)
+           ||!long.TryParse(parts[2],CultureInfo.InvariantCulture,out long pts)
+           ||!int.TryParse(parts[3],CultureInfo.InvariantCulture,out var num) || num<=0
+           ||!int.TryParse(parts[4],CultureInfo.InvariantCulture,out var den) || den<=0)
             writer.TryComplete(new IOException("Invalid file presentation timestamp."));
-        else writer.TryWrite((idx,Math.Max(0,pts*(1000.0*num)/den)));
+        else writer.TryWrite((number,Math.Max(0,pts*(1000.0*num)/den)));
     }
 }
 
