@@ -100,7 +100,7 @@ internal static class FileVideo
                 frame(completePicture,(long)Math.Round(position),seekSequence);
                 lastPosition=position;frames++;
             }
-            async ValueTask holdStep(double target)
+            async ValueTask holdUntil(double target)
             {
                 // A backwards timestamp, as after a loop, resets media time to it instead of
                 // waiting a whole lap.
@@ -147,7 +147,7 @@ internal static class FileVideo
                     (byte[] pixels,double position)=next.Value;
                     try
                     {
-                        await holdStep(position).ConfigureAwait(false);
+                        await holdUntil(position).ConfigureAwait(false);
                         token.ThrowIfCancellationRequested();
                         if(seekSequence!=Volatile.Read(ref cast.SeekSequence))break;
                         present(ref pixels,position);
