@@ -116,7 +116,7 @@ internal sealed class Discovery : IAsyncDisposable
             }
             client.Client.Bind(new IPEndPoint(
                 family == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any,
-                48811));
+                Beacon.Port));
             return client;
         }
         catch (SocketException)
@@ -275,7 +275,7 @@ internal sealed class Discovery : IAsyncDisposable
             try
             {
                 if (socket is not null)
-                    await socket.SendAsync(bytes, new IPEndPoint(destination, 48811), token)
+                    await socket.SendAsync(bytes, new IPEndPoint(destination, Beacon.Port), token)
                         .ConfigureAwait(false);
             }
             catch (SocketException) { }
