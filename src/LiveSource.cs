@@ -89,7 +89,7 @@ internal sealed partial class LiveSource : IAsyncDisposable
 
         public bool Retired(LivePacket packet)
         {
-            if (packet.Type != 4) return false;
+            if (packet.Type != LiveWire.Frame) return false;
             var through = Volatile.Read(ref retiredThrough);
             if (through < 0) return false;
             // Sequences are modular, so retirement is decided against
@@ -225,13 +225,13 @@ internal sealed partial class LiveSource : IAsyncDisposable
 
     public void RetireRelay(IPAddress address, string id)
     {
-        var session = "relay-" + id;
+        var relay = "relay-" + id;
         // Removes the entry only if it still maps to this relay's session, so a newer registration
         // from the same address survives.
-        relays.TryRemove(new KeyValuePair<IPAddress, string>(address, session));
+        relays.TryRemove(new KeyValuePair<IPAddress, string>(address, relay));
         foreach (var (socket, owner) in relaySockets)
-            if (owner == session) socket.Dispose();
-        relayProgress.TryRemove(session, out _);
+            if (owner == relay) socket.Dispose();
+        relayProgress.TryRemove(relay, out _);
     }
 
     private void PublishFrame(LivePacket frame)
@@ -264,16 +264,16 @@ internal sealed partial class LiveSource : IAsyncDisposable
             var sequence = 0;
             await foreach (var unit in units.ConfigureAwait(false))
             {
-                var au = AnnexB.Units(unit).ToArray();
-                var key = au.Any(u => u.Type == 5);
+                var nalUnits = AnnexB.Units(unit).ToArray();
+                var key = nalUnits.Any(u => u.Type == 5);
                 // The configuration is taken once, from the first keyframe that contains both SPS
                 // and PPS.
                 if (!firstConfig.Task.IsCompleted && key)
                 {
-                    var sps = au.FirstOrDefault(u => u.Type == 7);
-                    var pps = au.FirstOrDefault(u => u.Type == 8);
+                    var sps = nalUnits.FirstOrDefault(u => u.Type == 7);
+                    var pps = nalUnits.FirstOrDefault(u => u.Type == 8);
                     if (sps.Length > 0 && pps.Length > 0) // never publish an unparameterized key
-                        firstConfig.TrySetResult(LiveWire.Control(3, new VideoConfig(
+                        firstConfig.TrySetResult(LiveWire.Control(LiveWire.Video, new VideoConfig(
                             w, h, 1, Convert.ToBase64String(unit, sps.Start, sps.Length),
                             Convert.ToBase64String(unit, pps.Start, pps.Length), fps, kbps)));
                 }
@@ -282,7 +282,7 @@ internal sealed partial class LiveSource : IAsyncDisposable
                 if (firstConfig.Task.IsCompletedSuccessfully)
                 {
                     // Keyframes carry flag bit 1 (value 3), which Offer and PublishFrame test.
-                    var frame = new LivePacket(4, key ? 3 : 2, ++sequence,
+                    var frame = new LivePacket(LiveWire.Frame, key ? 3 : 2, ++sequence,
                         TalriRelNode.MonotonicNs() / 1_000, unit);
                     PublishFrame(frame);
                 }
