@@ -93,15 +93,15 @@ internal sealed class LiveWallTiming
                 now - t0 > 2_000_000_000) return;
             // Round trip minus the sender's hold time (t2 - t1); stored as Rtt. Example: t0=0,
             // t1=40 ms, t2=45 ms, now=100 ms gives 95 ms.
-            var offset = now - t0 - (t2 - t1);
-            if (offset < 0) return;
+            var rtt = now - t0 - (t2 - t1);
+            if (rtt < 0) return;
             // Expire by age first so a stale low-Rtt sample cannot block newer ones.
-            while (recent.First is { } o && now - o.Value.At >= SampleWindowNs)
+            while (recent.First is { } oldest && now - oldest.Value.At >= SampleWindowNs)
                 recent.RemoveFirst();
-            while (recent.Last is { } l && offset <= l.Value.Rtt) recent.RemoveLast();
+            while (recent.Last is { } newest && rtt <= newest.Value.Rtt) recent.RemoveLast();
             // Offset averages the two one-way differences, halving each first so the sum of large
             // timestamps cannot overflow.
-            var sample = new Exchange(now, (t1 - t0) / 2 + (t2 - now) / 2, offset);
+            var sample = new Exchange(now, (t1 - t0) / 2 + (t2 - now) / 2, rtt);
             recent.AddLast(sample);
             if (wallReference is not { } reference) { wallReference = sample; return; }
             var referenceUncertainty = ClockUncertainty(reference, now);
@@ -210,12 +210,12 @@ internal sealed class LiveWallTiming
             lock (clock) return !trackCopy || leastArrivalLag == long.MaxValue ||
                 arrival - next.Value.PtsMs * 1_000_000 - leastArrivalLag <= 95_000_000;
         }
-        var wall = TalriRelNode.MonotonicNs();
-        if (!TryMapCapture(next.Value.PtsMs, wall, out var capture, out var uncertainty))
+        var now = TalriRelNode.MonotonicNs();
+        if (!TryMapCapture(next.Value.PtsMs, now, out var capture, out var uncertainty))
             return true;
         // Capture-to-display deadline: 850 ms minus the measured part already
         // spent, never negative, never beyond the established ceiling.
-        var sleep = PresentationDelayNs - (wall - capture);
+        var sleep = PresentationDelayNs - (now - capture);
         // Negative sleeps mean the deadline has passed; values over 900 ms come from a capture
         // time later than now and are not waited on.
         if (sleep > 0 && sleep <= 900_000_000)
