@@ -297,7 +297,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
             openings.Clear();
         }
         foreach (var opening in pending) await Drop(opening);
-        foreach (var left in open) await CloseIncoming(left);
+        foreach (var remaining in open) await CloseIncoming(remaining);
         await discovery.DisposeAsync();
         if (web is not null) await web.DisposeAsync();
         http.Dispose();
