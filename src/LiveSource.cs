@@ -252,7 +252,7 @@ internal sealed partial class LiveSource : IAsyncDisposable
             // Offer never blocks, so holding publication while fanning out to every subscriber
             // cannot stall on a slow reader.
             foreach (var subscription in sessions.Values) subscription.Offer(frame);
-            foreach (var priv in privateStreams) priv.Offer(frame);
+            foreach (var subscription in privateStreams) subscription.Offer(frame);
         }
     }
 
