@@ -165,9 +165,9 @@ public sealed class ReceiveLayoutPanel : Panel
             {
                 // In main presets, index 0 is the left half, so the grid on the right counts from
                 // the second tile.
-                int r = lead ? i - 1 : i;
+                int slot = lead ? i - 1 : i;
                 double x = lead ? w / 2 : 0, cw = (w - x) / columns, ch = h / rows;
-                yield return (tiles[i], new Rect(x + (r % columns) * cw, r / columns * ch, cw, ch));
+                yield return (tiles[i], new Rect(x + (slot % columns) * cw, slot / columns * ch, cw, ch));
             }
         }
     }
@@ -207,7 +207,7 @@ public sealed class ReceiveLayoutPanel : Panel
         {
             // Positions snap to whole device pixels and lines are one device pixel thick, so
             // dividers stay sharp at any DPI scale.
-            double px = Math.Round(((x + c * (size.Width - x) / columns) * dpi.DpiScaleX)) * line;
+            double px = Math.Round((x + c * (size.Width - x) / columns) * dpi.DpiScaleX) * line;
             dc.DrawRectangle(DividerBrush, null, new Rect(px, 0, line, size.Height));
         }
         for (int r = 1; r < rows; r++)
