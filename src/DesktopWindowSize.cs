@@ -47,7 +47,7 @@ internal static class DesktopWindowSize
 
     public static (DesktopSize Size, int DisplayWidth, int DisplayHeight) Primary()
     {
-        var info = new Monitor { Size = (uint)Marshal.SizeOf<Monitor>() };
+        var info = new MonitorInfo { Size = (uint)Marshal.SizeOf<MonitorInfo>() };
         // Flag 1 returns the primary monitor, which always contains the origin.
         var monitor = MonitorFromPoint(new(), 1);
         var dpi = GetDpiForSystem();
@@ -71,7 +71,7 @@ internal static class DesktopWindowSize
 
     internal static (int Width, int Height) MonitorPixels(IntPtr window)
     {
-        var info = new Monitor { Size = (uint)Marshal.SizeOf<Monitor>() };
+        var info = new MonitorInfo { Size = (uint)Marshal.SizeOf<MonitorInfo>() };
         // Flag 2 falls back to the nearest monitor; (0, 0) is returned if the lookup fails.
         var monitor = MonitorFromWindow(window, 2);
         return monitor != 0 && GetMonitorInfo(monitor, ref info)
@@ -85,7 +85,7 @@ internal static class DesktopWindowSize
     /// </summary>
     public static Thickness MaximizedInsets(IntPtr window, DpiScale dpi)
     {
-        var monitorInfo = new Monitor { Size = (uint)Marshal.SizeOf<Monitor>() };
+        var monitorInfo = new MonitorInfo { Size = (uint)Marshal.SizeOf<MonitorInfo>() };
         var monitor = MonitorFromWindow(window, 2);
         var origin = new PointNative();
         if (monitor == 0 || !GetMonitorInfo(monitor, ref monitorInfo) ||
@@ -104,7 +104,7 @@ internal static class DesktopWindowSize
     private struct RectNative { public int Left, Top, Right, Bottom; }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct Monitor
+    private struct MonitorInfo
     {
         public uint Size;
         public RectNative Bounds;
@@ -113,10 +113,10 @@ internal static class DesktopWindowSize
     }
 
     [DllImport("user32.dll")]
-    private static extern nint MonitorFromPoint(PointNative p, uint flags);
+    private static extern nint MonitorFromPoint(PointNative point, uint flags);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool GetMonitorInfo(nint monitor, ref Monitor info);
+    private static extern bool GetMonitorInfo(nint monitor, ref MonitorInfo info);
 
     [DllImport("user32.dll")]
     private static extern nint MonitorFromWindow(nint window, uint flags);
