@@ -110,7 +110,7 @@ sealed class WallScene
         }
         screens = placed;
         var (width, height) = vertical ? (across, along) : (along, across);
-        double s = Math.Min(width / sourceWidth, height / sourceHeight);
-        content = new WallRect((width - sourceWidth * s) / 2, (height - sourceHeight * s) / 2, sourceWidth * s, sourceHeight * s);
+        double scale = Math.Min(width / sourceWidth, height / sourceHeight);
+        content = new WallRect((width - sourceWidth * scale) / 2, (height - sourceHeight * scale) / 2, sourceWidth * scale, sourceHeight * scale);
     }
 }
