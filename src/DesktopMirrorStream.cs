@@ -63,7 +63,7 @@ internal sealed class DesktopMirrorStream : IDisposable
         FirstFrame?.Invoke();
     }
 
-    public void ReplayFirstFrame()
+    public void ReplayParkedFrame()
     {
         (int Width, int Height, byte[] Bytes)? parked;
         lock (this)

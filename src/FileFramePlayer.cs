@@ -492,7 +492,7 @@ sealed class FileFramePlayer : WindowsImage, IDisposable
     /// The colour along the bottom of the picture shown last, so the host behind a picture that
     /// does not fill it continues its edge; null before the first picture.
     /// </summary>
-    internal Brush? LastLabelStripeBrush
+    internal Brush? LastBottomEdgeBrush
     {
         get
         {

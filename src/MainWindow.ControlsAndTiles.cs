@@ -47,7 +47,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 
 	private void ShowAddress(object sender, System.Windows.RoutedEventArgs e)
 	{
-		System.Windows.Controls.ContextMenu contextMenu = ChoiceMenu(null, addForward: false);
+		System.Windows.Controls.ContextMenu contextMenu = ChoiceMenu(null, above: false);
 		MenuItem addByIp = new MenuItem { Header = L("按 IP 添加", "Add by IP") };
 		addByIp.Click += delegate
 		{
@@ -380,7 +380,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			}
 			// The frame player is tried first; when it cannot open, a paused, muted MediaElement
 			// takes the preview instead.
-			FileFramePlayer fileFramePlayer = FileFramePlayer.TryOpen(opening.PlayerUri, (System.Threading.CancellationToken token) => new CachedFileStream(opening.OpenMedia(), token, opening.AllowForwardLabels));
+			FileFramePlayer fileFramePlayer = FileFramePlayer.TryOpen(opening.PlayerUri, (System.Threading.CancellationToken token) => new CachedFileStream(opening.OpenMedia(), token, opening.AllowReadAhead));
 			if (fileFramePlayer != null)
 			{
 				selectedFrames = (opening, fileFramePlayer);
@@ -394,10 +394,10 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 						if (node?.IsPendingOpening(opening) == true)
 						{
 							fileFramePlayer.PrepareDisplay();
-							System.Windows.Media.Brush lastLabelStripeBrush = fileFramePlayer.LastLabelStripeBrush;
-							if (lastLabelStripeBrush != null)
+							System.Windows.Media.Brush lastBottomEdgeBrush = fileFramePlayer.LastBottomEdgeBrush;
+							if (lastBottomEdgeBrush != null)
 							{
-								SelectedVideoHost.Background = lastLabelStripeBrush;
+								SelectedVideoHost.Background = lastBottomEdgeBrush;
 							}
 						}
 					});
@@ -579,7 +579,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			};
 			// Sets the viewer first and then replays the first frame, so a tile opened after the
 			// stream began still gets a picture straight away.
-			mirrorStream.ReplayFirstFrame();
+			mirrorStream.ReplayParkedFrame();
 		}
 		else if (cast.Kind == "video")
 		{

@@ -35,7 +35,7 @@ public partial class MainWindow {
     readonly HashSet<FrameworkElement> fadingFeedback=[];
     string webPending="";
     string webSession="";
-    string instance="";
+    string meetingWindow="";
     string webCode="";
     string castReturn="DEVICES";
     string issueSignature="";

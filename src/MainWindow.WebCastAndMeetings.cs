@@ -427,7 +427,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (node != null) await node.MeetingSend(link, instance, message);
+            if (node != null) await node.MeetingSend(link, meetingWindow, message);
         }
         catch (Exception error) when (error is HttpRequestException or OperationCanceledException) { }
     }
@@ -461,7 +461,7 @@ public partial class MainWindow : Window
         activeMeeting = link;
         // Each panel gets a new window key. node.Permits checks control requests against it, and
         // LeaveMeeting uses it when the panel closes.
-        string window = instance = System.Guid.NewGuid().ToString("N");
+        string window = meetingWindow = System.Guid.NewGuid().ToString("N");
         WebView2 view = toolsWeb = new WebView2();
         LiveToolsView.Children.Clear();
         LiveToolsView.Children.Add(view);
@@ -532,7 +532,7 @@ public partial class MainWindow : Window
         // The link and key are captured before the state is cleared, so the close message still
         // reaches the right meeting.
         MeetingLink? link = activeMeeting;
-        string window = instance;
+        string window = meetingWindow;
         activeMeeting = null; controlPermit = null; meetingReady = false; pendingMeetingCamera = null;
         if (link != null && node != null) _ = LeaveMeeting(node, link, window);
         LiveToolsView.Children.Clear();

@@ -337,13 +337,13 @@ public partial class MainWindow
         else await BeginCast(false);
     }
     /// <summary>
-    /// A menu of choices under its owner. The dock's menus (addForward) open above it, toward the
+    /// A menu of choices under its owner, or above it: the dock's menus open above, toward the
     /// page, since the dock lies at the window's foot.
     /// </summary>
-    private ContextMenu ChoiceMenu(FrameworkElement? owner, bool addForward) => new()
+    private ContextMenu ChoiceMenu(FrameworkElement? owner, bool above) => new()
     {
         PlacementTarget = owner,
-        Placement = addForward ? PlacementMode.Top : PlacementMode.Bottom,
+        Placement = above ? PlacementMode.Top : PlacementMode.Bottom,
     };
     private void OpenCastMenu(object sender, RoutedEventArgs e)
     {

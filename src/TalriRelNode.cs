@@ -29,7 +29,7 @@ internal sealed partial class TalriRelNode : IAsyncDisposable
         public Uri PlayerUri { get; } = playerUri;
         public long Generation { get; } = NextFileGeneration();
         /// <summary>A file longer than its head has more that a reader may fetch ahead.</summary>
-        public bool AllowForwardLabels => cache.Length > head.Length;
+        public bool AllowReadAhead => cache.Length > head.Length;
         internal IncomingVideoCache Cache => cache;
         internal byte[] Head => head;
         public Stream OpenMedia() => new CacheReadStream(cache);
