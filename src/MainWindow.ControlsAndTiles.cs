@@ -1,7 +1,13 @@
+using System.IO;
+using System.Net.Http;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 
 namespace TalriRel.Windows;
 
@@ -9,7 +15,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 {
 	private void Buttons()
 	{
-		if (!base.IsInitialized)
+		if (!IsInitialized)
 		{
 			return;
 		}
@@ -45,9 +51,9 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		WallPlayButton.IsEnabled = (canSend && wall != null);
 	}
 
-	private void ShowAddress(object sender, System.Windows.RoutedEventArgs e)
+	private void ShowAddress(object sender, RoutedEventArgs e)
 	{
-		System.Windows.Controls.ContextMenu contextMenu = ChoiceMenu(null, above: false);
+		ContextMenu contextMenu = ChoiceMenu(null, above: false);
 		MenuItem addByIp = new MenuItem { Header = L("按 IP 添加", "Add by IP") };
 		addByIp.Click += delegate
 		{
@@ -68,21 +74,21 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		contextMenu.IsOpen = true;
 	}
 
-	private async void ConnectAddress(object sender, System.Windows.RoutedEventArgs e)
+	private async void ConnectAddress(object sender, RoutedEventArgs e)
 	{
 		await AddAddress();
 	}
 
-	private async void AddressKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+	private async void AddressKeyDown(object sender, KeyEventArgs e)
 	{
-		if (e.Key == System.Windows.Input.Key.Return)
+		if (e.Key == Key.Return)
 		{
 			e.Handled = true;
 			await AddAddress();
 		}
 	}
 
-	private async System.Threading.Tasks.Task AddAddress()
+	private async Task AddAddress()
 	{
 		string address = AddressText.Text.Trim();
 		// Nothing happens before startup ends, while a connect is in flight (button off), or
@@ -116,7 +122,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		}
 	}
 
-	private void Back(object sender, System.Windows.RoutedEventArgs e)
+	private void Back(object sender, RoutedEventArgs e)
 	{
 		BackPage();
 	}
@@ -143,11 +149,11 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		{
 			if (replyPending)
 			{
-				Stop(this, new System.Windows.RoutedEventArgs());
+				Stop(this, new RoutedEventArgs());
 			}
 			else
 			{
-				MinimizeWindow(this, new System.Windows.RoutedEventArgs());
+				MinimizeWindow(this, new RoutedEventArgs());
 			}
 			return;
 		}
@@ -176,38 +182,38 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		{
 			if (focusedTile != null)
 			{
-				ShowAllViews(this, new System.Windows.RoutedEventArgs());
+				ShowAllViews(this, new RoutedEventArgs());
 			}
 			else
 			{
-				SmallView(this, new System.Windows.RoutedEventArgs());
+				SmallView(this, new RoutedEventArgs());
 			}
 		}
 	}
 
-	private void WindowKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+	private void WindowKeyDown(object sender, KeyEventArgs e)
 	{
-		if (e.Key == System.Windows.Input.Key.Escape)
+		if (e.Key == Key.Escape)
 		{
 			BackPage();
 			e.Handled = true;
 		}
 	}
 
-	private void BrandPressed(object sender, System.Windows.Input.MouseButtonEventArgs e)
+	private void BrandPressed(object sender, MouseButtonEventArgs e)
 	{
 		brandPressed = true;
 		brandLongPress = false;
 		brandHold.Start();
 	}
 
-	private void BrandPointerLeft(object sender, System.Windows.Input.MouseEventArgs e)
+	private void BrandPointerLeft(object sender, MouseEventArgs e)
 	{
 		brandHold.Stop();
 		brandPressed = false;
 	}
 
-	private void BrandTapped(object sender, System.Windows.Input.MouseButtonEventArgs e)
+	private void BrandTapped(object sender, MouseButtonEventArgs e)
 	{
 		brandHold.Stop();
 		if (!brandPressed)
@@ -228,7 +234,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			brandTaps = 0;
 			return;
 		}
-		long tickCount = System.Environment.TickCount64;
+		long tickCount = Environment.TickCount64;
 		// A gap over 1700 ms starts the tap count again from zero.
 		if (tickCount - lastBrandTap > 1700)
 		{
@@ -253,10 +259,10 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		MessageBox.Show(this, string.Join(Environment.NewLine, lines), T("advanced_diagnostics"));
 	}
 
-	private static void AssignTitleButtonName(System.Windows.Controls.Button button, string name)
+	private static void AssignTitleButtonName(Button button, string name)
 	{
 		button.ToolTip = name;
-		System.Windows.Automation.AutomationProperties.SetName(button, name);
+		AutomationProperties.SetName(button, name);
 	}
 
 	private void UpdateTitleControls()
@@ -264,7 +270,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		UpdateWindowInsets();
 		bool maximized = WindowState == WindowState.Maximized;
 		TitleResizeGlyph.Data = maximized ? RestoreGlyph : MaximizeGlyph;
-		nint handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+		nint handle = new WindowInteropHelper(this).Handle;
 		// Labels come from the system menu, so button names follow the OS language; without a
 		// handle the given fallback is used.
 		nint systemMenu = ((handle != 0) ? GetSystemMenu(handle, reset: false) : 0);
@@ -276,18 +282,18 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		if (maximized && smallWindow)
 		{
 			smallWindow = false;
-			base.Topmost = false;
-			base.MinWidth = normalMinimum.Width;
-			base.MinHeight = normalMinimum.Height;
+			Topmost = false;
+			MinWidth = normalMinimum.Width;
+			MinHeight = normalMinimum.Height;
 			SetTileFocus(focusedTile);
 		}
 	}
 
 	private void UpdateWindowInsets()
 	{
-		nint handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+		nint handle = new WindowInteropHelper(this).Handle;
 		// Insets apply only to a maximized window with a handle; otherwise the margin is zero.
-		System.Windows.Thickness thickness = ((base.WindowState != System.Windows.WindowState.Maximized || handle == 0) ? default(System.Windows.Thickness) : DesktopWindowSize.MaximizedInsets(handle, System.Windows.Media.VisualTreeHelper.GetDpi(this)));
+		Thickness thickness = ((WindowState != WindowState.Maximized || handle == 0) ? default(Thickness) : DesktopWindowSize.MaximizedInsets(handle, VisualTreeHelper.GetDpi(this)));
 		// The margin is set only on change, so layout is not needlessly redone.
 		if (WindowContent.Margin != thickness)
 		{
@@ -319,7 +325,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		return (text.Length == 0) ? fallback : text;
 	}
 
-	private void MinimizeWindow(object sender, System.Windows.RoutedEventArgs e)
+	private void MinimizeWindow(object sender, RoutedEventArgs e)
 	{
 		// With incoming tiles open, minimize first shrinks to the small view; a second press
 		// minimizes.
@@ -329,34 +335,34 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		}
 		else
 		{
-			base.WindowState = System.Windows.WindowState.Minimized;
+			WindowState = WindowState.Minimized;
 		}
 	}
 
-	private void ToggleWindowSize(object sender, System.Windows.RoutedEventArgs e)
+	private void ToggleWindowSize(object sender, RoutedEventArgs e)
 	{
-		if (base.WindowState == System.Windows.WindowState.Maximized)
+		if (WindowState == WindowState.Maximized)
 		{
-			System.Windows.SystemCommands.RestoreWindow(this);
+			SystemCommands.RestoreWindow(this);
 		}
 		else
 		{
-			System.Windows.SystemCommands.MaximizeWindow(this);
+			SystemCommands.MaximizeWindow(this);
 		}
 	}
 
-	private void CloseWindow(object sender, System.Windows.RoutedEventArgs e)
+	private void CloseWindow(object sender, RoutedEventArgs e)
 	{
-		System.Windows.SystemCommands.CloseWindow(this);
+		SystemCommands.CloseWindow(this);
 	}
 
-	private static System.Windows.Controls.MediaElement CreateFilePlayer()
+	private static MediaElement CreateFilePlayer()
 	{
-		return new System.Windows.Controls.MediaElement
+		return new MediaElement
 		{
-			LoadedBehavior = System.Windows.Controls.MediaState.Manual,
-			UnloadedBehavior = System.Windows.Controls.MediaState.Manual,
-			Stretch = System.Windows.Media.Stretch.Uniform,
+			LoadedBehavior = MediaState.Manual,
+			UnloadedBehavior = MediaState.Manual,
+			Stretch = Stretch.Uniform,
 			ScrubbingEnabled = true,
 			IsMuted = true
 		};
@@ -380,7 +386,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			}
 			// The frame player is tried first; when it cannot open, a paused, muted MediaElement
 			// takes the preview instead.
-			FileFramePlayer fileFramePlayer = FileFramePlayer.TryOpen(opening.PlayerUri, (System.Threading.CancellationToken token) => new CachedFileStream(opening.OpenMedia(), token, opening.AllowReadAhead));
+			FileFramePlayer fileFramePlayer = FileFramePlayer.TryOpen(opening.PlayerUri, (CancellationToken token) => new CachedFileStream(opening.OpenMedia(), token, opening.AllowReadAhead));
 			if (fileFramePlayer != null)
 			{
 				selectedFrames = (opening, fileFramePlayer);
@@ -394,7 +400,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 						if (node?.IsPendingOpening(opening) == true)
 						{
 							fileFramePlayer.PrepareDisplay();
-							System.Windows.Media.Brush lastBottomEdgeBrush = fileFramePlayer.LastBottomEdgeBrush;
+							Brush lastBottomEdgeBrush = fileFramePlayer.LastBottomEdgeBrush;
 							if (lastBottomEdgeBrush != null)
 							{
 								SelectedVideoHost.Background = lastBottomEdgeBrush;
@@ -406,7 +412,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			}
 			else
 			{
-				System.Windows.Controls.MediaElement mediaElement = CreateFilePlayer();
+				MediaElement mediaElement = CreateFilePlayer();
 				SelectedPlayer player = selectedPlayer = new SelectedPlayer(opening, mediaElement);
 				mediaElement.MediaOpened += player.Opened;
 				mediaElement.MediaFailed += player.Unavailable;
@@ -464,9 +470,9 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		{
 			return;
 		}
-		System.Windows.Controls.Border canvas = new System.Windows.Controls.Border
+		Border canvas = new Border
 		{
-			Background = System.Windows.Media.Brushes.Black
+			Background = Brushes.Black
 		};
 		canvas.ClipToBounds = true;
 		ReceivedTile tile = new ReceivedTile(cast, canvas);
@@ -512,18 +518,18 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		if (mirrorStream != null)
 		{
 			mirrorStream.Mute(tile.Muted);
-			System.Windows.Controls.Image picture = new System.Windows.Controls.Image
+			Image picture = new Image
 			{
-				Stretch = System.Windows.Media.Stretch.Uniform
+				Stretch = Stretch.Uniform
 			};
 			if (mirrorStream.AudioOnly)
 			{
-				SetPicture(tile, new System.Windows.Controls.TextBlock
+				SetPicture(tile, new TextBlock
 				{
 					Text = (cast.Protocol + "  ♪"),
-					Foreground = System.Windows.Media.Brushes.White,
-					HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-					VerticalAlignment = System.Windows.VerticalAlignment.Center
+					Foreground = Brushes.White,
+					HorizontalAlignment = HorizontalAlignment.Center,
+					VerticalAlignment = VerticalAlignment.Center
 				});
 			}
 			else
@@ -543,7 +549,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 					}
 					tile.LiveUpdatePending = true;
 				}
-				Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new Action(delegate
+				Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(delegate
 				{
 					try
 					{
@@ -559,12 +565,12 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 						// otherwise the same WriteableBitmap is written in place.
 						if (!(picture.Source is WriteableBitmap shown) || shown.PixelWidth != width || shown.PixelHeight != height)
 						{
-							picture.Source = new System.Windows.Media.Imaging.WriteableBitmap(width, height, 96.0, 96.0, System.Windows.Media.PixelFormats.Bgra32, null);
+							picture.Source = new WriteableBitmap(width, height, 96.0, 96.0, PixelFormats.Bgra32, null);
 						}
-						((System.Windows.Media.Imaging.WriteableBitmap)picture.Source).WritePixels(new System.Windows.Int32Rect(0, 0, width, height), pixels, width * 4, 0);
+						((WriteableBitmap)picture.Source).WritePixels(new Int32Rect(0, 0, width, height), pixels, width * 4, 0);
 						FirstPicture(tile);
 						cast.Prepared = (cast.Moving = true);
-						System.Threading.Interlocked.Increment(ref cast.LiveFrames);
+						Interlocked.Increment(ref cast.LiveFrames);
 					}
 					finally
 					{
@@ -593,10 +599,10 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		{
 			tile.DecoderAudio = new ReceiverAudio();
 			WriteableBitmap bitmap = new WriteableBitmap(960, 540, 96.0, 96.0, PixelFormats.Bgra32, null);
-			SetPicture(tile, new System.Windows.Controls.Image
+			SetPicture(tile, new Image
 			{
 				Source = bitmap,
-				Stretch = System.Windows.Media.Stretch.Uniform
+				Stretch = Stretch.Uniform
 			});
 			if (cast.PrivateOpening != null || cast.NextPrivateOpening != null)
 			{
@@ -630,9 +636,9 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		// handed over; anything else goes to the system player.
 		if (frames == null && selected == null && cast.GroupFile && cast.Protocol == null)
 		{
-			System.Uri uri = TalriRelNode.RenderingUri(cast);
+			Uri uri = TalriRelNode.RenderingUri(cast);
 			IncomingVideoCache cache = cast.FileCache;
-			frames = FileFramePlayer.TryOpen(uri, (cache != null) ? new System.Func<System.Threading.CancellationToken, CachedFileStream>((System.Threading.CancellationToken token) => new CachedFileStream(cache, token)) : null);
+			frames = FileFramePlayer.TryOpen(uri, (cache != null) ? new Func<CancellationToken, CachedFileStream>((CancellationToken token) => new CachedFileStream(cache, token)) : null);
 		}
 		if (frames == null)
 		{
@@ -640,7 +646,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			return;
 		}
 		tile.FileFrames = frames;
-		System.Threading.Volatile.Write(ref cast.RefreshFileSample, cast.WaitForFilePicture);
+		Volatile.Write(ref cast.RefreshFileSample, cast.WaitForFilePicture);
 		void OnPrepared()
 		{
 			FileFramePlayer f = frames;
@@ -705,7 +711,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			return;
 		}
 		tile.FileFrames = null;
-		System.Threading.Volatile.Write(ref tile.Cast.RefreshFileSample, null);
+		Volatile.Write(ref tile.Cast.RefreshFileSample, null);
 		tile.Cast.NotifyFilePicture();
 		frames.Dispose();
 		Incoming cast = tile.Cast;
@@ -729,13 +735,13 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 	private void StartSystemFilePlayer(ReceivedTile tile, SelectedPlayer selected)
 	{
 		Incoming cast = tile.Cast;
-		System.Windows.Controls.MediaElement mediaElement = selected?.Player ?? CreateFilePlayer();
+		MediaElement mediaElement = selected?.Player ?? CreateFilePlayer();
 		mediaElement.Volume = cast.StreamVolume;
 		mediaElement.IsMuted = tile.Muted || cast.StreamMuted;
 		tile.Video = mediaElement;
 		// The sample refresher reads the mute state now and mutes the element on the UI thread
 		// only when it was not already muted.
-		System.Threading.Volatile.Write(ref cast.RefreshFileSample, delegate(System.Threading.CancellationToken token)
+		Volatile.Write(ref cast.RefreshFileSample, delegate(CancellationToken token)
 		{
 			bool muted = mediaElement.IsMuted;
 			return Dispatch(cast.MediaFile.Generation, delegate
@@ -804,27 +810,27 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		}
 	}
 
-	private async System.Threading.Tasks.Task ReceiveImage(ReceivedTile tile)
+	private async Task ReceiveImage(ReceivedTile tile)
 	{
-		System.Threading.CancellationToken token = tile.Work.Token;
+		CancellationToken token = tile.Work.Token;
 		try
 		{
-			System.Windows.Media.Imaging.BitmapSource bitmap = await (tile.Cast.ImagePreparation ?? node.PrepareImage(tile.Cast, token)).WaitAsync(token);
+			BitmapSource bitmap = await (tile.Cast.ImagePreparation ?? node.PrepareImage(tile.Cast, token)).WaitAsync(token);
 			// The tile may have been closed while the image loaded; the result is then discarded.
 			if (!tiles.ContainsKey(tile.Cast) || token.IsCancellationRequested)
 			{
 				return;
 			}
-			SetPicture(tile, new System.Windows.Controls.Image
+			SetPicture(tile, new Image
 			{
 				Source = bitmap,
-				Stretch = System.Windows.Media.Stretch.Uniform
+				Stretch = Stretch.Uniform
 			});
 			FirstPicture(tile);
 			tile.Cast.Moving = (tile.Cast.Prepared = true);
 			StatusText.Text = L("正在接收图片", "Receiving image");
 		}
-		catch (System.Exception ex) when (ex is System.Net.Http.HttpRequestException || ex is System.UnauthorizedAccessException || ex is System.InvalidOperationException || ex is System.OperationCanceledException || ex is System.ComponentModel.Win32Exception || ex is System.Runtime.InteropServices.COMException || ex is System.NotSupportedException || ex is System.FormatException || ex is System.IO.IOException || ex is System.OutOfMemoryException)
+		catch (Exception ex) when (ex is HttpRequestException || ex is UnauthorizedAccessException || ex is InvalidOperationException || ex is OperationCanceledException || ex is System.ComponentModel.Win32Exception || ex is System.Runtime.InteropServices.COMException || ex is NotSupportedException || ex is FormatException || ex is IOException || ex is OutOfMemoryException)
 		{
 			if (!token.IsCancellationRequested)
 			{
@@ -833,7 +839,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		}
 	}
 
-	private async System.Threading.Tasks.Task ShowPrivateLiveOpening(ReceivedTile tile, System.Windows.Media.Imaging.WriteableBitmap bitmap)
+	private async Task ShowPrivateLiveOpening(ReceivedTile tile, WriteableBitmap bitmap)
 	{
 		// The pending opening is taken and cleared in one step, so a second call on the same cast
 		// finds nothing and draws it only once.
@@ -841,7 +847,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		tile.Cast.PrivateOpening = null;
 		if (frame == null)
 		{
-			System.Threading.Tasks.Task<TalriRelNode.OpeningPixels> task = tile.Cast.NextPrivateOpening;
+			Task<TalriRelNode.OpeningPixels> task = tile.Cast.NextPrivateOpening;
 			if (task != null)
 			{
 				tile.Cast.NextPrivateOpening = null;
@@ -849,7 +855,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 				{
 					frame = await task.WaitAsync(tile.Work.Token);
 				}
-				catch (System.OperationCanceledException)
+				catch (OperationCanceledException)
 				{
 					return;
 				}
@@ -870,7 +876,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 				await Task.Delay(TimeSpan.FromTicks(remainingNs / 100), tile.Work.Token);
 			}
 		}
-		catch (System.OperationCanceledException)
+		catch (OperationCanceledException)
 		{
 			return;
 		}
@@ -880,12 +886,12 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		{
 			// The opening frame fills the fixed 960×540 Bgra32 bitmap, so its stride is 960 × 4 =
 			// 3840 bytes per row.
-			bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, 960, 540), frame.Bytes, 3840, 0);
+			bitmap.WritePixels(new Int32Rect(0, 0, 960, 540), frame.Bytes, 3840, 0);
 			FirstPicture(tile);
 		}
 	}
 
-	private async System.Threading.Tasks.Task ReceiveLive(ReceivedTile tile, System.Windows.Media.Imaging.WriteableBitmap bitmap)
+	private async Task ReceiveLive(ReceivedTile tile, WriteableBitmap bitmap)
 	{
 		try
 		{
@@ -901,7 +907,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 				});
 			}, screenWidth, screenHeight, node.Name + "-desktop", tile.Work.Token, tile.DecoderAudio);
 		}
-		catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.OperationCanceledException || ex is System.FormatException || ex is System.InvalidOperationException || ex is System.Net.Sockets.SocketException)
+		catch (Exception ex) when (ex is IOException || ex is OperationCanceledException || ex is FormatException || ex is InvalidOperationException || ex is System.Net.Sockets.SocketException)
 		{
 			if (!tile.Work.IsCancellationRequested)
 			{
@@ -913,10 +919,10 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		}
 	}
 
-	private async System.Threading.Tasks.Task ReceiveCompatibleVideo(ReceivedTile tile, System.Windows.Media.Imaging.WriteableBitmap bitmap)
+	private async Task ReceiveCompatibleVideo(ReceivedTile tile, WriteableBitmap bitmap)
 	{
-		System.Threading.CancellationToken token = tile.Work.Token;
-		System.Threading.Tasks.Task timing = null;
+		CancellationToken token = tile.Work.Token;
+		Task timing = null;
 		try
 		{
 			await FileVideo.Play(tile.Cast, delegate(byte[] bytes, long position, int seek)
@@ -930,7 +936,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 				}
 			}, token);
 		}
-		catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.OperationCanceledException || ex is System.InvalidOperationException || ex is System.ComponentModel.Win32Exception)
+		catch (Exception ex) when (ex is IOException || ex is OperationCanceledException || ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception)
 		{
 			if (!token.IsCancellationRequested)
 			{
