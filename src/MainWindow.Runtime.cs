@@ -23,10 +23,7 @@ using Windows.Media.Core;
 using Windows.Media.Playback;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Windows.Win32;
-using Windows.Win32.UI.WindowsAndMessaging;
 using System.IO;
-using SWC = System.Windows.Controls;
 
 namespace TalriRel.Windows;
 
